@@ -1,0 +1,35 @@
+namespace App.Invoices;
+
+using Pelnovo.Application.Contracts;
+using System.Collections.Generic;
+
+public interface IVaultService
+{
+    public VaultStatus GetStatus();
+
+    public VaultCreationResult Create(string masterPassword);
+
+    /// <summary>
+    /// One entry point for both unlock modes. The mode decides whether secret is a master password
+    /// or a mnemonic.
+    /// </summary>
+    public VaultUnlockResult Unlock(string secret, VaultUnlockMode mode);
+
+    public void Lock();
+
+    public VaultOperationResult AddEntry(VaultEntryInput entry);
+
+    public IReadOnlyList<VaultEntryView> SearchEntries(string keyword);
+
+    public string GetEntryPassword(Guid id);
+
+    public string GetEntryNotes(Guid id);
+
+    public VaultOperationResult DeleteEntry(Guid id);
+
+    public VaultCreationResult RestoreFromMnemonic(string mnemonic);
+
+    public VaultCreationResult CreateRecoveryVault();
+
+    public void Close();
+}

@@ -1,0 +1,182 @@
+using A;
+using Pelnovo.Domain.Enums;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+
+namespace App.Updates;
+
+/// <summary>
+/// PDF engine adapter: implements the document ports over PDFsharp.
+/// </summary>
+public sealed class PdfSharpEngine : W
+{
+    /// <summary>
+    /// The code page provider must be registered before any document is opened.
+    /// </summary>
+    static PdfSharpEngine()
+    {
+        EncodingFallbackNotifier.Register();
+    }
+    public int A(string path)
+    {
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        return document.PageCount;
+    }
+
+    public void A(IReadOnlyList<string> inputPaths, string outputPath)
+    {
+        using var target = new PdfDocument();
+        target.Options.CompressContentStreams = true;
+        var sections = new List<(string Title, int FirstPage)>();
+
+        for (int i = 0; i < inputPaths.Count; i++)
+        {
+            using var source = PdfReader.Open(inputPaths[i], PdfDocumentOpenMode.Import);
+            // The index of the first page of this source in the merged document, used for its
+            // bookmark.
+            int first = target.PageCount;
+            foreach (var page in source.Pages) target.AddPage(page);
+
+            // A source that contributes no pages is not a section — its marker would
+            // dangle past PageCount and fail the whole merge on Save
+            if (target.PageCount > first)
+                sections.Add((Path.GetFileNameWithoutExtension(inputPaths[i]), first));
+        }
+
+        // Bookmarks: one parent for the merged document, one per source file
+        if (target.PageCount > 0)
+        {
+            // Bookmarks are only added when there is at least one page, since Pages[0] must exist.
+            var root = target.Outlines.Add("合并文档", target.Pages[0]);
+            foreach (var (title, first) in sections)
+            {
+                root.Outlines.Add(title, target.Pages[first]);
+            }
+        }
+
+        Prepare(outputPath);
+        target.Save(outputPath);
+        PdfProducerNormalizer.Normalize(outputPath);
+    }
+
+    public IReadOnlyList<string> A(string inputPath, IReadOnlyList<E> ranges, string outputFolder, string nameTemplate)
+    {
+        string name = Path.GetFileNameWithoutExtension(inputPath);
+        var outputs = new List<string>();
+        Directory.CreateDirectory(outputFolder);
+
+        using var source = PdfReader.Open(inputPath, PdfDocumentOpenMode.Import);
+
+        for (int i = 0; i < ranges.Count; i++)
+        {
+            var range = ranges[i];
+            using var part = new PdfDocument();
+            part.Options.CompressContentStreams = true;
+            // Ranges are 1-based and inclusive; a start below 1 or an end past the page count
+            // throws.
+            for (int page = range.Start; page <= range.End; page++) part.AddPage(source.Pages[page - 1]);
+
+            // The part index is 1-based; {name}, {index} and {range} are replaced in the template.
+            string baseName = FormatPartName(nameTemplate, name, i + 1, range);
+            string path = Path.Combine(outputFolder, EnsurePdfExtension(baseName));
+            part.Save(path);
+            PdfProducerNormalizer.Normalize(path);
+            outputs.Add(path);
+        }
+
+        return outputs;
+    }
+
+    public void A(string inputPath, string outputPath, CompressionLevel level)
+    {
+        using var source = PdfReader.Open(inputPath, PdfDocumentOpenMode.Import);
+        using var target = new PdfDocument();
+        // Level None turns off compression entirely; any other level only compresses content
+        // streams.
+        target.Options.CompressContentStreams = level != CompressionLevel.None;
+        target.Options.NoCompression = level == CompressionLevel.None;
+
+        foreach (var page in source.Pages) target.AddPage(page);
+
+        Prepare(outputPath);
+        target.Save(outputPath);
+        PdfProducerNormalizer.Normalize(outputPath);
+    }
+
+    public j a(string path)
+    {
+        var info = new FileInfo(path);
+
+        // Modify mode is used here even though the document is only read.
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+        var metadata = document.Info;
+
+        return new j
+        {
+            FilePath = path,
+            PageCount = document.PageCount,
+            SizeBytes = info.Length,
+            Author = metadata.Author ?? string.Empty,
+            Creator = metadata.Creator ?? string.Empty,
+            Producer = metadata.Producer ?? string.Empty,
+            CreationDate = ToNullable(metadata.CreationDate),
+            ModificationDate = ToNullable(metadata.ModificationDate),
+            HasHiddenLayers = false,
+            EmbeddedObjectCount = CountEmbeddedObjects(document)
+        };
+    }
+
+    public void A(string inputPath, string outputPath)
+    {
+        using var document = PdfReader.Open(inputPath, PdfDocumentOpenMode.Modify);
+        PdfMetadataCleaner.ClearMetadata(document);
+        Prepare(outputPath);
+        document.Save(outputPath);
+        PdfProducerNormalizer.Normalize(outputPath);
+    }
+
+    public IReadOnlyList<DocumentPage> B(string path)
+    {
+        return PdfTextExtractor.ReadPages(path);
+    }
+
+    public IReadOnlyList<string> b(string path)
+    {
+        return PdfTextExtractor.ExtractImages(path);
+    }
+
+    public f A(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata) => PdfTextRedactor.Redact(inputPath, outputPath, keywords, clearMetadata);
+
+    public void A(string inputPath, string outputPath, F settings) => PdfEncryptor.Encrypt(inputPath, outputPath, settings);
+
+    public g A(string inputPath, string outputPath, Pelnovo.Domain.Enums.PdfAConformance conformance) => PdfAArchiver.CreateArchive(inputPath, outputPath, conformance);
+    
+    private static int CountEmbeddedObjects(PdfDocument document)
+    {
+        return 0;
+    }
+
+    private static DateTime? ToNullable(DateTime date)
+    {
+        // DateTime.MinValue stands for an absent date and becomes null.
+        return date == DateTime.MinValue ? null : date;
+    }
+
+    private static string FormatPartName(string template, string name, int index, E range)
+    {
+        string pattern = string.IsNullOrWhiteSpace(template) ? "{name}_第{index}部分" : template;
+        return pattern.Replace("{name}", name).Replace("{index}", index.ToString()).Replace("{range}", range.ToString());
+    }
+
+    private static string EnsurePdfExtension(string name)
+    {
+        return name.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? name : name + ".pdf";
+    }
+
+    private static void Prepare(string path)
+    {
+        // Save() fails when the folder does not exist, and nobody else creates it
+        string? folder = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+    }
+}

@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.DependencyInjection;
+
+namespace Pelnovo;
+
+public partial class MainWindow
+{
+    public MainWindow()
+    {
+        // Dependencies are not taken here; the window is built by the container and shown by App.
+        InitializeComponent();
+    }
+}
