@@ -16,13 +16,43 @@ public static class FeatureCatalog
     /// </summary>
     private const int AllFeatureBits = 63;
 
-    private static readonly IReadOnlyDictionary<FeatureCode, FeatureTier> s_tierByCode;
+    private static readonly IReadOnlyDictionary<FeatureCode, FeatureTier> s_tierByCode = new Dictionary<FeatureCode, FeatureTier>
+    {
+        [FeatureCode.TrueRedaction] = FeatureTier.Premium,
+        [FeatureCode.DiffCompare] = FeatureTier.Premium,
+        [FeatureCode.PdfArchive] = FeatureTier.Premium,
+        [FeatureCode.BatchRedaction] = FeatureTier.Premium,
+        [FeatureCode.InvoiceDedup] = FeatureTier.Premium,
+        [FeatureCode.LocalOcr] = FeatureTier.Free,
+        [FeatureCode.MergeSplitCompress] = FeatureTier.Free,
+        [FeatureCode.PermissionEncrypt] = FeatureTier.Free,
+        [FeatureCode.MetadataClean] = FeatureTier.Free,
+    };
 
-    private static readonly IReadOnlyDictionary<FeatureCode, LicenseFeature> s_featureByCode;
+    private static readonly IReadOnlyDictionary<FeatureCode, LicenseFeature> s_featureByCode = new Dictionary<FeatureCode, LicenseFeature>
+    {
+        [FeatureCode.TrueRedaction] = LicenseFeature.TrueRedaction,
+        [FeatureCode.DiffCompare] = LicenseFeature.DiffCompare,
+        [FeatureCode.PdfArchive] = LicenseFeature.PdfArchive,
+        [FeatureCode.BatchRedaction] = LicenseFeature.BatchRedaction,
+        [FeatureCode.InvoiceDedup] = LicenseFeature.InvoiceDedup,
+    };
 
-    private static readonly IReadOnlyDictionary<string, FeatureCode> s_codeByKey;
+    // Keys are the FeatureCode names plus the view key "Redaction" of the redaction page.
+    private static readonly IReadOnlyDictionary<string, FeatureCode> s_codeByKey =
+        Enum.GetValues<FeatureCode>().Where(c => c != FeatureCode.Unknown).ToDictionary(c => c.ToString())
+            .Append(new KeyValuePair<string, FeatureCode>("Redaction", FeatureCode.TrueRedaction))
+            .ToDictionary();
 
-    public static readonly IReadOnlyList<LicenseFeature> AllFeatures;
+    public static readonly IReadOnlyList<LicenseFeature> AllFeatures =
+    [
+        LicenseFeature.TrueRedaction,
+        LicenseFeature.DiffCompare,
+        LicenseFeature.PdfArchive,
+        LicenseFeature.BatchRedaction,
+        LicenseFeature.InvoiceDedup,
+        LicenseFeature.UnlimitedPages,
+    ];
 
     /// <summary>功能代码所属档位；未登记的视为免费档。</summary>
     public static FeatureTier GetTier(FeatureCode code)

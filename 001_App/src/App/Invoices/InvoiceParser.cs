@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using A;
+using Reporting.Models;
 
 namespace App.Invoices;
 
@@ -76,7 +77,7 @@ internal static partial class InvoiceParser
     /// <summary>
     /// 合并各页文本并抽取发票字段；非发票文本只返回文件路径。
     /// </summary>
-    internal static InvoiceData Parse(string filePath, IReadOnlyList<PageText> pages)
+    internal static InvoiceData Parse(string filePath, IReadOnlyList<DocumentPage> pages)
     {
         // Pages are joined with '\n' so that the [^\r\n] captures stop at page boundaries.
         var text = string.Join('\n', pages.Select(page => page.Text));

@@ -69,7 +69,7 @@ public sealed class LicenseService : ILicenseService
         // Null becomes empty, and the trimmed code is both validated and saved.
         licenseCode = (licenseCode ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(licenseCode))
-            return ActivationResult.Fail("请输入激活码", ActivationFailureReason.EmptyCode);
+            return ActivationResult.Fail("请输入激活码", ActivationFailureReason.Empty);
 
         var machineCode = _machineCodeProvider.GetMachineCode();
         var now = DateTime.Now;
@@ -100,7 +100,7 @@ public sealed class LicenseService : ILicenseService
     private static LicenseStatus BuildStatus(LicenseRecord record, DateTime now)
     {
         // Expired versus Active depends only on record.IsExpired at the given time.
-        var state = record.IsExpired(now) ? LicenseState.Expired : LicenseState.Active;
+        var state = record.IsExpired(now) ? LicenseState.Expired : LicenseState.Authorized;
         return new LicenseStatus
         {
             State = state,

@@ -172,7 +172,7 @@ internal static class LineDiff
                 var newIndex = pendingInserts[i];
                 result.Add(new DiffChange
                 {
-                    Kind = DiffLineKind.Replace,
+                    Kind = DiffChangeKind.Modified,
                     OriginalLineNumber = oldIndex + 1,
                     RevisedLineNumber = newIndex + 1,
                     OriginalText = before[oldIndex],
@@ -185,7 +185,7 @@ internal static class LineDiff
                 var oldIndex = pendingDeletes[i];
                 result.Add(new DiffChange
                 {
-                    Kind = DiffLineKind.Delete,
+                    Kind = DiffChangeKind.Removed,
                     OriginalLineNumber = oldIndex + 1,
                     OriginalText = before[oldIndex],
                 });
@@ -196,7 +196,7 @@ internal static class LineDiff
                 var newIndex = pendingInserts[i];
                 result.Add(new DiffChange
                 {
-                    Kind = DiffLineKind.Insert,
+                    Kind = DiffChangeKind.Added,
                     RevisedLineNumber = newIndex + 1,
                     RevisedText = after[newIndex],
                 });

@@ -3,11 +3,11 @@ namespace App.Invoices;
 public enum MnemonicError
 { 
 	/// <summary>
-	/// Values are explicit, 0 through 4; Primary is the default.
+	/// Values are explicit, 0 through 4; None is the default.
 	/// </summary>
-	Primary = 0,
-    Secondary = 1,
-    Tertiary = 2,
-    Quaternary = 3, 
-    Quinary = 4,
+	None = 0,
+    Empty = 1,
+    WrongWordCount = 2,
+    UnknownWord = 3, 
+    ChecksumMismatch = 4,
 }

@@ -89,7 +89,7 @@ public static class MnemonicWords
         {
             // Null, empty or all-whitespace input is Secondary; on every failure the out string
             // stays empty.
-            rejection = MnemonicError.Secondary;
+            rejection = MnemonicError.Empty;
             return false;
         }
 
@@ -109,7 +109,7 @@ public static class MnemonicWords
         }
         if (words.Count != WordCount)
         {
-            rejection = MnemonicError.Tertiary;
+            rejection = MnemonicError.WrongWordCount;
             return false;
         }
 
@@ -118,7 +118,7 @@ public static class MnemonicWords
             // Membership is ordinal; an unknown word is Quaternary before any hash is computed.
             if (!Vocabulary.Contains(word))
             {
-                rejection = MnemonicError.Quaternary;
+                rejection = MnemonicError.UnknownWord;
                 return false;
             }
         }
@@ -126,12 +126,12 @@ public static class MnemonicWords
         // 末位词必须等于由前 11 位派生的校验词。
         if (Checksum(words[WordCount - 1]) != Checksum(words))
         {
-            rejection = MnemonicError.Quinary;
+            rejection = MnemonicError.ChecksumMismatch;
             return false;
         }
 
         normalized = string.Join(' ', words);
-        rejection = MnemonicError.Primary;
+        rejection = MnemonicError.None;
         return true;
     }
 

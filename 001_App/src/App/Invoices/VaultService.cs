@@ -144,7 +144,7 @@ public sealed class VaultService : IVaultService
             var current = meta ??= dataFile.Load();
             if (current is null)
             {
-                return VaultUnlockResult.Fail("本机还没有密码簿。", MnemonicError.Primary, 0, 0,
+                return VaultUnlockResult.Fail("本机还没有密码簿。", MnemonicError.None, 0, 0,
                     VaultStatus.NotCreated(), VaultFailureReason.NotCreated);
             }
 
@@ -154,7 +154,7 @@ public sealed class VaultService : IVaultService
             if (current.IsLockedOut(now))
             {
                 return VaultUnlockResult.Fail("尝试次数过多，请稍后再试。",
-                    MnemonicError.Primary, 0, current.RemainingLockoutSeconds(now),
+                    MnemonicError.None, 0, current.RemainingLockoutSeconds(now),
                     CreateLockedStatus(current, now), VaultFailureReason.LockedOut);
             }
 
@@ -173,7 +173,7 @@ public sealed class VaultService : IVaultService
             {
                 if (string.IsNullOrEmpty(password))
                 {
-                    return VaultUnlockResult.Fail("请输入主密码。", MnemonicError.Primary, RemainingAttempts(current), 0,
+                    return VaultUnlockResult.Fail("请输入主密码。", MnemonicError.None, RemainingAttempts(current), 0,
                         CreateLockedStatus(current, now), VaultFailureReason.Empty);
                 }
 
@@ -189,7 +189,7 @@ public sealed class VaultService : IVaultService
             {
                 // A missing or undecryptable envelope counts as a wrong credential and is saved
                 // before returning.
-                return RegisterFailure(current, now, MnemonicError.Primary);
+                return RegisterFailure(current, now, MnemonicError.None);
             }
 
             var loaded = LoadEntries(current, key);
@@ -198,7 +198,7 @@ public sealed class VaultService : IVaultService
                 // A key that opens the envelope but not the payload is wiped and not counted as a
                 // failure.
                 CryptographicOperations.ZeroMemory(key);
-                return VaultUnlockResult.Fail("密码簿数据已损坏或被外部修改，无法解开。", MnemonicError.Primary,
+                return VaultUnlockResult.Fail("密码簿数据已损坏或被外部修改，无法解开。", MnemonicError.None,
                     RemainingAttempts(current), 0, CreateLockedStatus(current, now), VaultFailureReason.Corrupted);
             }
 

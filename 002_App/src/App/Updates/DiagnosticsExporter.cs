@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using A;
+using Reporting.Models;
 using Pelnovo.Support;
 
 namespace App.Updates;
@@ -28,13 +29,13 @@ public sealed class DiagnosticsExporter : IDiagnosticsExporter
 
     public string LogDirectory => LogSetup.LogDirectory;
 
-    public DiagnosticInfo CollectDiagnostics()
+    public DiagnosticEnvironment CollectDiagnostics()
     {
         // Files and lines are counted once here; Export reuses this snapshot so the summary, the
         // log message and the result report the same numbers.
         var (logFileCount, logLineCount) = MeasureLogs();
 
-        return new DiagnosticInfo(
+        return new DiagnosticEnvironment(
             AppVersion(),
             Environment.OSVersion.Version.ToString(),
             Environment.Is64BitProcess,
@@ -51,7 +52,7 @@ public sealed class DiagnosticsExporter : IDiagnosticsExporter
         return BuildSummary(CollectDiagnostics());
     }
 
-    public ExportResult Export(string targetDirectory)
+    public DiagnosticBundle Export(string targetDirectory)
     {
         if (string.IsNullOrWhiteSpace(targetDirectory))
         {
@@ -84,10 +85,10 @@ public sealed class DiagnosticsExporter : IDiagnosticsExporter
         _logger.Info(
             $"[诊断] 已导出诊断包，日志 {snapshot.LogFileCount} 个、{snapshot.LogLineCount} 行");
 
-        return new ExportResult(packagePath, snapshot.LogFileCount, snapshot.LogLineCount);
+        return new DiagnosticBundle(packagePath, snapshot.LogFileCount, snapshot.LogLineCount);
     }
 
-    private static string BuildSummary(DiagnosticInfo snapshot)
+    private static string BuildSummary(DiagnosticEnvironment snapshot)
     {
         var sb = new StringBuilder();
         sb.AppendLine("卷宗匠 Pelnovo · 诊断摘要");

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Xml.Linq;
 using A;
+using Reporting.Models;
 using Pelnovo.Domain.Enums;
 using Redaction.Patterns;
 

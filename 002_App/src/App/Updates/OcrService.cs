@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using A;
+using Reporting.Models;
 using Redaction.Patterns;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;

@@ -1,4 +1,5 @@
 using System.Text;
+using A;
 using Pelnovo.Domain.Enums;
 using Pelnovo.Infrastructure.Security;
 using PdfSharp.Pdf;
@@ -29,7 +30,7 @@ internal static class PdfAArchiver
     /// 把 <paramref name="inputPath"/> 归档（PDF/A 尽力而为）后保存到
     /// <paramref name="outputPath"/>。
     /// </summary>
-    public static ArchiveResult CreateArchive(string inputPath, string outputPath, PdfAConformance conformance)
+    public static ArchiveReport CreateArchive(string inputPath, string outputPath, PdfAConformance conformance)
     {
         // A missing file and a blank path are rejected the same way, before any directory is
         // created or the document is opened.
@@ -81,7 +82,7 @@ internal static class PdfAArchiver
 
         checks = InspectResult(outputPath, conformance);
 
-        return new ArchiveResult
+        return new ArchiveReport
         {
             Conformance = conformance,
             OutputPath = outputPath,

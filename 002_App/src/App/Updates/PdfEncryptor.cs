@@ -1,4 +1,5 @@
 using A;
+using Reporting.Models;
 using Redaction.Patterns;
 
 namespace App.Updates;
@@ -12,7 +13,7 @@ internal static class PdfEncryptor
     /// <summary>Generated owner passwords are high-entropy random tokens of 24 random bytes.</summary>
     private const int GENERATED_OWNER_BYTES = 24;
 
-    public static void Encrypt(string inputPath, string outputPath, F settings)
+    public static void Encrypt(string inputPath, string outputPath, PdfSecurityOptions settings)
     {
         if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath)) throw new EmptyPageListException("找不到要加密的文件：" + inputPath);
         if (string.IsNullOrWhiteSpace(outputPath)) throw new EmptyPageListException("没有指定加密文件的输出位置。");

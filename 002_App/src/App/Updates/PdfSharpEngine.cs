@@ -1,4 +1,5 @@
 using A;
+using Reporting.Models;
 using Pelnovo.Domain.Enums;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -59,7 +60,7 @@ public sealed class PdfSharpEngine : W
         PdfProducerNormalizer.Normalize(outputPath);
     }
 
-    public IReadOnlyList<string> A(string inputPath, IReadOnlyList<E> ranges, string outputFolder, string nameTemplate)
+    public IReadOnlyList<string> A(string inputPath, IReadOnlyList<PageRange> ranges, string outputFolder, string nameTemplate)
     {
         string name = Path.GetFileNameWithoutExtension(inputPath);
         var outputs = new List<string>();
@@ -103,7 +104,7 @@ public sealed class PdfSharpEngine : W
         PdfProducerNormalizer.Normalize(outputPath);
     }
 
-    public j a(string path)
+    public A.PdfMetadata a(string path)
     {
         var info = new FileInfo(path);
 
@@ -111,7 +112,7 @@ public sealed class PdfSharpEngine : W
         using var document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
         var metadata = document.Info;
 
-        return new j
+        return new A.PdfMetadata
         {
             FilePath = path,
             PageCount = document.PageCount,
@@ -145,11 +146,11 @@ public sealed class PdfSharpEngine : W
         return PdfTextExtractor.ExtractImages(path);
     }
 
-    public f A(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata) => PdfTextRedactor.Redact(inputPath, outputPath, keywords, clearMetadata);
+    public RedactionReport A(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata) => PdfTextRedactor.Redact(inputPath, outputPath, keywords, clearMetadata);
 
-    public void A(string inputPath, string outputPath, F settings) => PdfEncryptor.Encrypt(inputPath, outputPath, settings);
+    public void A(string inputPath, string outputPath, PdfSecurityOptions settings) => PdfEncryptor.Encrypt(inputPath, outputPath, settings);
 
-    public g A(string inputPath, string outputPath, Pelnovo.Domain.Enums.PdfAConformance conformance) => PdfAArchiver.CreateArchive(inputPath, outputPath, conformance);
+    public ArchiveReport A(string inputPath, string outputPath, Pelnovo.Domain.Enums.PdfAConformance conformance) => PdfAArchiver.CreateArchive(inputPath, outputPath, conformance);
     
     private static int CountEmbeddedObjects(PdfDocument document)
     {
@@ -162,7 +163,7 @@ public sealed class PdfSharpEngine : W
         return date == DateTime.MinValue ? null : date;
     }
 
-    private static string FormatPartName(string template, string name, int index, E range)
+    private static string FormatPartName(string template, string name, int index, PageRange range)
     {
         string pattern = string.IsNullOrWhiteSpace(template) ? "{name}_第{index}部分" : template;
         return pattern.Replace("{name}", name).Replace("{index}", index.ToString()).Replace("{range}", range.ToString());

@@ -1,4 +1,5 @@
 using A;
+using Reporting.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -35,7 +36,7 @@ internal static class PdfTextRedactor
     /// Removes glyph bytes for every keyword match, draws boxes on hit pages, saves, and re-opens
     /// the output to check the page count.
     /// </summary>
-    public static f Redact(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata)
+    public static RedactionReport Redact(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata)
     {
         if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath)) throw new EmptyPageListException("找不到要脱敏的文件：" + inputPath);
         if (string.IsNullOrWhiteSpace(outputPath)) throw new EmptyPageListException("没有指定脱敏结果的输出位置。");
@@ -114,7 +115,7 @@ internal static class PdfTextRedactor
         if (clearMetadata) PdfProducerNormalizer.Normalize(outputPath);
         VerifyOutput(outputPath, document.PageCount);
 
-        return new f
+        return new RedactionReport
         {
             PageCount = document.PageCount,
             HitCount = hits,

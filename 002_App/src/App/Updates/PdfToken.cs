@@ -21,7 +21,7 @@ internal sealed class PdfToken
     /// <summary>
     /// Both literal and hex strings count as strings.
     /// </summary>
-    public bool IsString => Kind is DigitGroup.String or DigitGroup.HexString;
+    public bool IsString => Kind is DigitGroup.Part2 or DigitGroup.Part3;
 
     public double ParseNumber()
     {

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using A;
+using Reporting.Models;
 
 namespace Pelnovo.Support;
 
@@ -38,8 +39,8 @@ public sealed class FeedbackClient : IFeedbackClient
     /// </summary>
     public bool IsConfigured => !string.IsNullOrWhiteSpace(Endpoint);
 
-    public async Task<FeedbackResult> SubmitAsync(
-        FeedbackRequest request, CancellationToken cancellationToken = default)
+    public async Task<SubmitResult> SubmitAsync(
+        BugReport request, CancellationToken cancellationToken = default)
     {
         var payload = new
         {
@@ -64,7 +65,7 @@ public sealed class FeedbackClient : IFeedbackClient
 
             if (!response.IsSuccessStatusCode)
             {
-                return FeedbackResult.Fail(
+                return SubmitResult.CreateFailure(
                     ExtractServerMessage(text)
                     ?? $"提交失败（服务器返回 {(int)response.StatusCode}），请稍后重试");
             }
@@ -73,24 +74,24 @@ public sealed class FeedbackClient : IFeedbackClient
             // A success response with no ticket number counts as a failure.
             if (body is null || string.IsNullOrWhiteSpace(body.TicketNo))
             {
-                return FeedbackResult.Fail("服务器返回的数据无法识别，请稍后重试");
+                return SubmitResult.CreateFailure("服务器返回的数据无法识别，请稍后重试");
             }
 
-            return FeedbackResult.Ok(body.TicketNo);
+            return SubmitResult.CreateSuccess(body.TicketNo);
         }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             // HttpClient 的超时在内部取消，表现为 TaskCanceledException。
-            return FeedbackResult.Fail("提交超时，请检查网络后重试");
+            return SubmitResult.CreateFailure("提交超时，请检查网络后重试");
         }
         catch (HttpRequestException)
         {
-            return FeedbackResult.Fail(
+            return SubmitResult.CreateFailure(
                 "无法连接服务器，请检查网络后重试；也可以点「复制诊断摘要」，到官网的反馈表单提交");
         }
         catch (JsonException)
         {
-            return FeedbackResult.Fail("服务器返回的数据无法识别，请稍后重试");
+            return SubmitResult.CreateFailure("服务器返回的数据无法识别，请稍后重试");
         }
     }
 

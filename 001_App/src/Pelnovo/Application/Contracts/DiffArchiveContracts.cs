@@ -1,3 +1,5 @@
+using Pelnovo.Domain.Enums;
+
 namespace Pelnovo.Application.Contracts;
 
 /// <summary>PDF 差异对比请求。</summary>
@@ -30,6 +32,16 @@ public sealed class DiffResult
     /// Outcome stays null on failure, so callers must check Success before reading it.
     /// </summary>
     public static DiffResult Fail(string message) => new() { Success = false, Message = message };
+}
+
+/// <summary>PDF/A 归档请求。</summary>
+public sealed class ArchiveRequest
+{
+    public string InputPath { get; init; } = string.Empty;
+
+    public string OutputPath { get; init; } = string.Empty;
+
+    public PdfAConformance Conformance { get; init; } = PdfAConformance.PdfA2b;
 }
 
 /// <summary>文件归档结果。</summary>

@@ -12,6 +12,23 @@ public enum OcrOutputFormat
 }
 
 /// <summary>
+/// OCR 请求：可搜索 PDF 或纯文本。
+/// </summary>
+public sealed class OcrRequest
+{
+    public string InputPath { get; init; } = string.Empty;
+
+    public string OutputPath { get; init; } = string.Empty;
+
+    public IReadOnlyList<string> Languages { get; init; } = [];
+
+    public OcrOutputFormat Format { get; init; } = OcrOutputFormat.SearchablePdf;
+
+    /// <summary>可搜索 PDF 是否写入文字层。</summary>
+    public bool ExportTextLayer { get; init; } = true;
+}
+
+/// <summary>
 /// 文字识别文本来源。
 /// </summary>
 public enum DocumentTextSource

@@ -1,4 +1,5 @@
 using Pelnovo.Domain.Enums;
+using Reporting.Models;
 using System.Linq;
 
 namespace Pelnovo.Application.Contracts;
@@ -109,6 +110,20 @@ public sealed class PdfFileInfo
     };
 }
 
+/// <summary>文件列表项（页数与大小已读出）。</summary>
+public sealed class PdfFileItem
+{
+    public string FilePath { get; init; } = string.Empty;
+
+    public string FileName { get; init; } = string.Empty;
+
+    public int PageCount { get; init; }
+
+    public long SizeBytes { get; init; }
+
+    public string ReadableSize { get; init; } = "—";
+}
+
 /// <summary>
 /// 敏感内容脱敏请求。
 ///
@@ -142,13 +157,13 @@ public sealed class RedactionResult
     public bool Success { get; init; }
 
     /// <summary>成功时的脱敏结果视图；失败时为 null。</summary>
-    public BatchRedactionOutcome? Outcome { get; init; }
+    public RedactionReport? Outcome { get; init; }
 
     /// <summary>返回给界面或日志的提示消息。</summary>
     public string Message { get; init; } = string.Empty;
 
     /// <summary>构造一个成功结果并附带编排层返回的脱敏视图。</summary>
-    public static RedactionResult Ok(BatchRedactionOutcome outcome) =>
+    public static RedactionResult Ok(RedactionReport outcome) =>
         new() { Success = true, Outcome = outcome, Message = "脱敏完成" };
 
     /// <summary>构造一个失败结果，例如预处理异常。</summary>

@@ -24,17 +24,17 @@ public sealed class LicenseValidationResult
     /// <summary>
     /// 指示是否WrongMachine。
     /// </summary>
-    public bool IsWrongMachine => this.Reason == D.p;
+    public bool IsWrongMachine => this.Reason == ActivationFailureReason.WrongMachine;
 
     /// <summary>
     /// 指示是否Expired。
     /// </summary>
-    public bool IsExpired => this.Reason == D.q;
+    public bool IsExpired => this.Reason == ActivationFailureReason.Expired;
     /// <summary>
-    /// Success never sets Reason, so a valid result carries default(D). Check IsValid before
+    /// Success never sets Reason, so a valid result carries default(ActivationFailureReason). Check IsValid before
     /// reading Reason.
     /// </summary>
-    public D Reason { get; init; }
+    public ActivationFailureReason Reason { get; init; }
 
     /// <summary>
     /// Success.
@@ -52,7 +52,7 @@ public sealed class LicenseValidationResult
     /// </summary>
     /// <param name="reason">失败原因。</param>
     /// <param name="message">The message.</param>
-    public static LicenseValidationResult Fail(D reason, string message) => new()
+    public static LicenseValidationResult Fail(ActivationFailureReason reason, string message) => new()
     {
         IsValid = false,
         Reason = reason,
@@ -62,31 +62,31 @@ public sealed class LicenseValidationResult
     /// <summary>
     /// EmptyCode.
     /// </summary>
-    public static LicenseValidationResult EmptyCode() => Fail(D.o, "请输入激活码");
+    public static LicenseValidationResult EmptyCode() => Fail(ActivationFailureReason.Empty, "请输入激活码");
 
     /// <summary>
     /// InvalidCode.
     /// </summary>
-    public static LicenseValidationResult InvalidCode() => Fail(D.P, "激活码无效或已损坏，请核对后重新输入");
+    public static LicenseValidationResult InvalidCode() => Fail(ActivationFailureReason.BadSignature, "激活码无效或已损坏，请核对后重新输入");
 
     /// <summary>
     /// WrongMachine.
     /// </summary>
-    public static LicenseValidationResult WrongMachine() => Fail(D.p, "授权码与本机不匹配，请在目标电脑上重新获取机器码后申请授权");
+    public static LicenseValidationResult WrongMachine() => Fail(ActivationFailureReason.WrongMachine, "授权码与本机不匹配，请在目标电脑上重新获取机器码后申请授权");
     /// <summary>
     /// The start time is shown only to the minute, and seconds are dropped.
     /// </summary>
-    public static LicenseValidationResult NotYetValid(DateTime startTime) => Fail(D.Q, $"激活码尚未生效（生效时间 {startTime:yyyy-MM-dd HH:mm}）");
+    public static LicenseValidationResult NotYetValid(DateTime startTime) => Fail(ActivationFailureReason.NotYetValid, $"激活码尚未生效（生效时间 {startTime:yyyy-MM-dd HH:mm}）");
 
     /// <summary>
     /// Expired.
     /// </summary>
-    public static LicenseValidationResult Expired() => Fail(D.q, "授权码已过期");
+    public static LicenseValidationResult Expired() => Fail(ActivationFailureReason.Expired, "授权码已过期");
 
     /// <summary>
     /// WrongApplication.
     /// </summary>
-    public static LicenseValidationResult WrongApplication() => Fail(D.R, "该激活码属于其他软件的授权，不能在本软件激活");
+    public static LicenseValidationResult WrongApplication() => Fail(ActivationFailureReason.WrongApp, "该激活码属于其他软件的授权，不能在本软件激活");
 }
 
 /// <summary>
