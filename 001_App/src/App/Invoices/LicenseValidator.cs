@@ -1,3 +1,4 @@
+using A;
 using Pelnovo.Domain.Enums;
 using System.Linq;
 
