@@ -87,7 +87,7 @@ public static class MnemonicWords
         normalized = string.Empty;
         if (string.IsNullOrWhiteSpace(input))
         {
-            // Null, empty or all-whitespace input is Secondary; on every failure the out string
+            // Null, empty or all-whitespace input is Empty; on every failure the out string
             // stays empty.
             rejection = MnemonicError.Empty;
             return false;
@@ -96,7 +96,7 @@ public static class MnemonicWords
         // 兼容以空白字符或中英文标点分隔的写法。
         var words = input.Split(Separators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         // Only a single 24-character token is cut into pairs, e.g. 青松河流… becomes 青松, 河流, …; any
-        // other lone token fails the count check as Tertiary.
+        // other lone token fails the count check as WrongWordCount.
         if (words.Count == 1 && words[0].Length == WordCount * 2)
         {
             // 兼容无分隔的“词汇连续书写”写法：按两字符切分。
@@ -115,7 +115,7 @@ public static class MnemonicWords
 
         foreach (var word in words)
         {
-            // Membership is ordinal; an unknown word is Quaternary before any hash is computed.
+            // Membership is ordinal; an unknown word is UnknownWord before any hash is computed.
             if (!Vocabulary.Contains(word))
             {
                 rejection = MnemonicError.UnknownWord;
