@@ -11,10 +11,10 @@ namespace App.Invoices;
 public sealed class LicenseService : ILicenseService
 {
     private readonly MachineCodeProvider _machineCodeProvider;
-    private readonly LicenseValidator _validator;
-    private readonly LicenseStore _store;
+    private readonly LicenseCodeValidator _validator;
+    private readonly ILicenseStore _store;
 
-    public LicenseService(MachineCodeProvider machineCodeProvider, LicenseValidator validator, LicenseStore store)
+    public LicenseService(MachineCodeProvider machineCodeProvider, LicenseCodeValidator validator, ILicenseStore store)
     {
         _machineCodeProvider = machineCodeProvider;
         _validator = validator;
@@ -99,7 +99,7 @@ public sealed class LicenseService : ILicenseService
 
     private static LicenseStatus BuildStatus(LicenseRecord record, DateTime now)
     {
-        // Expired versus Active depends only on record.IsExpired at the given time.
+        // Expired versus Authorized depends only on record.IsExpired at the given time.
         var state = record.IsExpired(now) ? LicenseState.Expired : LicenseState.Authorized;
         return new LicenseStatus
         {
