@@ -21,9 +21,9 @@ public interface IVaultService
 
     public IReadOnlyList<VaultEntryView> SearchEntries(string keyword);
 
-    public string GetEntryPassword(Guid id);
+    public string? GetEntryPassword(Guid id);
 
-    public string GetEntryNotes(Guid id);
+    public string? GetEntryNotes(Guid id);
 
     public VaultOperationResult DeleteEntry(Guid id);
 

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using A;
 using Pelnovo.Application.Contracts;
+using Pelnovo.Domain;
 
 namespace App.Invoices;
 
@@ -21,8 +22,8 @@ public sealed class VaultService : IVaultService
 
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
-    private readonly VaultFileStore dataFile;
-    private readonly VaultCrypto crypto;
+    private readonly IVaultStore dataFile;
+    private readonly ICryptoService crypto;
     /// <summary>
     /// Every public member takes this lock. Monitor locks are reentrant, so calling GetStatus while
     /// holding it does not deadlock.
@@ -37,7 +38,7 @@ public sealed class VaultService : IVaultService
     private byte[]? dbKey;
     private List<VaultEntry>? entries;
 
-    public VaultService(VaultFileStore dataFile, VaultCrypto crypto)
+    public VaultService(IVaultStore dataFile, ICryptoService crypto)
     {
         this.dataFile = dataFile;
         this.crypto = crypto;
@@ -109,7 +110,7 @@ public sealed class VaultService : IVaultService
 
             var now = DateTime.Now;
             // This key is zeroed here only if the write fails; on success it becomes dbKey.
-            var key = crypto.GenerateDataKey();
+            var key = crypto.GenerateKeyBytes();
             try
             {
                 var mnemonic = MnemonicWords.GenerateMnemonic();
@@ -400,16 +401,16 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    private WrappedKey WrapDataKey(string password, byte[] key, bool isMnemonic)
+    private SecretEnvelope WrapDataKey(string password, byte[] key, bool isMnemonic)
     {
         // Each wrap gets a fresh salt, and the iteration count is stored with it so envelopes made
         // under an older default still derive.
-        var salt = crypto.GenerateSalt();
+        var salt = crypto.NewSaltBase64();
         var iterations = crypto.DefaultIterations;
         var master = crypto.DeriveKey(NormalizePassword(password, isMnemonic), salt, iterations);
         try
         {
-            return new WrappedKey(salt, iterations, crypto.Encrypt(master, key));
+            return new SecretEnvelope(salt, iterations, crypto.Encrypt(master, key));
         }
         finally
         {
@@ -417,7 +418,7 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    private byte[]? UnwrapDataKey(WrappedKey envelope, string normalized)
+    private byte[]? UnwrapDataKey(SecretEnvelope envelope, string normalized)
     {
         // An empty envelope is treated as a wrong credential, not an error.
         if (string.IsNullOrEmpty(envelope.Salt) || envelope.WrappedKey.IsEmpty)

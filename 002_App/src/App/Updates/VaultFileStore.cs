@@ -32,7 +32,7 @@ public sealed class VaultFileStore : IVaultStore
 
     public bool Exists => File.Exists(this.vaultPath);
 
-    public VaultState Load()
+    public VaultHeader? Load()
     {
         if (!File.Exists(this.vaultPath))
         {
@@ -48,7 +48,7 @@ public sealed class VaultFileStore : IVaultStore
                 return null;
             }
 
-            return VaultState.From(
+            return VaultHeader.From(
                 record.Version,
                 FromRecord(record.Password),
                 FromRecord(record.Mnemonic),
@@ -64,7 +64,7 @@ public sealed class VaultFileStore : IVaultStore
         }
     }
 
-    public void Save(VaultState vault)
+    public void Save(VaultHeader vault)
     {
         ArgumentNullException.ThrowIfNull(vault);
 
