@@ -168,9 +168,9 @@ public sealed class StoreClient : ApiClientBase
             {
                 return ProductListResult.Fail($"服务器返回 {(int)resp.StatusCode}，暂时无法获取商品列表");
             }
-            var items = await resp.Content.ReadFromJsonAsync<List<Product>>(JsonOpts, ct);
+            var items = await resp.Content.ReadFromJsonAsync<List<LicenseDefinition>>(JsonOpts, ct);
             // A null list body is treated as an empty product list rather than a failure.
-            return ProductListResult.Ok(items ?? new List<Product>());
+            return ProductListResult.Ok(items ?? new List<LicenseDefinition>());
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
