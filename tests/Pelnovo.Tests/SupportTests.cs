@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
+using A;
 using App.Updates;
 using Pelnovo.Support;
 using Reporting.Models;
@@ -23,6 +25,32 @@ public class SupportTests(StoreServerFixture server)
         Assert.Contains("<license>", text);
         Assert.DoesNotContain("li@example.com", text);
         Assert.DoesNotContain("DSK1:", text);
+    }
+
+    [Fact]
+    public void Exporter_SummarisesAndZipsReadmeAndMaskedLogs()
+    {
+        File.WriteAllText(Path.Combine(LogSetup.LogDirectory, "pelnovo-2020-01-01.log"),
+            "2020-01-01 10:00:00.0000|INFO |saved D:\\客户\\报价.docx for wang@example.com key DSK1:ABCDEFGHIJKLMNOP\n");
+        var exporter = new DiagnosticsExporter(new DiagnosticLogger(), new OcrReady(),
+            new LicenseStore(Path.Combine(Path.GetTempPath(), $"pelnovo-licence-{Guid.NewGuid():N}.json")));
+
+        var summary = exporter.BuildSummaryText();
+        Assert.Contains("本地 OCR：已就位", summary);
+        Assert.Contains("授权状态：未激活", summary);
+
+        var bundle = exporter.Export(Directory.CreateTempSubdirectory("pelnovo-export-").FullName);
+        using var zip = ZipFile.OpenRead(bundle.FilePath);
+        string Read(string name) => new StreamReader(zip.GetEntry(name)!.Open()).ReadToEnd();
+        Assert.Contains("授权状态：未激活", Read("system-info.txt"));
+        Assert.Contains("脱敏", Read("README.txt"));
+        Assert.Equal(bundle.LogFileCount, zip.Entries.Count(e => e.FullName.StartsWith("logs/")));
+        Assert.EndsWith("|INFO |saved <path> for <email> key <license>\n", Read("logs/pelnovo-2020-01-01.log"));
+    }
+
+    private sealed class OcrReady : IEngineStatus
+    {
+        public bool IsAvailable => true;
     }
 
     [Fact]
