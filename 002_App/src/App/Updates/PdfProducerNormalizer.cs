@@ -7,10 +7,10 @@ namespace App.Updates;
 internal static class PdfProducerNormalizer
 {
     /// <summary>
-    /// Matches the PDFsharp producer prefix through its site marker in parentheses, plus any
-    /// trailing whitespace, so only the text after it is kept.
+    /// Matches the PDFsharp producer prefix ("PDFsharp 6.2.4", with or without its site marker in
+    /// parentheses), plus any trailing whitespace, so only the text after it is kept.
     /// </summary>
-    private static readonly Regex PDFSHARP = new Regex(@"^PDFsharp.*?\(www\.pdfsharp\.com\)\s*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex PDFSHARP = new Regex(@"^PDFsharp \d[\d.]*( \(www\.pdfsharp\.com\))?\s*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private const string Pelnovo = "Pelnovo";
 

@@ -102,6 +102,8 @@ internal static class PdfTextRedactor
 
         if (clearMetadata) PdfMetadataCleaner.ClearMetadata(document);
 
+        // PDFsharp refuses every access to a saved document, PageCount included.
+        int pageCount = document.PageCount;
         try
         {
             document.Save(outputPath);
@@ -113,11 +115,11 @@ internal static class PdfTextRedactor
 
         // Normalization runs after Save because it patches the written file bytes.
         if (clearMetadata) PdfProducerNormalizer.Normalize(outputPath);
-        VerifyOutput(outputPath, document.PageCount);
+        VerifyOutput(outputPath, pageCount);
 
         return new RedactionReport
         {
-            PageCount = document.PageCount,
+            PageCount = pageCount,
             HitCount = hits,
             HitKeywords = hitKeywords,
             MetadataCleared = clearMetadata,
