@@ -24,7 +24,7 @@ public sealed class PdfSharpEngine : W
         return document.PageCount;
     }
 
-    public void A(IReadOnlyList<string> inputPaths, string outputPath)
+    public void A(IReadOnlyList<string> inputPaths, string outputPath, bool addBookmarks = true)
     {
         using var target = new PdfDocument();
         target.Options.CompressContentStreams = true;
@@ -44,8 +44,8 @@ public sealed class PdfSharpEngine : W
                 sections.Add((Path.GetFileNameWithoutExtension(inputPaths[i]), first));
         }
 
-        // Bookmarks: one parent for the merged document, one per source file
-        if (target.PageCount > 0)
+        // Bookmarks (when asked for): one parent for the merged document, one per source file
+        if (addBookmarks && target.PageCount > 0)
         {
             // Bookmarks are only added when there is at least one page, since Pages[0] must exist.
             var root = target.Outlines.Add("合并文档", target.Pages[0]);
@@ -104,7 +104,7 @@ public sealed class PdfSharpEngine : W
         PdfProducerNormalizer.Normalize(outputPath);
     }
 
-    public A.PdfMetadata a(string path)
+    public global::A.PdfMetadata a(string path)
     {
         var info = new FileInfo(path);
 
@@ -112,7 +112,7 @@ public sealed class PdfSharpEngine : W
         using var document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
         var metadata = document.Info;
 
-        return new A.PdfMetadata
+        return new global::A.PdfMetadata
         {
             FilePath = path,
             PageCount = document.PageCount,

@@ -1,0 +1,103 @@
+using App.Updates;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using Redaction.Patterns;
+
+namespace Pelnovo.Tests;
+
+/// <summary>
+/// Text layer, redaction and the PDFsharp engine over PDFs drawn here: Latin text is WinAnsi
+/// TrueType, Chinese text Type0/Identity-H with a ToUnicode CMap (what PDFsharp writes).
+/// </summary>
+public sealed class PdfTextLayerTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("pelnovo-text").FullName;
+
+    static PdfTextLayerTests() => EncodingFallbackNotifier.AssertFontInfrastructure();
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    [Fact]
+    public void Redact_RemovesLatinAndChineseKeywordsAndKeepsTheirNeighbours()
+    {
+        var input = Pdf("in.pdf", document => Page(document, g =>
+        {
+            Lines(g, "Invoice 12345 for Acme", "联系人 机密 张三");
+            // "Secret" is shown by two operations that meet on the baseline.
+            g.DrawString("Sec", Font("Sec"), XBrushes.Black, 50, 200);
+            g.DrawString("ret end", Font("ret"), XBrushes.Black, 50 + g.MeasureString("Sec", Font("Sec")).Width, 200);
+        }));
+        var output = Path.Combine(dir, "out", "redacted.pdf");
+
+        var report = PdfTextRedactor.Redact(input, output, ["12345", "机密", "secret", "absent"], false);
+
+        Assert.Equal((1, 3), (report.PageCount, report.HitCount));
+        Assert.Equal(["12345", "机密", "secret"], report.HitKeywords);
+        var text = PdfTextExtractor.ReadPages(output).Single().Text;
+        Assert.DoesNotContain("12345", text);
+        Assert.DoesNotContain("机密", text);
+        Assert.DoesNotContain("Sec", text);
+        Assert.Contains("Invoice", text);
+        Assert.Contains("for Acme", text);
+        Assert.Contains("联系人", text);
+        Assert.Contains("张三", text);
+        Assert.Contains("end", text);
+    }
+
+    [Fact]
+    public void Redact_WithoutKeywords_Throws()
+    {
+        var input = Pdf("in.pdf", document => Page(document, g => Lines(g, "text")));
+
+        Assert.Throws<EmptyPageListException>(() => PdfTextRedactor.Redact(input, Path.Combine(dir, "out.pdf"), [" ", ""], false));
+    }
+
+    [Fact]
+    public void ReadPages_ReturnsLinesTopDownPerPage_AndParsePageReportsRotation()
+    {
+        var input = Pdf("in.pdf", document =>
+        {
+            // The lower line is drawn first: lines follow the page, not the content order.
+            Page(document, g => { g.DrawString("第二行", Font("第二行"), XBrushes.Black, 50, 200); Lines(g, "first line"); });
+            Page(document, g => Lines(g, "page two")).Rotate = 90;
+        });
+
+        var pages = PdfTextExtractor.ReadPages(input);
+
+        Assert.Equal([1, 2], pages.Select(p => p.PageNumber));
+        Assert.Equal(["first line", "第二行"], pages[0].Lines);
+        Assert.Equal("first line\n第二行", pages[0].Text);
+        Assert.Equal("page two", pages[1].Text);
+        using var document = PdfTextExtractor.OpenDocument(input, PdfDocumentOpenMode.Import);
+        Assert.Equal(90, new PdfTextExtractor().ParsePage(document.Pages[1], 2).Rotate);
+        Assert.Equal((270, 90, 0), (PdfTextExtractor.NormalizeRotation(-90), PdfTextExtractor.NormalizeRotation(450), PdfTextExtractor.NormalizeRotation(360)));
+    }
+
+    private static XFont Font(string text) => text.Any(c => c > 0x2E80)
+        ? new XFont("SimSun", 12, XFontStyleEx.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode))
+        : new XFont("Arial", 12);
+
+    /// <summary>Draws the lines top-down, 30 points apart; Chinese in a Unicode font, the rest WinAnsi.</summary>
+    private static void Lines(XGraphics g, params string[] lines)
+    {
+        for (int i = 0; i < lines.Length; i++) g.DrawString(lines[i], Font(lines[i]), XBrushes.Black, 50, 100 + 30 * i);
+    }
+
+    private static PdfPage Page(PdfDocument document, Action<XGraphics> draw)
+    {
+        var page = document.AddPage();
+        using var g = XGraphics.FromPdfPage(page);
+        draw(g);
+        return page;
+    }
+
+    private string Pdf(string name, Action<PdfDocument> build)
+    {
+        var path = Path.Combine(dir, name);
+        using var document = new PdfDocument();
+        build(document);
+        document.Save(path);
+        return path;
+    }
+}
