@@ -74,6 +74,36 @@ public sealed class PdfTextLayerTests : IDisposable
         Assert.Equal((270, 90, 0), (PdfTextExtractor.NormalizeRotation(-90), PdfTextExtractor.NormalizeRotation(450), PdfTextExtractor.NormalizeRotation(360)));
     }
 
+    [Fact]
+    public void ReadPages_DecodesDifferencesBfcharCodePageCMapsAndFormXObjects()
+    {
+        var input = Pdf("raw.pdf", document =>
+        {
+            var page = document.AddPage();
+            // F1: Type1 with /Differences (65 eacute, 66 uni4E2D) and a ToUnicode bfchar for 67.
+            var toUnicode = Stream(document, "begincmap 1 begincodespacerange <00><FF> endcodespacerange 1 beginbfchar <43> <4E09> endbfchar endcmap");
+            var simple = Object(document, "/Font", ("/Subtype", new PdfName("/Type1")), ("/BaseFont", new PdfName("/Helvetica")), ("/ToUnicode", toUnicode.Reference!),
+                ("/Encoding", Object(document, "/Encoding", ("/BaseEncoding", new PdfName("/WinAnsiEncoding")),
+                    ("/Differences", new PdfArray(document, new PdfInteger(65), new PdfName("/eacute"), new PdfName("/uni4E2D")))).Reference!));
+            // F2: Type0 over the predefined GBK-EUC-H CMap, no ToUnicode.
+            var cjk = Object(document, "/Font", ("/Subtype", new PdfName("/Type0")), ("/BaseFont", new PdfName("/STSong-Light")), ("/Encoding", new PdfName("/GBK-EUC-H")),
+                ("/DescendantFonts", new PdfArray(document, Object(document, "/Font", ("/Subtype", new PdfName("/CIDFontType0")), ("/DW", new PdfInteger(1000))).Reference!)));
+            var fonts = Object(document, null, ("/F1", simple.Reference!), ("/F2", cjk.Reference!));
+            var form = Stream(document, "BT /F1 10 Tf 0 0 Td (xyz) Tj ET", ("/Type", new PdfName("/XObject")), ("/Subtype", new PdfName("/Form")),
+                ("/Matrix", new PdfArray(document, new PdfInteger(1), new PdfInteger(0), new PdfInteger(0), new PdfInteger(1), new PdfInteger(100), new PdfInteger(100))),
+                ("/Resources", Object(document, null, ("/Font", fonts.Reference!)).Reference!));
+            page.Elements["/Resources"] = Object(document, null, ("/Font", fonts.Reference!), ("/XObject", Object(document, null, ("/X1", form.Reference!)).Reference!)).Reference;
+            page.Elements["/Contents"] = new PdfArray(document,
+                Stream(document, "BT /F1 12 Tf 50 700 Td [(AB) -2000 (C)] TJ ET").Reference!,
+                Stream(document, "BT /F2 12 Tf 50 680 Td <D6D0CEC4> Tj ET q 2 0 0 2 0 0 cm /X1 Do Q").Reference!);
+        });
+
+        Assert.Equal(["é中 三", "中文", "xyz"], PdfTextExtractor.ReadPages(input).Single().Lines);
+        using var document = PdfTextExtractor.OpenDocument(input, PdfDocumentOpenMode.Import);
+        var formRun = new PdfTextExtractor().ParsePage(document.Pages[0], 1).Runs.Last();
+        Assert.Equal((200, 200, 20), (formRun.X, formRun.Y, formRun.FontSize));
+    }
+
     private static XFont Font(string text) => text.Any(c => c > 0x2E80)
         ? new XFont("SimSun", 12, XFontStyleEx.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode))
         : new XFont("Arial", 12);
@@ -90,6 +120,22 @@ public sealed class PdfTextLayerTests : IDisposable
         using var g = XGraphics.FromPdfPage(page);
         draw(g);
         return page;
+    }
+
+    private static PdfDictionary Object(PdfDocument document, string? type, params (string Key, PdfItem Value)[] entries)
+    {
+        var dictionary = new PdfDictionary(document);
+        if (type != null) dictionary.Elements["/Type"] = new PdfName(type);
+        foreach (var (key, value) in entries) dictionary.Elements[key] = value;
+        document.Internals.AddObject(dictionary);
+        return dictionary;
+    }
+
+    private static PdfDictionary Stream(PdfDocument document, string content, params (string Key, PdfItem Value)[] entries)
+    {
+        var stream = Object(document, null, entries);
+        stream.CreateStream(System.Text.Encoding.ASCII.GetBytes(content));
+        return stream;
     }
 
     private string Pdf(string name, Action<PdfDocument> build)
