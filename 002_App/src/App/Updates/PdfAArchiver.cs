@@ -1,7 +1,6 @@
 using System.Text;
 using A;
 using Pelnovo.Domain.Enums;
-using Pelnovo.Infrastructure.Security;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -78,7 +77,7 @@ internal static class PdfAArchiver
 
         // The output policy runs after the document is disposed and before inspection, so the
         // checks see the file exactly as it is left on disk.
-        PdfOutputGuard.ApplyOutputPolicy(outputPath);
+        PdfProducerNormalizer.Normalize(outputPath);
 
         checks = InspectResult(outputPath, conformance);
 
