@@ -405,12 +405,14 @@ public sealed class OcrService : IEngineStatus, IDisposable
     private static string ModelDirectory =>
         Path.Combine(AppContext.BaseDirectory, "tools", "rapidocr", "models");
 
-    /// <summary>原生 ONNX Runtime 是否随程序目录自带（程序目录、或 runtimes\win-x64\native）。</summary>
+    /// <summary>原生 ONNX Runtime 是否随程序目录自带（程序目录、或 runtimes\&lt;rid&gt;\native；Windows 为 onnxruntime.dll，Linux 为 libonnxruntime.so）。</summary>
     private static bool HasNativeRuntime()
     {
         var baseDir = AppContext.BaseDirectory;
-        return File.Exists(Path.Combine(baseDir, "onnxruntime.dll"))
-            || File.Exists(Path.Combine(baseDir, "runtimes", "win-x64", "native", "onnxruntime.dll"));
+        var library = OperatingSystem.IsWindows() ? "onnxruntime.dll" : "libonnxruntime.so";
+        var rid = (OperatingSystem.IsWindows() ? "win-" : "linux-") + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
+        return File.Exists(Path.Combine(baseDir, library))
+            || File.Exists(Path.Combine(baseDir, "runtimes", rid, "native", library));
     }
 
     public void Dispose()
