@@ -77,6 +77,16 @@ internal sealed class PdfTextExtractor
         return pages;
     }
 
+    /// <summary>
+    /// Writes each page's scan image into a new temporary folder and returns the files in page
+    /// order; a page without a usable image is left out.
+    /// </summary>
+    public static IReadOnlyList<string> ExtractImages(string path)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "Pelnovo", "images", Guid.NewGuid().ToString("N"));
+        return PdfImageExtractor.ExtractPageImages(path, folder, int.MaxValue).Where(page => page.ImagePath != null).Select(page => page.ImagePath!).ToList();
+    }
+
     /// <summary>Maps any angle onto 0, 90, 180 or 270 (the nearest quarter turn).</summary>
     public static int NormalizeRotation(int rotation) => ((rotation % 360 + 360) % 360 + 45) / 90 % 4 * 90;
 
