@@ -97,7 +97,9 @@ public sealed class PdfSharpEngine : W
         target.Options.CompressContentStreams = level != CompressionLevel.None;
         target.Options.NoCompression = level == CompressionLevel.None;
 
-        foreach (var page in source.Pages) target.AddPage(page);
+        // Imported content streams are compressed on save only once the page has read them as
+        // its contents.
+        foreach (var page in source.Pages) _ = target.AddPage(page).Contents;
 
         Prepare(outputPath);
         target.Save(outputPath);
