@@ -269,7 +269,7 @@ internal sealed class PdfTextExtractor
     private sealed class FontInfo
     {
         private const string AsciiNames = "space exclam quotedbl numbersign dollar percent ampersand quotesingle parenleft parenright asterisk plus comma hyphen period slash zero one two three four five six seven eight nine colon semicolon less equal greater question at A B C D E F G H I J K L M N O P Q R S T U V W X Y Z bracketleft backslash bracketright asciicircum underscore grave a b c d e f g h i j k l m n o p q r s t u v w x y z braceleft bar braceright asciitilde";
-        private const string OtherNames = "quoteright ’ quoteleft ‘ quotedblleft “ quotedblright ” quotesinglbase ‚ quotedblbase „ bullet • endash – emdash — ellipsis … fi ﬁ fl ﬂ Euro € germandbls ß ae æ AE Æ oslash ø Oslash Ø degree ° copyright © registered ® trademark ™ section § paragraph ¶ dagger † periodcentered · guillemotleft « guillemotright » minus −";
+        private const string OtherNames = "quoteright ’ quoteleft ‘ quotedblleft “ quotedblright ” quotesinglbase ‚ quotedblbase „ bullet • endash – emdash — ellipsis … fi fi fl fl Euro € germandbls ß ae æ AE Æ oslash ø Oslash Ø degree ° copyright © registered ® trademark ™ section § paragraph ¶ dagger † periodcentered · guillemotleft « guillemotright » minus −";
         private const string Accents = "acute \u0301 grave \u0300 circumflex \u0302 dieresis \u0308 tilde \u0303 ring \u030A cedilla \u0327 caron \u030C";
         private static readonly string[] Ascii = AsciiNames.Split(' ');
         private static readonly Dictionary<string, string> Other = Pairs(OtherNames), Accent = Pairs(Accents);
