@@ -58,7 +58,7 @@ internal static class EncodingFallbackNotifier
             string[] folders = [Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "/usr/share/fonts",
                 "/usr/local/share/fonts", Path.Combine(home, ".fonts"), Path.Combine(home, ".local/share/fonts")];
             foreach (var folder in folders.Where(f => f.Length > 0 && Directory.Exists(f)).Distinct())
-                foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+                foreach (var file in Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true }))
                     if (Path.GetExtension(file).ToLowerInvariant() is ".ttf" or ".otf" or ".ttc")
                         _files.TryAdd(Path.GetFileNameWithoutExtension(file).Replace(" ", ""), file);
         }
