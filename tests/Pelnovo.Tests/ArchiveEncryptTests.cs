@@ -1,4 +1,6 @@
+using System.Text;
 using App.Updates;
+using Pelnovo.Domain.Enums;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -13,15 +15,67 @@ public class ArchiveEncryptTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    private string MakePdf(Action<PdfDocument>? edit = null)
+    private string MakePdf(Action<PdfDocument>? edit = null, XBrush? brush = null)
     {
         var path = Path.Combine(dir, "in.pdf");
         using var document = new PdfDocument();
         using (var gfx = XGraphics.FromPdfPage(document.AddPage()))
-            gfx.DrawRectangle(XBrushes.SteelBlue, 50, 50, 200, 100);
+            gfx.DrawRectangle(brush ?? XBrushes.SteelBlue, 50, 50, 200, 100);
         edit?.Invoke(document);
         document.Save(path);
         return path;
+    }
+
+    [Fact]
+    public void Archive_RemovesJavaScriptAndReportsTheSixChecksAsTheFileIs()
+    {
+        var input = MakePdf(document =>
+        {
+            var script = new PdfDictionary(document);
+            script.Elements.SetName("/S", "/JavaScript");
+            script.Elements.SetString("/JS", "app.alert('hi')");
+            document.Internals.Catalog.Elements["/OpenAction"] = script;
+            var names = new PdfDictionary(document);
+            names.Elements["/JavaScript"] = new PdfDictionary(document);
+            document.Internals.Catalog.Elements["/Names"] = names;
+            document.Pages[0].Elements["/AA"] = new PdfDictionary(document);
+        });
+        var output = Path.Combine(dir, "archive", "a.pdf");
+
+        var report = PdfAArchiver.CreateArchive(input, output, PdfAConformance.PdfA2b);
+
+        Assert.Equal(output, report.OutputPath);
+        Assert.Equal(["Archive.Check.Encryption", "Archive.Check.Xmp", "Archive.Check.Fonts", "Archive.Check.Transparency",
+            "Archive.Check.JavaScript", "Archive.Check.Metadata"], report.Checks.Select(c => c.NameKey));
+        using var saved = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        var catalog = saved.Internals.Catalog;
+        Assert.False(catalog.Elements.ContainsKey("/OpenAction") || catalog.Elements.ContainsKey("/AA")
+            || saved.Pages[0].Elements.ContainsKey("/AA") || catalog.Elements.GetDictionary("/Names")!.Elements.ContainsKey("/JavaScript"));
+        Assert.Equal("Pelnovo PDF/A Export", saved.Info.Producer.TrimEnd());
+        Assert.All(report.Checks.Where(c => c.NameKey != "Archive.Check.Xmp"), c => Assert.True(c.Passed, c.Detail));
+        Assert.Equal("未检测到 JavaScript 或自动执行动作。", report.Checks[4].Detail);
+        Assert.StartsWith("页面资源里没有字体对象", report.Checks[2].Detail);
+
+        // PDFsharp 6.2.4 replaces the catalog's XMP with its own packet on save, so the archiver's
+        // pdfaid packet is not in the file and the XMP check says so.
+        var xmp = Encoding.UTF8.GetString(((PdfDictionary)catalog.Elements.GetObject("/Metadata")!).Stream.UnfilteredValue);
+        Assert.DoesNotContain("pdfaid", xmp);
+        Assert.False(report.AllPassed);
+        Assert.Equal("XMP 中未找到期望的 pdfaid:part=2 / conformance=B。", report.Checks[1].Detail);
+    }
+
+    [Fact]
+    public void Archive_TransparencyFailsPdfA1bButPassesPdfA2b()
+    {
+        var input = MakePdf(brush: new XSolidBrush(XColor.FromArgb(128, 0, 0, 255)));
+
+        var a1 = PdfAArchiver.CreateArchive(input, Path.Combine(dir, "a1.pdf"), PdfAConformance.PdfA1b).Checks[3];
+        var a2 = PdfAArchiver.CreateArchive(input, Path.Combine(dir, "a2.pdf"), PdfAConformance.PdfA2b).Checks[3];
+
+        Assert.False(a1.Passed);
+        Assert.Contains("ExtGState GS0 的透明度小于 1），PDF/A-1 不允许透明", a1.Detail);
+        Assert.True(a2.Passed);
+        Assert.Contains("ExtGState GS0 的透明度小于 1），当前归档级别允许透明", a2.Detail);
     }
 
     [Theory]
