@@ -10,6 +10,11 @@ public interface IPdfService
     public PdfFileInfo GetFileInfo(string inputPath);
 
     /// <summary>
+    /// The file's size in readable form (such as 1.2 MB).
+    /// </summary>
+    public string GetFileSize(string inputPath);
+
+    /// <summary>
     /// Separate from IsOcrAvailable. Each DocumentRecognition also carries its own OcrAvailable
     /// flag.
     /// </summary>
@@ -35,6 +40,11 @@ public interface IPdfService
     /// Synchronous, unlike the file operations, and takes text rather than a path.
     /// </summary>
     public IReadOnlyList<string> FindSensitiveMatches(string text, IReadOnlyList<SensitiveFieldRule> rules);
+
+    /// <summary>
+    /// The values the rules find in the file's text. Throws when the file cannot be read.
+    /// </summary>
+    public IReadOnlyList<string> GetFieldValues(string inputPath, IReadOnlyList<SensitiveFieldRule> rules);
 
     public Task<DiffResult> CompareAsync(DiffRequest request, CancellationToken ct = default);
 
