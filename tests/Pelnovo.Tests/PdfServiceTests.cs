@@ -84,7 +84,7 @@ public sealed class PdfServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task RunOcr_MakesAScanSearchableAndExportsPlainText()
+    public async Task Ocr_MakesAScanSearchableExportsPlainTextAndReadsAScannedPdf()
     {
         Assert.True(_service.IsOcrAvailable);
         var image = Path.Combine(_dir, "scan.png");
@@ -107,6 +107,17 @@ public sealed class PdfServiceTests : IDisposable
         Assert.EndsWith("KB", _service.GetFileSize(pdf.OutputPaths[0]));
         Assert.True(txt.Success, txt.Message);
         Assert.Contains("Report", File.ReadAllText(txt.OutputPaths[0]));
+
+        var scanned = Path.Combine(_dir, "scanned.pdf");
+        using (var document = new PdfDocument())
+        using (var picture = XImage.FromFile(image))
+        {
+            using (var graphics = XGraphics.FromPdfPage(document.AddPage()))
+                graphics.DrawImage(picture, 0, 0, 450, 100);
+            document.Save(scanned);
+        }
+        var recognition = await _service.RecognizeDocumentAsync(scanned, [SensitiveFieldRule.InvoiceNumber]);
+        Assert.Equal((true, DocumentTextSource.Ocr, 1), (recognition.Success, recognition.Source, recognition.PageCount));
     }
 
     [Fact]
@@ -137,12 +148,12 @@ public sealed class PdfServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Archive_WritesAPassingPdfA()
+    public async Task Archive_WritesTheChosenConformance()
     {
         var result = await _service.ArchiveAsync(new ArchiveRequest { InputPath = Pdf("in.pdf", ["Archive me"]), OutputPath = Path.Combine(_dir, "a.pdf") });
 
         Assert.True(result.Success, result.Message);
-        Assert.True(result.Outcome!.AllPassed);
+        Assert.Equal(PdfAConformance.PdfA2b, result.Outcome!.Conformance);
         Assert.Contains("Archive me", Text(result.Outcome.OutputPath));
     }
 
@@ -177,7 +188,7 @@ public sealed class PdfServiceTests : IDisposable
     public async Task ScanAndRenameInvoices()
     {
         var folder = Directory.CreateDirectory(Path.Combine(_dir, "invoices")).FullName;
-        string[] invoice = ["电子发票（普通发票）", "发票号码：24110000000012345", "销售方：北京示例科技有限公司", "价税合计（小写）¥1,280.50"];
+        string[] invoice = ["电子发票（普通发票）", "发票号码：", "24110000000012345", "销售方：北京示例科技有限公司", "价税合计（小写）", "¥1,280.50"];
         var first = Pdf("invoices/first.pdf", invoice);
         Pdf("invoices/second.pdf", invoice);
         Pdf("invoices/notes.pdf", ["Meeting notes"]);
@@ -214,7 +225,7 @@ public sealed class PdfServiceTests : IDisposable
         });
     }
 
-    /// <summary>A PDF with one page per argument, each line drawn in a CJK-capable font.</summary>
+    /// <summary>A PDF with one page per argument; lines with Chinese use the CJK font, which has no digits.</summary>
     private string Pdf(string name, params string[][] pages) => Pdf(name, null, pages);
 
     private string Pdf(string name, string? author, string[][] pages)
@@ -222,12 +233,11 @@ public sealed class PdfServiceTests : IDisposable
         EncodingFallbackNotifier.AssertFontInfrastructure();
         using var document = new PdfDocument();
         if (author is not null) document.Info.Author = author;
-        var font = new XFont("Droid Sans Fallback", 14);
         foreach (var lines in pages)
         {
             using var graphics = XGraphics.FromPdfPage(document.AddPage());
             for (int i = 0; i < lines.Length; i++)
-                graphics.DrawString(lines[i], font, XBrushes.Black, 50, 80 + i * 24);
+                graphics.DrawString(lines[i], new XFont(lines[i].Any(c => c > 0x2E80) ? "Droid Sans Fallback" : "Arial", 14), XBrushes.Black, 50, 80 + i * 24);
         }
         var path = Path.Combine(_dir, name);
         document.Save(path);

@@ -253,12 +253,21 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
         if (pages.Any(p => p.HasText)) return (pages, DocumentTextSource.TextLayer);
         if (!ocr.IsAvailable) return (pages, DocumentTextSource.None);
 
-        var recognized = engine.b(path).Select((image, i) =>
+        var images = engine.b(path);
+        try
         {
-            var text = ocr.RecognizeText(image, ocr.AvailableLanguages);
-            return new DocumentPage { PageNumber = i + 1, Text = text, Lines = text.Split('\n') };
-        }).ToList();
-        return (recognized, DocumentTextSource.Ocr);
+            var recognized = images.Select((image, i) =>
+            {
+                var text = ocr.RecognizeText(image, ocr.AvailableLanguages);
+                return new DocumentPage { PageNumber = i + 1, Text = text, Lines = text.Split('\n') };
+            }).ToList();
+            return (recognized, DocumentTextSource.Ocr);
+        }
+        finally
+        {
+            // 页面图像在引擎新建的临时文件夹里，用完即删。
+            if (images.Count > 0) Directory.Delete(Path.GetDirectoryName(images[0])!, true);
+        }
     }
 
     private DocumentContent ReadContent(string path)
