@@ -1,3 +1,4 @@
+using System.Globalization;
 using A;
 using App.Updates;
 using Pelnovo.Application.Contracts;
@@ -207,8 +208,8 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
                 var name = request.Template
                     .Replace("{销售方}", invoice.Seller ?? string.Empty)
                     .Replace("{发票号}", invoice.InvoiceNumber ?? string.Empty)
-                    .Replace("{金额}", invoice.Amount?.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty)
-                    .Replace("{日期}", invoice.IssueDate?.ToString("yyyyMMdd") ?? string.Empty);
+                    .Replace("{金额}", invoice.Amount?.ToString("0.00", CultureInfo.InvariantCulture) ?? string.Empty)
+                    .Replace("{日期}", invoice.IssueDate?.ToString("yyyyMMdd", CultureInfo.InvariantCulture) ?? string.Empty);
                 name = string.Concat(name.Split(Path.GetInvalidFileNameChars()));
                 if (request.PrefixDuplicates && invoice.InvoiceNumber is not null && duplicates.Contains(invoice.InvoiceNumber))
                     name = "重复_" + name;
