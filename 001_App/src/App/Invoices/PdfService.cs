@@ -193,7 +193,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
         }, InvoiceScanResult.Fail, ct);
 
     /// <summary>
-    /// 按模板（{销售方} {发票号} {金额} {日期}）在原文件夹内重命名；重复号码加「重复_」前缀，
+    /// 按模板（{销售方} {发票号} {金额}）在原文件夹内重命名；重复号码加「重复_」前缀，
     /// 与已有文件同名时加序号。
     /// </summary>
     public Task<PdfOperationResult> RenameInvoicesAsync(InvoiceScanResult scanResult, InvoiceRenameRequest request, CancellationToken ct = default) =>
@@ -208,8 +208,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
                 var name = request.Template
                     .Replace("{销售方}", invoice.Seller ?? string.Empty)
                     .Replace("{发票号}", invoice.InvoiceNumber ?? string.Empty)
-                    .Replace("{金额}", invoice.Amount?.ToString("0.00", CultureInfo.InvariantCulture) ?? string.Empty)
-                    .Replace("{日期}", invoice.IssueDate?.ToString("yyyyMMdd", CultureInfo.InvariantCulture) ?? string.Empty);
+                    .Replace("{金额}", invoice.Amount?.ToString("0.00", CultureInfo.InvariantCulture) ?? string.Empty);
                 name = string.Concat(name.Split(Path.GetInvalidFileNameChars()));
                 if (request.PrefixDuplicates && invoice.InvoiceNumber is not null && duplicates.Contains(invoice.InvoiceNumber))
                     name = "重复_" + name;
