@@ -1,8 +1,11 @@
+using A;
 using App.Updates;
+using Pelnovo.Domain.Enums;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Redaction.Patterns;
+using Reporting.Models;
 
 namespace Pelnovo.Tests;
 
@@ -13,6 +16,7 @@ namespace Pelnovo.Tests;
 public sealed class PdfTextLayerTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("pelnovo-text").FullName;
+    private readonly W engine = new PdfSharpEngine();
 
     static PdfTextLayerTests() => EncodingFallbackNotifier.AssertFontInfrastructure();
 
@@ -102,6 +106,63 @@ public sealed class PdfTextLayerTests : IDisposable
         using var document = PdfTextExtractor.OpenDocument(input, PdfDocumentOpenMode.Import);
         var formRun = new PdfTextExtractor().ParsePage(document.Pages[0], 1).Runs.Last();
         Assert.Equal((200, 200, 20), (formRun.X, formRun.Y, formRun.FontSize));
+    }
+
+    [Fact]
+    public void Merge_CountsPagesAndAddsBookmarksOnlyWhenAsked()
+    {
+        var a = Pdf("a.pdf", document => { Page(document, g => Lines(g, "a1")); Page(document, g => Lines(g, "a2")); });
+        var b = Pdf("b.pdf", document => Page(document, g => Lines(g, "b1")));
+        string marked = Path.Combine(dir, "out", "marked.pdf"), plain = Path.Combine(dir, "out", "plain.pdf");
+
+        engine.A([a, b], marked);
+        engine.A([a, b], plain, addBookmarks: false);
+
+        Assert.Equal(3, engine.A(marked));
+        Assert.Equal(["a1", "a2", "b1"], engine.B(plain).Select(page => page.Text));
+        using (var document = PdfReader.Open(marked, PdfDocumentOpenMode.Import))
+            Assert.Equal(["a", "b"], document.Outlines.Single().Outlines.Select(outline => outline.Title));
+        using (var document = PdfReader.Open(plain, PdfDocumentOpenMode.Import))
+            Assert.Empty(document.Outlines);
+    }
+
+    [Fact]
+    public void Split_WritesOnePartPerRangeNamedByTheTemplate()
+    {
+        var input = Pdf("doc.pdf", document => { foreach (var text in new[] { "p1", "p2", "p3" }) Page(document, g => Lines(g, text)); });
+
+        var parts = engine.A(input, PageRange.Parse("1,2-3", 3), Path.Combine(dir, "parts"), "{name}_{range}");
+
+        Assert.Equal(["doc_1.pdf", "doc_2-3.pdf"], parts.Select(Path.GetFileName));
+        Assert.Equal([["p1"], ["p2", "p3"]], parts.Select(part => engine.B(part).Select(page => page.Text)));
+    }
+
+    [Fact]
+    public void Compress_BalancedIsSmallerThanNone_AndKeepsTheText()
+    {
+        var input = Pdf("doc.pdf", document => Page(document, g => Lines(g, Enumerable.Repeat("the same line again", 20).ToArray())));
+        string none = Path.Combine(dir, "none.pdf"), balanced = Path.Combine(dir, "balanced.pdf");
+
+        engine.A(input, none, CompressionLevel.None);
+        engine.A(input, balanced, CompressionLevel.Balanced);
+
+        Assert.True(new FileInfo(balanced).Length < new FileInfo(none).Length);
+        Assert.Equal(20, engine.B(balanced).Single().Lines.Count(line => line == "the same line again"));
+    }
+
+    [Fact]
+    public void CleanMetadata_EmptiesAuthorAndCreator_AndDropsTheLibraryProducer()
+    {
+        var input = Pdf("doc.pdf", document => { document.Info.Author = "Alice"; document.Info.Creator = "Writer"; Page(document, g => Lines(g, "x")); });
+        var output = Path.Combine(dir, "clean.pdf");
+
+        engine.A(input, output);
+
+        var (before, after) = (engine.a(input), engine.a(output));
+        Assert.Equal(("Alice", "Writer", "PDFsharp 6.2.4"), (before.Author, before.Creator, before.Producer));
+        Assert.Equal(("", ""), (after.Author, after.Creator));
+        // PDFsharp writes its own name into an emptied Producer; the normalizer replaces it.
+        Assert.Equal("Pelnovo", after.Producer.Trim());
     }
 
     private static XFont Font(string text) => text.Any(c => c > 0x2E80)
