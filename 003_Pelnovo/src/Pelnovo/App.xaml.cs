@@ -1,6 +1,10 @@
 using System;
 using System.Windows;
+using A;
+using App.Invoices;
+using App.Updates;
 using Pelnovo.Models;
+using Pelnovo.Support;
 using Pelnovo.Views.Dialogs;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,7 +14,7 @@ using YoYo.Toolkit.Notifies;
 
 namespace Pelnovo;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     public App()
     {
@@ -28,7 +32,7 @@ public partial class App : Application
 
         // Resolving the logger here also creates the AppLogger singleton, so later resolves share
         // this instance.
-        var logger = Ioc.Default.GetRequiredService<AppLogger>();
+        var logger = Ioc.Default.GetRequiredService<ILogger>();
         logger.Info(
             $"[启动] v{AppVersion()} | Windows {Environment.OSVersion.Version} | " +
             (Environment.Is64BitProcess ? "x64" : "x86"));
@@ -40,7 +44,7 @@ public partial class App : Application
         // Theme and language are applied before the main window is created so its first render
         // uses the saved choices.
         ThemeManager.ApplyTheme(ThemeManager.ParseTheme(prefs.Theme));
-        Localization.ApplyLanguage(Localization.ParseLanguage(prefs.Language));
+        Shell.Localization.ApplyLanguage(Shell.Localization.ParseLanguage(prefs.Language));
 
         var mainWindow = Ioc.Default.GetRequiredService<MainWindow>();
         // The window host is attached before Show so state handling is in place when the window
@@ -56,9 +60,9 @@ public partial class App : Application
         // skips this save.
         var prefs = Ioc.Default.GetRequiredService<AppSettings>();
         prefs.Theme = ThemeManager.Current.ToString();
-        prefs.Language = Localization.GetCultureName(Localization.Current);
+        prefs.Language = Shell.Localization.GetCultureName(Shell.Localization.Current);
         prefs.Save();
-        Ioc.Default.GetRequiredService<AppLogger>().Info("[退出] 正常关闭");
+        Ioc.Default.GetRequiredService<ILogger>().Info("[退出] 正常关闭");
         base.OnExit(e);
     }
 
@@ -85,27 +89,17 @@ public partial class App : Application
 
     private static void RegisterInfrastructure(IServiceCollection services)
     {
-        services.AddSingleton<PdfService, DefaultPdfService>();
-        services.AddSingleton<LicenseGate>();
-        services.AddSingleton<ProductService, DefaultProductService>();
-        services.AddSingleton<LicenseFileStore, DefaultLicenseFileStore>();
-        services.AddSingleton<JobService, DefaultJobService>();
-        services.AddSingleton<UndoService, DefaultUndoService>();
-        services.AddSingleton<PackagingService, DefaultPackagingService>();
-        services.AddSingleton<WatermarkService, DefaultWatermarkService>();
-        services.AddSingleton<AuditLogService, DefaultAuditLogService>();
-        services.AddSingleton<StoreClient, DefaultStoreClient>();
-        services.AddSingleton<FeedbackService, DefaultFeedbackService>();
-        services.AddSingleton<UpdateService, DefaultUpdateService>();
-        services.AddSingleton<AppLogger, LogService>();
-        services.AddSingleton<DiagnosticsService, DefaultDiagnosticsService>();
+        services.AddSingleton<ILicenseStore, LicenseStore>();
+        services.AddSingleton<StoreClient>();
+        services.AddSingleton<IFeedbackClient, FeedbackClient>();
+        services.AddSingleton<ILogger, DiagnosticLogger>();
     }
 
     private static void RegisterApplication(IServiceCollection services)
     {
-        services.AddSingleton<ActivationService, DefaultActivationService>();
-        services.AddSingleton<FeatureGate, DefaultFeatureGate>();
-        services.AddSingleton<VaultService, PasswordPolicy>();
+        services.AddSingleton<MachineCodeProvider>();
+        services.AddSingleton<LicenseCodeValidator>();
+        services.AddSingleton<ILicenseService, LicenseService>();
     }
 
     private static void RegisterUiServices(IServiceCollection services)
@@ -117,7 +111,6 @@ public partial class App : Application
         services.AddSingleton<FileDialogService, FileDialogService2>();
         services.AddSingleton<NotificationService, MessageBoxService>();
         services.AddSingleton<WindowHostBase, WindowStateController>();
-        services.AddSingleton<VaultServiceBase, PasswordVaultService>();
         services.AddSingleton<LicenseViewModel>();
     }
 

@@ -1,4 +1,5 @@
 using System;
+using App.Updates;
 using Shell;
 
 namespace Pelnovo;
@@ -27,7 +28,7 @@ internal static class Program
         // A second launch exits with code 0 and never constructs App.
         if (!createdNew)
         {
-            new LogService().Info("[启动] 已有实例在运行，本次启动退出");
+            new DiagnosticLogger().Info("[启动] 已有实例在运行，本次启动退出");
             Environment.Exit(0);
             return;
         }

@@ -1,6 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
-using YoYo.Toolkit.Notifies.TMessageBox;
+using static YoYo.Toolkit.Notifies.TMessageBox;
 
 namespace Shell;
 

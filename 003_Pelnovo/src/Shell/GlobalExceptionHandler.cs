@@ -38,11 +38,11 @@ internal static class GlobalExceptionHandler
         // Unhandled exceptions here cannot be cancelled, so the handler only logs them before the
         // process ends.
         AppDomain.CurrentDomain.UnhandledException += static (_, e) =>
-            OwnLog.WriteFatalException("[异常] 进程级未处理异常，即将退出", e.ExceptionObject as Exception);
+            OwnLog.Fatal("[异常] 进程级未处理异常，即将退出", e.ExceptionObject as Exception);
 
         TaskScheduler.UnobservedTaskException += static (_, e) =>
         {
-            OwnLog.WriteException("[异常] 后台任务异常未观察", e.Exception);
+            OwnLog.Error("[异常] 后台任务异常未观察", e.Exception);
             // Marking the exception observed stops the runtime from escalating it.
             e.SetObserved();
         };
@@ -62,7 +62,7 @@ internal static class GlobalExceptionHandler
 
     private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
-        OwnLog.WriteException("[异常] 界面线程未处理异常，已拦截并保持运行", e.Exception);
+        OwnLog.Error("[异常] 界面线程未处理异常，已拦截并保持运行", e.Exception);
         // Set before the dialog so the process keeps running even if showing the message fails.
         e.Handled = true;
 
@@ -90,5 +90,5 @@ internal static class GlobalExceptionHandler
         }
     }
 
-    private static readonly B.AppLogger OwnLog = new();
+    private static readonly App.Updates.DiagnosticLogger OwnLog = new();
 }

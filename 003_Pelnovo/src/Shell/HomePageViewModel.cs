@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using a;
+using Pelnovo.Domain.Enums;
 using Pelnovo.Models;
 using Pelnovo.Models.Navigation;
 using YoYo.Toolkit.Interfaces.Navigations;
@@ -74,8 +74,16 @@ public sealed partial class HomePageViewModel : NavigableViewModel
     private void OpenRecent(RecentFileModel? item)
     {
         if (item is null) return;
-        Navigate.GoTo(item.ActionKey);
+        Navigate.GoTo(s_viewKeyByCrumb.GetValueOrDefault(item.ActionKey, item.ActionKey));
     }
+
+    /// <summary>记录里存的是页面的词条键（"Ocr.Crumb"），导航要用视图键。</summary>
+    private static readonly Dictionary<string, string> s_viewKeyByCrumb = new()
+    {
+        ["Redact.Crumb"] = "Redaction", ["Diff.Crumb"] = "DiffCompare", ["Ocr.Crumb"] = "LocalOcr",
+        ["Encrypt.Crumb"] = "PermissionEncrypt", ["Meta.Crumb"] = "MetadataClean", ["Archive.Crumb"] = "PdfArchive",
+        ["Merge.Crumb"] = "MergeSplitCompress", ["Batch.Crumb"] = "BatchRedaction", ["Invoice.Crumb"] = "InvoiceDedup",
+    };
 
     private void RefreshRecent()
     {
@@ -156,39 +164,39 @@ public sealed partial class HomePageViewModel : NavigableViewModel
     [
         new()
         {
-            Key = "TrueRedaction", TitleKey = "Feature.TrueRedaction.Title",
+            Key = "Redaction", TitleKey = "Feature.TrueRedaction.Title",
             DescKey = "Feature.TrueRedaction.Desc", Glyph = "▒",
-            Badge = NavBadge.Unlock, Feature = ToolFeature.TrueRedaction
+            Badge = NavBadge.Unlock, Feature = FeatureCode.TrueRedaction
         },
         new()
         {
             Key = "DiffCompare", TitleKey = "Feature.DiffCompare.Title",
             DescKey = "Feature.DiffCompare.Desc", Glyph = "⇄",
-            Badge = NavBadge.Unlock, Feature = ToolFeature.DiffCompare
+            Badge = NavBadge.Unlock, Feature = FeatureCode.DiffCompare
         },
         new()
         {
             Key = "LocalOcr", TitleKey = "Feature.LocalOcr.Title",
             DescKey = "Feature.LocalOcr.Desc", Glyph = "A",
-            Badge = NavBadge.Free, Feature = ToolFeature.LocalOcr
+            Badge = NavBadge.Free, Feature = FeatureCode.LocalOcr
         },
         new()
         {
             Key = "PermissionEncrypt", TitleKey = "Feature.PermissionEncrypt.Title",
             DescKey = "Feature.PermissionEncrypt.Desc", Glyph = "🔒",
-            Badge = NavBadge.Free, Feature = ToolFeature.PermissionEncrypt
+            Badge = NavBadge.Free, Feature = FeatureCode.PermissionEncrypt
         },
         new()
         {
             Key = "MetadataClean", TitleKey = "Feature.MetadataClean.Title",
             DescKey = "Feature.MetadataClean.Desc", Glyph = "⚙",
-            Badge = NavBadge.Free, Feature = ToolFeature.MetadataClean
+            Badge = NavBadge.Free, Feature = FeatureCode.MetadataClean
         },
         new()
         {
             Key = "PdfArchive", TitleKey = "Feature.PdfArchive.Title",
             DescKey = "Feature.PdfArchive.Desc", Glyph = "▣",
-            Badge = NavBadge.Unlock, Feature = ToolFeature.PdfArchive
+            Badge = NavBadge.Unlock, Feature = FeatureCode.PdfArchive
         }
     ];
 }

@@ -1,4 +1,5 @@
 using System;
+using App.Invoices;
 using Pelnovo.Models.Navigation;
 
 namespace Shell;
@@ -63,6 +64,6 @@ public sealed class NavigationItemAttribute : Attribute
         Order = Order,
         Group = Group,
         Badge = Badge,
-        Feature = FeatureCatalog.FromViewKey(ViewKey),
+        Feature = FeatureCatalog.ParseKey(ViewKey),
     };
 }

@@ -57,7 +57,7 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty] private bool m_isDarkTheme = ThemeManager.Current == AppTheme.Dark;
 
     [ObservableProperty] private string m_languageLabel =
-        Localization.Current == AppLanguage.English ? "EN" : "中";
+        Localization.Current == AppLanguage.EnUs ? "EN" : "中";
 
     [ObservableProperty] private string m_statusText;
 
@@ -185,6 +185,6 @@ public sealed partial class ShellViewModel : ObservableObject
         // language switch.
         m_navigation.RefreshTitles();
         StatusText = ComputeStatusText();
-        LanguageLabel = Localization.Current == AppLanguage.English ? "EN" : "中";
+        LanguageLabel = Localization.Current == AppLanguage.EnUs ? "EN" : "中";
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows;
-using Pelnovo.Updates;
+using A;
+using App.Updates;
 
 namespace Shell;
 
@@ -11,7 +12,7 @@ internal static class UpdateLauncher
     /// </summary>
     public static bool Run2(string[] args)
     {
-        if (!LauncherExecutor.TryReadHandoff(args, out UpdateHandoff? handoff) || handoff is null)
+        if (!UpdateInstaller.TryParseUpdateArgs(args, out ApplyOptions? handoff) || handoff is null)
         {
             return false;
         }

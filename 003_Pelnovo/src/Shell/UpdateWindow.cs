@@ -1,20 +1,21 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Pelnovo.Updates;
+using A;
+using App.Updates;
 
 namespace Shell;
 
 internal sealed class UpdateWindow : Window
 {
-    private readonly UpdateHandoff handoff;
+    private readonly ApplyOptions handoff;
     private readonly TextBlock _title;
     private readonly TextBlock _stage;
     private readonly ProgressBar _progress;
     private readonly TextBlock _detail;
     private readonly Button _close;
 
-    public UpdateWindow(UpdateHandoff handoff)
+    public UpdateWindow(ApplyOptions handoff)
     {
         this.handoff = handoff;
         Title = "卷宗匠 · 正在更新";
@@ -79,22 +80,22 @@ internal sealed class UpdateWindow : Window
     {
         // Progress is created on the UI thread, so this callback runs there and may touch
         // controls; Percent is a fraction, e.g. 0.42 shows 42.
-        var progress = new Progress<UpdateProgress>(update =>
+        var progress = new Progress<ApplyProgress>(update =>
         {
             _stage.Text = update.Stage;
             _progress.Value = update.Percent * 100;
         });
 
-        UpdateResult result;
+        ApplyResult result;
         try
         {
             // The install wait runs off the UI thread; any exception is turned into a failed
             // result instead of escaping the Loaded handler.
-            result = await Task.Run(() => LauncherExecutor.AwaitInstallAndRelaunchAsync(handoff, progress, default));
+            result = await Task.Run(() => UpdateInstaller.RunUpdateAsync(handoff, progress, default));
         }
         catch (Exception ex)
         {
-            result = UpdateResult.Fail($"更新失败：{ex.Message}");
+            result = ApplyResult.Failed($"更新失败：{ex.Message}");
         }
 
         if (!result.Success)
@@ -111,7 +112,7 @@ internal sealed class UpdateWindow : Window
             : "旧版本已备份，启动失败时可从备份目录手动恢复。";
         // If the relaunch fails, the window stays open with an exit button rather than closing on
         // its own.
-        if (!LauncherExecutor.RelaunchExistingProgram(handoff.InstallDir, out string? launchError))
+        if (!UpdateInstaller.TryStartApplication(handoff.InstallDir, out string? launchError))
         {
             _title.Text = "更新完成，但自动启动失败";
             _stage.Text = launchError ?? "请手动打开程序目录里的 Pelnovo.exe。";
@@ -151,7 +152,7 @@ internal sealed class UpdateWindow : Window
     private void OnLaunchClicked(object? sender, RoutedEventArgs e)
     {
         // A launch error is ignored here; the window closes either way.
-        LauncherExecutor.RelaunchExistingProgram(handoff.InstallDir, out _);
+        UpdateInstaller.TryStartApplication(handoff.InstallDir, out _);
         Close();
     }
 
