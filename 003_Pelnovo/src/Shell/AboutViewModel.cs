@@ -4,6 +4,7 @@ using System.Windows;
 using A;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Reporting.Models;
 using YoYo.Toolkit.Interfaces.Navigations;
 
 namespace Shell;
@@ -12,11 +13,11 @@ public sealed partial class AboutViewModel : NavigableViewModel
 {
     private const string FeedbackUrl = "https://www.pelnovo.example/#support";
 
-    private readonly DiagnosticsService _diagnostics;
+    private readonly IDiagnosticsExporter _diagnostics;
     private readonly FileDialogService _fileDialog;
     private readonly NotificationService _notifications;
-    private readonly AppLogger _logger;
-    private readonly FeedbackService _feedback;
+    private readonly ILogger _logger;
+    private readonly IFeedbackClient _feedback;
     private readonly UpdateService _updates;
     private UpdateManifest? _pendingManifest;
 
@@ -36,11 +37,11 @@ public sealed partial class AboutViewModel : NavigableViewModel
 
     public AboutViewModel(
         INavigate navigate,
-        DiagnosticsService diagnostics,
+        IDiagnosticsExporter diagnostics,
         FileDialogService fileDialog,
         NotificationService notifications,
-        AppLogger logger,
-        FeedbackService feedback,
+        ILogger logger,
+        IFeedbackClient feedback,
         UpdateService updates) : base(navigate)
     {
         _diagnostics = diagnostics;
@@ -62,7 +63,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
     [RelayCommand]
     private void Refresh()
     {
-        SystemInfo info = _diagnostics.GetSystemInfo();
+        DiagnosticEnvironment info = _diagnostics.CollectDiagnostics();
         VersionText = "v" + info.AppVersion;
         OsText = $"Windows {info.WindowsVersion}（{(info.Is64Bit ? Localization.Localize("About.Bit64") : Localization.Localize("About.Bit32"))}）";
         ArchitectureText = info.Is64Bit ? "x64" : "x86";
@@ -153,12 +154,12 @@ public sealed partial class AboutViewModel : NavigableViewModel
             return;
         }
 
-        string? path = _fileDialog.PickSetupPackage(Localization.Localize("About.UpdatePickTitle"));
+        string? path = _fileDialog.PickUpdatePackage(Localization.Localize("About.UpdatePickTitle"));
         if (string.IsNullOrWhiteSpace(path))
         {
             return;
         }
-        if (!_notifications.AskConfirm(Localization.Localize("About.UpdateConfirm"), Localization.Localize("About.UpdateTitle")))
+        if (!_notifications.AskQuestion(Localization.Localize("About.UpdateConfirm"), Localization.Localize("About.UpdateTitle")))
         {
             return;
         }
@@ -204,26 +205,26 @@ public sealed partial class AboutViewModel : NavigableViewModel
         string email = FeedbackEmail.Trim();
         if (!IsValidEmail(email))
         {
-            _notifications.ShowMessage(Localization.Localize("About.FbNeedEmail"));
+            _notifications.ShowWarning(Localization.Localize("About.FbNeedEmail"));
             return;
         }
         string steps = FeedbackSteps.Trim();
         if (steps.Length < 5)
         {
-            _notifications.ShowMessage(Localization.Localize("About.FbNeedSteps"));
+            _notifications.ShowWarning(Localization.Localize("About.FbNeedSteps"));
             return;
         }
         IsSubmitting = true;
         try
         {
-            var request = new FeedbackRequest
+            var request = new BugReport
             {
                 Kind = Localization.Localize("About.FbKind"),
                 Email = email,
                 Version = VersionText.TrimStart('v', 'V'),
                 Steps = steps,
                 Expect = FeedbackExpect.Trim(),
-                Diagnostic = _diagnostics.BuildDiagnosticSummary(),
+                Diagnostic = _diagnostics.BuildSummaryText(),
                 Environment = OsText
             };
             var result = await _feedback.SubmitAsync(request);
@@ -236,7 +237,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
             _logger.Info("[反馈] 已提交");
             FeedbackSteps = string.Empty;
             FeedbackExpect = string.Empty;
-            _notifications.ShowTip(Localization.LocalizeFormat("About.FbDone", new object[] { result.TicketNo }));
+            _notifications.ShowInfo(Localization.LocalizeFormat("About.FbDone", new object[] { result.TicketNo }));
         }
         finally
         {
@@ -259,7 +260,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
         catch (global::System.Exception)
         {
             _logger.Warn("[反馈] 打开官网反馈页失败");
-            _notifications.ShowMessage(Localization.Localize("About.OpenWebsiteFailed"));
+            _notifications.ShowWarning(Localization.Localize("About.OpenWebsiteFailed"));
         }
     }
 
@@ -268,21 +269,21 @@ public sealed partial class AboutViewModel : NavigableViewModel
     {
         try
         {
-            global::System.Windows.Clipboard.SetText(_diagnostics.BuildDiagnosticSummary());
+            global::System.Windows.Clipboard.SetText(_diagnostics.BuildSummaryText());
             _logger.Info("[诊断] 已复制诊断摘要");
-            _notifications.ShowTip(Localization.Localize("About.CopyDone"));
+            _notifications.ShowInfo(Localization.Localize("About.CopyDone"));
         }
         catch (global::System.Exception)
         {
             _logger.Warn("[诊断] 复制诊断摘要失败，剪贴板不可用");
-            _notifications.ShowMessage(Localization.Localize("About.CopyFailed"));
+            _notifications.ShowWarning(Localization.Localize("About.CopyFailed"));
         }
     }
 
     [RelayCommand]
     private void ExportBundle()
     {
-        string? directory = _fileDialog.PickDirectory(Localization.Localize("About.ExportPickTitle"));
+        string? directory = _fileDialog.PickFolder(Localization.Localize("About.ExportPickTitle"));
         if (string.IsNullOrWhiteSpace(directory))
         {
             return;
@@ -290,8 +291,8 @@ public sealed partial class AboutViewModel : NavigableViewModel
 
         try
         {
-            ExportResult result = _diagnostics.ExportDiagnosticBundle(directory);
-            _notifications.ShowTip(Localization.LocalizeFormat("About.ExportDone", new object[] { global::System.IO.Path.GetFileName(result.FilePath) }));
+            DiagnosticBundle result = _diagnostics.Export(directory);
+            _notifications.ShowInfo(Localization.LocalizeFormat("About.ExportDone", new object[] { global::System.IO.Path.GetFileName(result.FilePath) }));
             RevealInFolder(result.FilePath);
         }
         catch (global::System.Exception ex)
@@ -317,7 +318,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
         catch (global::System.Exception)
         {
             _logger.Warn("[诊断] 打开日志目录失败");
-            _notifications.ShowMessage(Localization.Localize("About.OpenFailed"));
+            _notifications.ShowWarning(Localization.Localize("About.OpenFailed"));
         }
     }
 

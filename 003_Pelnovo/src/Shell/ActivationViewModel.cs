@@ -1,10 +1,13 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using A;
+using App.Invoices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnovo.Application.Contracts;
 using Pelnovo.Domain.Enums;
 using Pelnovo.Models;
+using Pelnovo.Support;
 using YoYo.Toolkit.Interfaces.Navigations;
 
 namespace Shell;
@@ -16,8 +19,8 @@ public sealed partial class ActivationViewModel :
     private const string NoPriceText = "—";
     private const string FreePriceText = "¥0";
 
-    private readonly ActivationService _service;
-    private readonly LicenseFileStore _licenseStore;
+    private readonly ILicenseService _service;
+    private readonly ILicenseStore _licenseStore;
     private readonly NotificationService _notice;
     private readonly LicenseViewModel _stateStore;
     private readonly StoreClient _storeCatalog;
@@ -63,8 +66,8 @@ public sealed partial class ActivationViewModel :
     /// <summary>构造激活视图模型，订阅多语言与授权状态变化。</summary>
     public ActivationViewModel(
         INavigate navigate,
-        ActivationService service,
-        LicenseFileStore licenseStore,
+        ILicenseService service,
+        ILicenseStore licenseStore,
         NotificationService notice,
         LicenseViewModel stateStore,
         StoreClient storeCatalog)
@@ -147,7 +150,7 @@ public sealed partial class ActivationViewModel :
     {
         if (string.IsNullOrWhiteSpace(CodeInput))
         {
-            _notice.Warning(Localization.Localize("Act.NeedCode"));
+            _notice.ShowWarning(Localization.Localize("Act.NeedCode"));
             return;
         }
 
@@ -157,7 +160,7 @@ public sealed partial class ActivationViewModel :
             var result = _service.Activate(CodeInput.Trim());
             if (!result.Success)
             {
-                _notice.Error(FormatFailure(result.Reason), Localization.Localize("Err.Title"));
+                _notice.ShowError(FormatFailure(result.Reason), Localization.Localize("Err.Title"));
                 return;
             }
 
@@ -166,7 +169,7 @@ public sealed partial class ActivationViewModel :
             Build();
             // The input is cleared only on success, so a failed code stays editable.
             CodeInput = string.Empty;
-            _notice.Info(Localization.Localize("Act.Success"));
+            _notice.ShowInfo(Localization.Localize("Act.Success"));
         }
         finally
         {
@@ -181,7 +184,7 @@ public sealed partial class ActivationViewModel :
         try
         {
             System.Windows.Clipboard.SetText(MachineCode);
-            _notice.Info(Localization.Localize("Act.MachineCodeCopied"));
+            _notice.ShowInfo(Localization.Localize("Act.MachineCodeCopied"));
         }
         catch (Exception)
         {
@@ -201,7 +204,7 @@ public sealed partial class ActivationViewModel :
     [RelayCommand]
     private void Deactivate()
     {
-        if (!_notice.Confirm(Localization.Localize("Act.DeactivateConfirm")))
+        if (!_notice.AskQuestion(Localization.Localize("Act.DeactivateConfirm")))
         {
             return;
         }
@@ -211,7 +214,7 @@ public sealed partial class ActivationViewModel :
         _licenseStore.Delete();
         _stateStore.Reload();
         Build();
-        _notice.Info(Localization.Localize("Act.Deactivated"));
+        _notice.ShowInfo(Localization.Localize("Act.Deactivated"));
     }
 
     /// <summary>加载在线商店商品（未配置时留空）。</summary>
@@ -241,12 +244,12 @@ public sealed partial class ActivationViewModel :
             }
 
             var invalidCount = 0;
-            // One detail value is shared across the loop and passed by ref; DisabledReason is read
-            // right after TryBuild for the same product, so it reflects that product's result.
-            EligibilityDetail detail = default;
+            // One detail value is shared across the loop; DisabledReason is read right after
+            // TryValidate for the same product, so it reflects that product's result.
+            LicenseValidationError detail = default;
             foreach (var product in result.Items)
             {
-                var buyable = ProductEligibility.TryBuild(product, ref detail);
+                var buyable = LicenseValidator.TryValidate(product, out detail);
                 if (!buyable)
                 {
                     invalidCount++;
@@ -259,12 +262,12 @@ public sealed partial class ActivationViewModel :
                     DurationText = product.DurationDays <= 0
                         ? Localization.Localize("Act.Online.Perpetual")
                         : Localization.LocalizeFormat("Act.Online.Days", product.DurationDays),
-                    FeatureNames = [.. ProductEligibility.Decompose(product.Features)
+                    FeatureNames = [.. LicenseValidator.GetFeatureNames(product.Features)
                         .Select(Localization.Localize)],
                     IsBuyable = buyable,
                     DisabledReason = buyable
                         ? null
-                        : Localization.Localize(ProductEligibility.StatusMessageKeyOf(detail)),
+                        : Localization.Localize(LicenseValidator.ErrorMessageFor(detail)),
                 });
             }
 
@@ -300,17 +303,17 @@ public sealed partial class ActivationViewModel :
     {
         if (string.IsNullOrWhiteSpace(MachineCode))
         {
-            _notice.Warning(Localization.Localize("Act.MachineCodeMissing"));
+            _notice.ShowWarning(Localization.Localize("Act.MachineCodeMissing"));
             return;
         }
 
         // 带上当前商品编码（可为空）。
-        var url = _storeCatalog.BuildBuyPageUrl(MachineCode, card?.Code);
+        var url = _storeCatalog.BuildBuyUrl(MachineCode, card?.Code);
 
         try
         {
             Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
-            _notice.Info(Localization.Localize("Act.Buy.Opened"));
+            _notice.ShowInfo(Localization.Localize("Act.Buy.Opened"));
         }
         catch (Exception)
         {
@@ -319,11 +322,11 @@ public sealed partial class ActivationViewModel :
             try
             {
                 System.Windows.Clipboard.SetText(url);
-                _notice.Warning(Localization.Localize("Act.Buy.OpenFailedCopied"));
+                _notice.ShowWarning(Localization.Localize("Act.Buy.OpenFailedCopied"));
             }
             catch (Exception)
             {
-                _notice.Warning(Localization.Localize("Act.Buy.OpenFailed"));
+                _notice.ShowWarning(Localization.Localize("Act.Buy.OpenFailed"));
             }
         }
     }
@@ -342,10 +345,10 @@ public sealed partial class ActivationViewModel :
         IsRetrieving = true;
         try
         {
-            var result = await _storeCatalog.TryRetrieveAsync(MachineCode);
+            var result = await _storeCatalog.GetLatestOrderAsync(MachineCode);
             if (!result.Success)
             {
-                _notice.Warning(result.Error ?? Localization.Localize("Act.Retrieve.None"));
+                _notice.ShowWarning(result.Error ?? Localization.Localize("Act.Retrieve.None"));
                 return;
             }
 
@@ -353,7 +356,7 @@ public sealed partial class ActivationViewModel :
             // reported as info, not as an error.
             if (!result.IsPaid || string.IsNullOrWhiteSpace(result.ActivationCode))
             {
-                _notice.Info(result.Error ?? Localization.Localize("Act.Retrieve.Pending"));
+                _notice.ShowInfo(result.Error ?? Localization.Localize("Act.Retrieve.Pending"));
                 return;
             }
 
@@ -364,7 +367,7 @@ public sealed partial class ActivationViewModel :
                 // On local activation failure the retrieved code is placed in the input box so the
                 // user can retry or copy it.
                 CodeInput = result.ActivationCode;
-                _notice.Error(
+                _notice.ShowError(
                     Localization.LocalizeFormat("Act.Retrieve.ActivateFailed", FormatFailure(activation.Reason)),
                     Localization.Localize("Err.Title"));
                 return;
@@ -372,7 +375,7 @@ public sealed partial class ActivationViewModel :
 
             _stateStore.ApplyStatus(activation.Status);
             Build();
-            _notice.Info(Localization.Localize("Act.Online.Activated"));
+            _notice.ShowInfo(Localization.Localize("Act.Online.Activated"));
         }
         finally
         {
@@ -400,7 +403,7 @@ public sealed partial class ActivationViewModel :
         var status = _stateStore.Status;
         // Falls back to computing the machine code when the state store has none yet.
         MachineCode = string.IsNullOrWhiteSpace(_stateStore.MachineCode)
-            ? _service.GetMachineCode()
+            ? _service.GetLicenseKey()
             : _stateStore.MachineCode;
 
         IsActivated = status.IsActivated;
@@ -421,11 +424,11 @@ public sealed partial class ActivationViewModel :
         IsPartialLicense = IsActivated && !status.IsFullPackage;
         GrantedFeatureNames = !IsActivated
             ? []
-            : [.. FeatureCatalog.All.Where(status.HasFeature).Select(FeatureName)];
+            : [.. FeatureCatalog.AllFeatures.Where(status.HasFeature).Select(FeatureName)];
         // Missing features are listed only for partial licences; a full or unactivated licence
         // shows none.
         MissingFeatureNames = IsPartialLicense
-            ? [.. FeatureCatalog.All.Where(f => !status.HasFeature(f)).Select(FeatureName)]
+            ? [.. FeatureCatalog.AllFeatures.Where(f => !status.HasFeature(f)).Select(FeatureName)]
             : [];
         // These properties have no generated notifications, so each one rebuilt here must be
         // raised explicitly for bindings to update.
@@ -482,10 +485,10 @@ public sealed partial class ActivationViewModel :
 
     /// <summary>按 Key 查功能的界面名称。</summary>
     private static string FeatureName(LicenseFeature feature) =>
-        Localization.Localize(FeatureCatalog.NameKeyOf(feature));
+        Localization.Localize(FeatureCatalog.GetFeatureKey(feature));
 
     /// <summary>取授权已购档的参考售价：优先最便宜的全功能商品，否则取功能最多者中最便宜的。</summary>
-    private static string? FormatYuan(IReadOnlyList<ProductInfo> products)
+    private static string? FormatYuan(IReadOnlyList<LicenseDefinition> products)
     {
         // Products with zero price or no features are ignored, so a free or empty item never sets
         // the reference price. When nothing remains, null keeps the localized default price text.

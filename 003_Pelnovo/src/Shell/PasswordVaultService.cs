@@ -1,14 +1,15 @@
 using System;
+using App.Invoices;
 using Pelnovo.Views.Dialogs;
 
 namespace Shell;
 
 public sealed class PasswordVaultService : VaultServiceBase
 {
-    private readonly VaultService _vault;
+    private readonly IVaultService _vault;
     private readonly NotificationService _dialogs;
 
-    public PasswordVaultService(VaultService vault, NotificationService dialogs)
+    public PasswordVaultService(IVaultService vault, NotificationService dialogs)
     {
         _vault = vault;
         _dialogs = dialogs;
@@ -43,6 +44,6 @@ public sealed class PasswordVaultService : VaultServiceBase
         window.ShowDialog();
         // Also reports true if the vault ended up unlocked without CloseRequested passing true,
         // e.g. the window was closed by other means.
-        return unlocked || _vault.GetState().IsUnlocked;
+        return unlocked || _vault.GetStatus().IsUnlocked;
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnovo.Application.Contracts;
-using a;
+using App.Invoices;
 
 namespace Shell;
 
@@ -13,8 +13,8 @@ namespace Shell;
 // 输入的密码用过即清空。
 public sealed partial class VaultViewModel : ObservableObject
 {
-    private readonly VaultService _application;
-    private readonly DialogService _dialogs;
+    private readonly IVaultService _application;
+    private readonly NotificationService _dialogs;
     private string _mnemonic = string.Empty;
     /// <summary>
     /// This is the step to return to when the user leaves the words screen. Both create and rotate
@@ -57,7 +57,7 @@ public sealed partial class VaultViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(HasInfo))]
     private string _infoMessage = string.Empty;
 
-    public VaultViewModel(VaultService application, DialogService dialogs)
+    public VaultViewModel(IVaultService application, NotificationService dialogs)
     {
         _application = application;
         _dialogs = dialogs;
@@ -93,7 +93,7 @@ public sealed partial class VaultViewModel : ObservableObject
     {
         get
         {
-            var status = _application.GetVaultStatus();
+            var status = _application.GetStatus();
             return status.State switch
             {
                 VaultState.Unlocked => Localization.LocalizeFormat("Vault.Status.Unlocked", status.EntryCount),
@@ -123,7 +123,7 @@ public sealed partial class VaultViewModel : ObservableObject
         // The trimmed text is what the vault is created with. The confirmation is trimmed too and
         // compared ordinally, so "abc " and "abc" match but "ABC" and "abc" do not.
         var password = MasterPassword.Trim();
-        if (!PasswordPolicy.MeetsMinLength(password))
+        if (!VaultService.IsValidMasterPassword(password))
         {
             ErrorMessage = Localization.Localize("Vault.CreateTooShort");
             return;
@@ -135,7 +135,7 @@ public sealed partial class VaultViewModel : ObservableObject
             return;
         }
 
-        var result = _application.CreateVault(password);
+        var result = _application.Create(password);
         if (!result.Success)
         {
             ErrorMessage = Localization.Localize("Vault.CreateFailed");
@@ -202,9 +202,9 @@ public sealed partial class VaultViewModel : ObservableObject
             return;
         }
 
-        var result = _application.UnlockVault(
+        var result = _application.Unlock(
             secret,
-            useMnemonic ? VaultUnlockMode.Mnemonic : VaultUnlockMode.Password);
+            useMnemonic ? VaultUnlockMode.Mnemonic : VaultUnlockMode.MasterPassword);
         if (!result.Success)
         {
             ErrorMessage = FormatUnlockError(result);
@@ -227,7 +227,7 @@ public sealed partial class VaultViewModel : ObservableObject
         if (item is null) return;
         ClearMessages();
 
-        var password = _application.GetVaultEntryPassword(item.Entry.Id);
+        var password = _application.GetEntryPassword(item.Entry.Id);
         // An empty or null password is reported as a locked vault rather than as a missing entry.
         if (string.IsNullOrEmpty(password))
         {
@@ -254,7 +254,7 @@ public sealed partial class VaultViewModel : ObservableObject
         if (item is null) return;
         ClearMessages();
 
-        var owner = _application.GetVaultEntryOwner(item.Entry.Id);
+        var owner = _application.GetEntryNotes(item.Entry.Id);
         if (string.IsNullOrEmpty(owner))
         {
             ErrorMessage = Localization.Localize("Vault.Browse.OwnerMissing");
@@ -279,9 +279,9 @@ public sealed partial class VaultViewModel : ObservableObject
         ClearMessages();
 
         // Declining the dialog returns silently, and the messages were already cleared above.
-        if (!_dialogs.ConfirmStrict(Localization.Localize("Vault.Browse.DeleteConfirm"), null)) return;
+        if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.DeleteConfirm"), null)) return;
 
-        if (!_application.DeleteVaultEntry(item.Entry.Id).Success)
+        if (!_application.DeleteEntry(item.Entry.Id).Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
             return;
@@ -297,7 +297,7 @@ public sealed partial class VaultViewModel : ObservableObject
     private void LockVault()
     {
         ClearMessages();
-        _application.LockVault();
+        _application.Lock();
         // Entries are dropped on lock so no entry data stays visible behind the unlock screen.
         Entries.Clear();
         Step = VaultStep.Unlock;
@@ -329,7 +329,7 @@ public sealed partial class VaultViewModel : ObservableObject
         // This applies the same trimming and length rule as creation, so a new password is held to
         // the same standard.
         var password = MasterPassword.Trim();
-        if (!PasswordPolicy.MeetsMinLength(password))
+        if (!VaultService.IsValidMasterPassword(password))
         {
             ErrorMessage = Localization.Localize("Vault.CreateTooShort");
             return;
@@ -341,7 +341,7 @@ public sealed partial class VaultViewModel : ObservableObject
             return;
         }
 
-        if (!_application.ChangeVaultPassword(password).Success)
+        if (!_application.RestoreFromMnemonic(password).Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
             return;
@@ -358,9 +358,9 @@ public sealed partial class VaultViewModel : ObservableObject
     private void RotateMnemonic()
     {
         ClearMessages();
-        if (!_dialogs.ConfirmStrict(Localization.Localize("Vault.Browse.RotateConfirm"), null)) return;
+        if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.RotateConfirm"), null)) return;
 
-        var result = _application.RotateVaultMnemonic();
+        var result = _application.CreateRecoveryVault();
         if (!result.Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
@@ -374,9 +374,9 @@ public sealed partial class VaultViewModel : ObservableObject
     private void DestroyVault()
     {
         ClearMessages();
-        if (!_dialogs.ConfirmStrict(Localization.Localize("Vault.Browse.DestroyConfirm"), null)) return;
+        if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.DestroyConfirm"), null)) return;
 
-        _application.DestroyVault();
+        _application.Close();
         // After destroy, only creation is possible, so the view goes back to Create with an empty
         // list.
         Entries.Clear();
@@ -388,7 +388,7 @@ public sealed partial class VaultViewModel : ObservableObject
     private void Close()
     {
         // The host is told whether the vault is still unlocked at close time.
-        CloseRequested?.Invoke(_application.GetVaultStatus().IsUnlocked);
+        CloseRequested?.Invoke(_application.GetStatus().IsUnlocked);
     }
 
     partial void OnStepChanged(VaultStep value)
@@ -412,7 +412,7 @@ public sealed partial class VaultViewModel : ObservableObject
 
     private void InitializeStep()
     {
-        Step = _application.GetVaultStatus().State switch
+        Step = _application.GetStatus().State switch
         {
             VaultState.Unlocked => VaultStep.Browse,
             VaultState.Locked => VaultStep.Unlock,
@@ -434,7 +434,7 @@ public sealed partial class VaultViewModel : ObservableObject
         _stepAfterMnemonic = afterStep;
         // The words are split into groups of four only for display. _mnemonic keeps the full
         // string for copying.
-        MnemonicGroups = MnemonicEncoder.SplitForDisplay(mnemonic, 4);
+        MnemonicGroups = MnemonicWords.ChunkPhrase(mnemonic, 4);
         // Confirmation is reset each time new words are shown, so words made by a rotate also need
         // a fresh confirmation.
         MnemonicConfirmed = false;
@@ -444,7 +444,7 @@ public sealed partial class VaultViewModel : ObservableObject
     private void LoadEntries()
     {
         Entries.Clear();
-        foreach (var entry in _application.ListVaultEntries(SearchKeyword))
+        foreach (var entry in _application.SearchEntries(SearchKeyword))
             Entries.Add(new VaultEntryViewModel(entry));
 
         // These values are computed from Entries.Count and are not raised by the collection, so
@@ -465,8 +465,8 @@ public sealed partial class VaultViewModel : ObservableObject
         return result.Reason switch
         {
             VaultFailureReason.LockedOut => Localization.LocalizeFormat("Vault.Unlock.LockedOut", result.LockoutSeconds),
-            VaultFailureReason.InvalidInput => Localization.Localize("Vault.Unlock.Empty"),
-            VaultFailureReason.InvalidMnemonic =>
+            VaultFailureReason.Empty => Localization.Localize("Vault.Unlock.Empty"),
+            VaultFailureReason.Format =>
                 Localization.Localize("Vault.Unlock.MnemonicFormat") + " " + FormatMnemonicError(result.MnemonicError),
             VaultFailureReason.Corrupted => Localization.Localize("Vault.Unlock.Corrupted"),
             VaultFailureReason.NotCreated => Localization.Localize("Vault.Status.NotCreated"),
