@@ -3,6 +3,7 @@ using System.Windows;
 using A;
 using App.Invoices;
 using App.Updates;
+using Pelnovo.Domain;
 using Pelnovo.Models;
 using Pelnovo.Support;
 using Pelnovo.Views.Dialogs;
@@ -92,7 +93,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton<ILicenseStore, LicenseStore>();
         services.AddSingleton<StoreClient>();
         services.AddSingleton<IFeedbackClient, FeedbackClient>();
+        services.AddSingleton<UpdateService>();
         services.AddSingleton<ILogger, DiagnosticLogger>();
+        services.AddSingleton<IDiagnosticsExporter, DiagnosticsExporter>();
+        services.AddSingleton<IVaultStore, VaultFileStore>();
+        services.AddSingleton<ICryptoService, KeyCipher>();
     }
 
     private static void RegisterApplication(IServiceCollection services)
@@ -100,6 +105,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<MachineCodeProvider>();
         services.AddSingleton<LicenseCodeValidator>();
         services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<IVaultService, VaultService>();
     }
 
     private static void RegisterUiServices(IServiceCollection services)
@@ -111,6 +117,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<FileDialogService, FileDialogService2>();
         services.AddSingleton<NotificationService, MessageBoxService>();
         services.AddSingleton<WindowHostBase, WindowStateController>();
+        services.AddSingleton<VaultServiceBase, PasswordVaultService>();
         services.AddSingleton<LicenseViewModel>();
     }
 
