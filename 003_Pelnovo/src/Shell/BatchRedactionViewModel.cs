@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using a;
+using App.Invoices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnovo.Application.Contracts;
@@ -69,7 +69,7 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
         LicenseViewModel license,
         FileDialogService dialogs,
         NotificationService notifier,
-        FeatureGate featureGate,
+        IPdfService featureGate,
         IRecentFilesStore recentFiles)
         : base(navigate, license, dialogs, notifier, featureGate, recentFiles)
     {
@@ -80,7 +80,7 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
         UpdateEstimate();
     }
 
-    protected override ToolFeature Feature => ToolFeature.BatchRedaction;
+    protected override FeatureCode Feature => FeatureCode.BatchRedaction;
 
     /// <summary>可选脱敏字段，默认勾选前三项。</summary>
     public IReadOnlyList<BatchFieldOption> FieldOptions { get; }
@@ -128,7 +128,7 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
             // Any enumeration failure, such as a missing folder or denied access, resets the count
             // so no stale estimate remains.
             PendingCount = 0;
-            Notifier.Error(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
 
         UpdateEstimate();
@@ -187,7 +187,7 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
         // A run with no field rules and no keywords would redact nothing, so it is refused.
         if (fieldRules.Count == 0 && keywords.Count == 0)
         {
-            Notifier.Warning(Localization.Localize("Batch.NoKeyword"), Localization.Localize("Err.Title"));
+            Notifier.ShowWarning(Localization.Localize("Batch.NoKeyword"), Localization.Localize("Err.Title"));
             return;
         }
 
@@ -204,7 +204,7 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
         var progress = new Progress<int>(OnProgress);
         try
         {
-            var result = await Pdf.RedactInputBatchAsync(new BatchRedactionRequest
+            var result = await Pdf.BatchRedactAsync(new BatchRedactionRequest
             {
                 InputDirectory = InputDirectory,
                 OutputDirectory = OutputDirectory,
@@ -216,7 +216,7 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
 
             if (!result.Success)
             {
-                Notifier.Error(result.Message, Localization.Localize("Err.Title"));
+                Notifier.ShowError(result.Message, Localization.Localize("Err.Title"));
                 return;
             }
 
@@ -239,11 +239,11 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
             HasResult = true;
             if (result.TotalHitCount == 0)
             {
-                Notifier.Warning(Localization.Localize("Batch.ZeroHit"), Localization.Localize("Err.Title"));
+                Notifier.ShowWarning(Localization.Localize("Batch.ZeroHit"), Localization.Localize("Err.Title"));
             }
             else
             {
-                Notifier.Success(ResultText, Localization.Localize("Common.Success"));
+                Notifier.ShowInfo(ResultText, Localization.Localize("Common.Success"));
             }
 
             // Recorded only after a successful run; an unsuccessful result returns before this
@@ -252,7 +252,7 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
         }
         catch (Exception ex)
         {
-            Notifier.Error(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
         finally
         {

@@ -2,24 +2,25 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Text;
 using A;
-using a;
+using App.Invoices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnovo.Domain.Enums;
 using Pelnovo.Models;
 using Pelnovo.ViewModels;
+using Reporting.Models;
 using YoYo.Toolkit.Interfaces.Navigations;
 
 namespace Shell;
 
 public sealed partial class DiffViewModel : FeatureLockViewModel
 {
-    protected override ToolFeature Feature => ToolFeature.CompareDocuments;
+    protected override FeatureCode Feature => FeatureCode.DiffCompare;
     [ObservableProperty] private string _originalPath = string.Empty;
     [ObservableProperty] private string _revisedPath = string.Empty;
     [ObservableProperty] private bool _hasResult;
     [ObservableProperty] private bool _isIdentical;
-    private DiffOutcome? current;
+    private DiffReport? current;
     private readonly ObservableCollection<DiffLineModel> originalChanges = new();
     private readonly ObservableCollection<DiffLineModel> revisedChanges = new();
     [ObservableProperty] private string _addedText = string.Empty;
@@ -27,7 +28,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     [ObservableProperty] private string _modifiedText = string.Empty;
     [ObservableProperty] private string _progressText = string.Empty;
 
-    public DiffViewModel(INavigate router, LicenseViewModel license, FileDialogService dialogs, NotificationService notifier, FeatureGate gate, IRecentFilesStore recentFiles) : base(router, license, dialogs, notifier, gate, recentFiles)
+    public DiffViewModel(INavigate router, LicenseViewModel license, FileDialogService dialogs, NotificationService notifier, IPdfService gate, IRecentFilesStore recentFiles) : base(router, license, dialogs, notifier, gate, recentFiles)
     {
         RefreshLocalizedText();
     }
@@ -43,7 +44,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     [RelayCommand]
     private void PickOriginal()
     {
-        var file = Dialogs.PickFile(Localization.Localize("Diff.Original"));
+        var file = Dialogs.PickDocumentFile(Localization.Localize("Diff.Original"));
         // A cancelled dialog returns null and keeps the earlier choice.
         if (file is not null) { OriginalPath = file; }
     }
@@ -51,7 +52,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     [RelayCommand]
     private void PickRevised()
     {
-        var file = Dialogs.PickFile(Localization.Localize("Diff.Modified"));
+        var file = Dialogs.PickDocumentFile(Localization.Localize("Diff.Modified"));
         if (file is not null) { RevisedPath = file; }
     }
 
@@ -66,16 +67,16 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
         HasResult = false;
         try
         {
-            var response = await Pdf.DiffAsync(new() { OriginalPath = OriginalPath, RevisedPath = RevisedPath });
+            var response = await Pdf.CompareAsync(new() { OriginalPath = OriginalPath, RevisedPath = RevisedPath });
             // A failed response leaves HasResult false, so the panels stay hidden until a later
             // comparison succeeds.
-            if (!response.Success || response.Outcome is null) { Notifier.Fail(response.Message, Localization.Localize("Err.Title")); return; }
+            if (!response.Success || response.Outcome is null) { Notifier.ShowError(response.Message, Localization.Localize("Err.Title")); return; }
 
             Render(response.Outcome);
-            Notifier.Ok(Localization.LocalizeFormat("Diff.Done", new object[] { response.Outcome.AddedCount, response.Outcome.RemovedCount, response.Outcome.ModifiedCount }), Localization.Localize("Common.Success"));
+            Notifier.ShowInfo(Localization.LocalizeFormat("Diff.Done", new object[] { response.Outcome.AddedCount, response.Outcome.RemovedCount, response.Outcome.ModifiedCount }), Localization.Localize("Common.Success"));
             RecentFiles.Add(RevisedPath, "Diff.Crumb");
         }
-        catch (Exception ex) { Notifier.Fail(ex.Message, Localization.Localize("Err.Title")); }
+        catch (Exception ex) { Notifier.ShowError(ex.Message, Localization.Localize("Err.Title")); }
         finally { IsBusy = false; }
     }
 
@@ -93,9 +94,9 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
             // reuses the name, and WriteAllText replaces that file.
             var file = Path.Combine(Dialogs.DefaultOutputDirectory, $"DiffReport_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
             File.WriteAllText(file, Build(current), Encoding.UTF8);
-            Notifier.Ok(Localization.LocalizeFormat("Diff.ExportDone", new object[] { file }), Localization.Localize("Common.Success"));
+            Notifier.ShowInfo(Localization.LocalizeFormat("Diff.ExportDone", new object[] { file }), Localization.Localize("Common.Success"));
         }
-        catch (Exception ex) { Notifier.Fail(ex.Message, Localization.Localize("Err.Title")); }
+        catch (Exception ex) { Notifier.ShowError(ex.Message, Localization.Localize("Err.Title")); }
     }
 
     /// <summary>
@@ -104,7 +105,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     /// </summary>
     protected override void RefreshLocalizedText() => SyncMetrics();
 
-    private void Render(DiffOutcome outcome)
+    private void Render(DiffReport outcome)
     {
         current = outcome;
         IsIdentical = outcome.IsIdentical;
@@ -151,10 +152,10 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     /// PDF sides are measured in pages and every other kind in lines. For example, 12 pages against
     /// 340 lines.
     /// </summary>
-    private static string Describe(DiffSide snapshot)
+    private static string Describe(DocumentContent snapshot)
         => snapshot.Kind == DocumentKind.Pdf ? $"{snapshot.PageCount} {Localization.Localize("Diff.Unit.Page")}" : $"{snapshot.LineCount} {Localization.Localize("Diff.Unit.Line")}";
 
-    private string Build(DiffOutcome outcome)
+    private string Build(DiffReport outcome)
     {
         var sb = new StringBuilder();
         sb.AppendLine(Localization.Localize("Diff.Report.Title"));

@@ -15,7 +15,7 @@ public abstract partial class FeatureLockViewModel : NavigableViewModel
 
     private readonly NotificationService _notifier;
 
-    private readonly a.FeatureGate _pdf;
+    private readonly App.Invoices.IPdfService _pdf;
 
     private readonly Pelnovo.Models.IRecentFilesStore _recentFiles;
 
@@ -25,13 +25,13 @@ public abstract partial class FeatureLockViewModel : NavigableViewModel
 
     [ObservableProperty] private double _progressPercent;
 
-    protected abstract a.ToolFeature Feature { get; }
+    protected abstract Pelnovo.Domain.Enums.FeatureCode Feature { get; }
 
     protected FeatureLockViewModel(YoYo.Toolkit.Interfaces.Navigations.INavigate navigate,
                 LicenseViewModel session,
                 FileDialogService dialogs,
                 NotificationService notifier,
-                a.FeatureGate pdf,
+                App.Invoices.IPdfService pdf,
                 Pelnovo.Models.IRecentFilesStore recentFiles)
         : base(navigate)
     {
@@ -55,7 +55,7 @@ public abstract partial class FeatureLockViewModel : NavigableViewModel
 
     protected NotificationService Notifier => _notifier;
 
-    protected a.FeatureGate Pdf => _pdf;
+    protected App.Invoices.IPdfService Pdf => _pdf;
 
     protected Pelnovo.Models.IRecentFilesStore RecentFiles => _recentFiles;
 
@@ -67,7 +67,7 @@ public abstract partial class FeatureLockViewModel : NavigableViewModel
 
     public bool IsLocked => !IsUnlocked;
 
-    public string FeatureName => Localization.Localize(global::a.FeatureCatalog.b(Feature));
+    public string FeatureName => Localization.Localize(App.Invoices.FeatureCatalog.GetPointKey(Feature));
 
     public string LockBarText => Localization.LocalizeFormat("Common.LockBar.Feature", FeatureName);
 

@@ -1,9 +1,11 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using A;
-using a;
+using App.Invoices;
 using Pelnovo.Application.Contracts;
+using Pelnovo.Domain.Enums;
 using Pelnovo.Models;
 using Pelnovo.ViewModels;
 using YoYo.Toolkit.Interfaces.Navigations;
@@ -13,7 +15,7 @@ namespace Shell;
 /// <summary>发票批量命名：识别号码/金额/日期，按模板重命名。</summary>
 public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
 {
-    protected override ToolFeature Feature => ToolFeature.InvoiceBatch;
+    protected override FeatureCode Feature => FeatureCode.InvoiceDedup;
     /// <summary>
     /// Placeholder names are the tokens the rename template understands; SetTemplate replaces the
     /// whole string.
@@ -29,7 +31,7 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
 
     private InvoiceScanResult? _scan;
 
-    public InvoiceRenameViewModel(INavigate navigate, LicenseViewModel activation, FileDialogService dialogs, NotificationService notifier, FeatureGate gate, IRecentFilesStore recent)
+    public InvoiceRenameViewModel(INavigate navigate, LicenseViewModel activation, FileDialogService dialogs, NotificationService notifier, IPdfService gate, IRecentFilesStore recent)
         : base(navigate, activation, dialogs, notifier, gate, recent)
     {
         // Reassigned after the base constructor runs, in case base setup has touched Template.
@@ -82,7 +84,7 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
         try
         {
             var result = await Pdf.ScanInvoicesAsync(new InvoiceScanRequest { InputDirectory = InputDirectory, Recursive = false });
-            if (!result.Success) { Notifier.Error(result.Message, Localization.Localize("Err.Title")); return; }
+            if (!result.Success) { Notifier.ShowError(result.Message, Localization.Localize("Err.Title")); return; }
 
             // Stored only on success; a failed scan keeps the previous result, which ApplyAsync
             // would still use.
@@ -103,7 +105,7 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
         }
         catch (Exception ex)
         {
-            Notifier.Error(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
         finally
         {
@@ -132,13 +134,13 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
                 SkipUnrecognized = true,
                 PrefixDuplicates = HighlightDuplicates
             };
-            var result = await Pdf.ApplyInvoiceRenameAsync(_scan, request);
+            var result = await Pdf.RenameInvoicesAsync(_scan, request);
             if (!result.Success)
             {
-                Notifier.Error(result.Message, Localization.Localize("Err.Title"));
+                Notifier.ShowError(result.Message, Localization.Localize("Err.Title"));
                 return;
             }
-            Notifier.Success(
+            Notifier.ShowInfo(
                 Localization.LocalizeFormat("Invoice.Done", new object[] { result.OutputPaths.Count, _scan.DuplicateNumbers.Count }),
                 Localization.Localize("Common.Success"));
             // Rescans so the rows show the new file names; ScanAsync sets IsBusy to false itself
@@ -147,7 +149,7 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
         }
         catch (Exception ex)
         {
-            Notifier.Error(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
         finally
         {

@@ -1,4 +1,4 @@
-using a;
+using App.Invoices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnovo.Application.Contracts;
@@ -23,7 +23,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 	/// </summary>
 	private const string DefaultSplitNameTemplate = "{name}_第{index}部分";
 
-	private readonly FeatureGate _pdfService;
+	private readonly IPdfService _pdfService;
 	private readonly FileDialogService _filePicker;
 	private readonly NotificationService _toast;
 	private readonly IRecentFilesStore _recentStore;
@@ -57,7 +57,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 	private string _compressPath = string.Empty;
 
 	/// <summary>压缩级别。</summary>
-	[ObservableProperty] private CompressionLevel _compressLevel = CompressionLevel.Recommended;
+	[ObservableProperty] private CompressionLevel _compressLevel = CompressionLevel.Balanced;
 
 	/// <summary>免费版限制提示文本。</summary>
 	[ObservableProperty] private string _limitText = string.Empty;
@@ -65,7 +65,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 	/// <summary>当前是否处于一次性的加载/写入状态。</summary>
 	[ObservableProperty] private bool _isBusy;
 
-	public MergeViewModel(INavigate navigate, FeatureGate pdfService, FileDialogService filePicker, NotificationService toast, IRecentFilesStore recentStore, LicenseViewModel freeTierService)
+	public MergeViewModel(INavigate navigate, IPdfService pdfService, FileDialogService filePicker, NotificationService toast, IRecentFilesStore recentStore, LicenseViewModel freeTierService)
 		: base(navigate)
 	{
 		_pdfService = pdfService;
@@ -160,7 +160,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 	{
 		if (MergeFiles.Count == 0)
 		{
-			_toast.Warning(Localization.Localize("Merge.NoFile"));
+			_toast.ShowWarning(Localization.Localize("Merge.NoFile"));
 			return;
 		}
 
@@ -168,14 +168,14 @@ public sealed partial class MergeViewModel : NavigableViewModel
 		// at least two files.
 		if (MergeFiles.Count < 2)
 		{
-			_toast.Warning(Localization.Localize("Merge.NeedTwo"));
+			_toast.ShowWarning(Localization.Localize("Merge.NeedTwo"));
 			return;
 		}
 
 		// The suggested name comes from the first queued file, so "report.pdf" suggests
 		// "report_merged.pdf".
 		var suggested = Path.GetFileNameWithoutExtension(MergeFiles[0].FileName) + IntermediateMergeName + ".pdf";
-		var output = _filePicker.PickSaveLocation(Localization.Localize("Merge.MergeExport"), suggested);
+		var output = _filePicker.SavePdfFile(Localization.Localize("Merge.MergeExport"), suggested);
 		// A cancelled save dialog returns an empty path and ends the command before IsBusy is set.
 		if (string.IsNullOrWhiteSpace(output))
 		{
@@ -194,7 +194,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 
 			if (!result.Success)
 			{
-				_toast.Error(result.Message, Localization.Localize("Err.Title"));
+				_toast.ShowError(result.Message, Localization.Localize("Err.Title"));
 				return;
 			}
 
@@ -204,7 +204,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 			{
 				_recentStore.Add(file.FilePath, "Merge.Crumb");
 			}
-			_toast.Success(Localization.LocalizeFormat("Merge.Done", result.OutputPaths.Count));
+			_toast.ShowInfo(Localization.LocalizeFormat("Merge.Done", result.OutputPaths.Count));
 		}
 		finally
 		{
@@ -242,13 +242,13 @@ public sealed partial class MergeViewModel : NavigableViewModel
 	{
 		if (string.IsNullOrWhiteSpace(SplitPath))
 		{
-			_toast.Warning(Localization.Localize("Merge.NoFile"));
+			_toast.ShowWarning(Localization.Localize("Merge.NoFile"));
 			return;
 		}
 
 		if (string.IsNullOrWhiteSpace(OutputDirectory))
 		{
-			_toast.Warning(Localization.Localize("Merge.NoFile"));
+			_toast.ShowWarning(Localization.Localize("Merge.NoFile"));
 			return;
 		}
 
@@ -265,12 +265,12 @@ public sealed partial class MergeViewModel : NavigableViewModel
 
 			if (!result.Success)
 			{
-				_toast.Error(result.Message, Localization.Localize("Err.Title"));
+				_toast.ShowError(result.Message, Localization.Localize("Err.Title"));
 				return;
 			}
 
 			_recentStore.Add(SplitPath, "Merge.Crumb");
-			_toast.Success(Localization.LocalizeFormat("Merge.Done", result.OutputPaths.Count));
+			_toast.ShowInfo(Localization.LocalizeFormat("Merge.Done", result.OutputPaths.Count));
 		}
 		finally
 		{
@@ -296,13 +296,13 @@ public sealed partial class MergeViewModel : NavigableViewModel
 	{
 		if (string.IsNullOrWhiteSpace(CompressPath))
 		{
-			_toast.Warning(Localization.Localize("Merge.NoFile"));
+			_toast.ShowWarning(Localization.Localize("Merge.NoFile"));
 			return;
 		}
 
 		// For example, "scan.pdf" suggests "scan_compressed.pdf".
 		var suggested = Path.GetFileNameWithoutExtension(CompressPath) + "_compressed.pdf";
-		var output = _filePicker.PickSaveLocation(Localization.Localize("Merge.CompressOnly"), suggested);
+		var output = _filePicker.SavePdfFile(Localization.Localize("Merge.CompressOnly"), suggested);
 		if (string.IsNullOrWhiteSpace(output))
 		{
 			return;
@@ -320,12 +320,12 @@ public sealed partial class MergeViewModel : NavigableViewModel
 
 			if (!result.Success)
 			{
-				_toast.Error(result.Message, Localization.Localize("Err.Title"));
+				_toast.ShowError(result.Message, Localization.Localize("Err.Title"));
 				return;
 			}
 
 			_recentStore.Add(CompressPath, "Merge.Crumb");
-			_toast.Success(Localization.LocalizeFormat("Merge.Done", result.OutputPaths.Count));
+			_toast.ShowInfo(Localization.LocalizeFormat("Merge.Done", result.OutputPaths.Count));
 		}
 		finally
 		{
@@ -375,7 +375,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 	{
 		try
 		{
-			var info = _pdfService.GetInfo(path);
+			var info = _pdfService.GetFileInfo(path);
 			return $"{info.PageCount} {Localization.Localize("Common.Pages")} · {info.ReadableSize}";
 		}
 		catch (Exception)
@@ -398,13 +398,13 @@ public sealed partial class MergeViewModel : NavigableViewModel
 		{
 			try
 			{
-				var info = _pdfService.GetInfo(path);
+				var info = _pdfService.GetFileInfo(path);
 				// The check is strictly greater than, so a file with exactly the page limit
 				// passes. Only the first oversized file warns; the method then returns, giving at
 				// most one toast per call.
 				if (info.PageCount > LicenseViewModel.FreeMaxPages)
 				{
-					_toast.Warning(Localization.LocalizeFormat("Err.FreeTier", LicenseViewModel.FreeMaxPages, LicenseViewModel.FreeDailyOperations));
+					_toast.ShowWarning(Localization.LocalizeFormat("Err.FreeTier", LicenseViewModel.FreeMaxPages, LicenseViewModel.FreeDailyOperations));
 					return;
 				}
 			}

@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using A;
+using App.Invoices;
 using Pelnovo.Models;
 using Pelnovo.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -14,12 +16,12 @@ public sealed partial class MetadataViewModel : NavigableViewModel
 {
     private const string CleanSuffix = "_cleaned";
 
-    private readonly FeatureGate _pdf;
+    private readonly IPdfService _pdf;
     private readonly FileDialogService _dialogs;
     private readonly NotificationService _notifier;
     private readonly IRecentFilesStore _recentFiles;
 
-    public MetadataViewModel(INavigate navigator, FeatureGate pdf, FileDialogService dialogs, NotificationService notifier, IRecentFilesStore recentFiles) : base(navigator)
+    public MetadataViewModel(INavigate navigator, IPdfService pdf, FileDialogService dialogs, NotificationService notifier, IRecentFilesStore recentFiles) : base(navigator)
     {
         _pdf = pdf;
         _dialogs = dialogs;
@@ -74,7 +76,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
     [RelayCommand]
     private void PickFile()
     {
-        var path = _dialogs.PickPdf(Localization.Localize("Meta.Crumb"));
+        var path = _dialogs.PickPdfFile(Localization.Localize("Meta.Crumb"));
         if (string.IsNullOrWhiteSpace(path)) return;
         SelectedPath = path;
         // Results are reset before the scan so a failed read of the new file leaves no rows from
@@ -87,7 +89,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
     [RelayCommand]
     private void Scan()
     {
-        if (!HasFile) { _notifier.NotifyWarning(Localization.Localize("Meta.NoFile"), null); return; }
+        if (!HasFile) { _notifier.ShowWarning(Localization.Localize("Meta.NoFile"), null); return; }
         var meta = ScanMetadata(SelectedPath!);
         // On an unreadable file the notification has already been shown by ScanMetadata, and the
         // existing rows and HasReport are left as they were.
@@ -102,10 +104,10 @@ public sealed partial class MetadataViewModel : NavigableViewModel
     [RelayCommand]
     private async Task CleanAsync()
     {
-        if (!HasFile) { _notifier.NotifyWarning(Localization.Localize("Meta.NoFile"), null); return; }
+        if (!HasFile) { _notifier.ShowWarning(Localization.Localize("Meta.NoFile"), null); return; }
         // The suggested name is the input's base name plus CleanSuffix, e.g. "report.pdf" becomes
         // "report_cleaned.pdf" in the save dialog.
-        var output = _dialogs.SavePdf(Localization.Localize("Meta.CleanAll"), Path.GetFileNameWithoutExtension(SelectedPath!) + CleanSuffix + ".pdf");
+        var output = _dialogs.SavePdfFile(Localization.Localize("Meta.CleanAll"), Path.GetFileNameWithoutExtension(SelectedPath!) + CleanSuffix + ".pdf");
         if (string.IsNullOrWhiteSpace(output)) return;
 
         IsBusy = true;
@@ -113,7 +115,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
         {
             var request = new MetadataCleanRequest { InputPath = SelectedPath!, OutputPath = output };
             var result = await _pdf.CleanMetadataAsync(request);
-            if (!result.Success) { _notifier.NotifyError(result.Message, Localization.Localize("Err.Title")); return; }
+            if (!result.Success) { _notifier.ShowError(result.Message, Localization.Localize("Err.Title")); return; }
 
             // Verify the saved file actually dropped the metadata, then switch the card to the clean verification.
             var verified = ScanMetadata(output);
@@ -127,7 +129,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
 
             // The recent-files entry records the input path, not the cleaned output.
             _recentFiles.Add(SelectedPath!, "Meta.Crumb");
-            _notifier.Notify(Localization.LocalizeFormat("Meta.Done", new object[] { Path.GetFileName(output) }), null);
+            _notifier.ShowInfo(Localization.LocalizeFormat("Meta.Done", new object[] { Path.GetFileName(output) }), null);
         }
         finally { IsBusy = false; }
     }
@@ -148,8 +150,8 @@ public sealed partial class MetadataViewModel : NavigableViewModel
     /// rather than an uncaught exception.</summary>
     private PdfMetadata? ScanMetadata(string path)
     {
-        try { return _pdf.ReadMetadata(path); }
-        catch (Exception) { _notifier.NotifyError(Localization.Localize("Err.PdfCorrupted"), Localization.Localize("Err.Title")); return null; }
+        try { return _pdf.OpenPdf(path); }
+        catch (Exception) { _notifier.ShowError(Localization.Localize("Err.PdfCorrupted"), Localization.Localize("Err.Title")); return null; }
     }
 
     private static void FillRows(ObservableCollection<MetadataReportRow> rows, PdfMetadata meta)

@@ -3,8 +3,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using a;
+using App.Invoices;
 using Pelnovo.Application.Contracts;
+using Pelnovo.Domain.Enums;
 using Pelnovo.Models;
 using Pelnovo.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -23,7 +24,7 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
         LicenseViewModel viewModel,
         FileDialogService dialogs,
         NotificationService notifier,
-        FeatureGate session,
+        IPdfService session,
         IRecentFilesStore recentFiles)
         : base(navigation, viewModel, dialogs, notifier, session, recentFiles)
     {
@@ -38,7 +39,7 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
         PropertyChanged += OnSelfPropertyChanged;
     }
 
-    protected override ToolFeature Feature => ToolFeature.Ocr;
+    protected override FeatureCode Feature => FeatureCode.LocalOcr;
 
     /// <summary>Whether the OCR model is available.</summary>
     public bool IsModelAvailable => Pdf.IsOcrAvailable;
@@ -61,11 +62,11 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
 
     public bool IsTextFormat
     {
-        get => OutputFormat == OcrOutputFormat.Text;
+        get => OutputFormat == OcrOutputFormat.PlainText;
         set
         {
             if (value)
-                OutputFormat = OcrOutputFormat.Text;
+                OutputFormat = OcrOutputFormat.PlainText;
         }
     }
 
@@ -100,7 +101,7 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
     [RelayCommand]
     private void PickFile()
     {
-        var path = Dialogs.PickPdf(Localization.Localize("Ocr.Crumb"));
+        var path = Dialogs.PickPdfOrImageFile(Localization.Localize("Ocr.Crumb"));
         if (path is not null)
             InputPath = path;
     }
@@ -121,11 +122,11 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
 
         // Text output skips the PDF save dialog and never exports a text layer, whatever the
         // checkbox holds.
-        var textSidecar = OutputFormat == OcrOutputFormat.Text;
+        var textSidecar = OutputFormat == OcrOutputFormat.PlainText;
         var defaultName = Path.GetFileNameWithoutExtension(InputPath) + "_ocr";
         var outputPath = textSidecar
-            ? Dialogs.SaveDocument(Localization.Localize("Ocr.Start"), defaultName)
-            : Dialogs.SavePdf(Localization.Localize("Ocr.Start"), defaultName);
+            ? Dialogs.SaveTextFile(Localization.Localize("Ocr.Start"), defaultName)
+            : Dialogs.SavePdfFile(Localization.Localize("Ocr.Start"), defaultName);
         // A cancelled save dialog ends the run before the busy state is set.
         if (outputPath is null)
             return;
@@ -159,7 +160,7 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
                 ? Localization.LocalizeFormat("Ocr.DoneText", new object[] { OutputPath })
                 : Localization.LocalizeFormat("Ocr.Done", new object[] { Pdf.GetFileSize(OutputPath), OutputPath });
             HasResult = true;
-            Notifier.ShowSuccess(ResultText, Localization.Localize("Common.Success"));
+            Notifier.ShowInfo(ResultText, Localization.Localize("Common.Success"));
             RecentFiles.Add(OutputPath, "Ocr.Crumb");
         }
         catch (Exception ex)

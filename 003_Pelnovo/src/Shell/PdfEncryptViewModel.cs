@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
-using a;
+using App.Invoices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnovo.Application.Contracts;
@@ -16,11 +16,11 @@ namespace Shell;
 /// </summary>
 public sealed partial class PdfEncryptViewModel : NavigableViewModel
 {
-    private readonly FeatureGate _pdfOps;
+    private readonly IPdfService _pdfOps;
     private readonly FileDialogService _fileDialogs;
     private readonly NotificationService _dialogs;
     private readonly IRecentFilesStore _recents;
-    private readonly VaultService _vault;
+    private readonly IVaultService _vault;
     private readonly VaultServiceBase _vaultSetup;
 
     /// <summary>输出文件夹还没定下来时为 false：它只在选了文件或手动选过之后才有值。</summary>
@@ -28,11 +28,11 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
 
     public PdfEncryptViewModel(
         INavigate navigate,
-        FeatureGate pdfOps,
+        IPdfService pdfOps,
         FileDialogService fileDialogs,
         NotificationService dialogs,
         IRecentFilesStore recents,
-        VaultService vault,
+        IVaultService vault,
         VaultServiceBase vaultSetup) : base(navigate)
     {
         _pdfOps = pdfOps;
@@ -170,7 +170,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     [RelayCommand]
     private void PickFiles()
     {
-        IReadOnlyList<string> picked = _fileDialogs.PickFiles(Localization.Localize("Encrypt.Crumb"));
+        IReadOnlyList<string> picked = _fileDialogs.PickPdfFiles(Localization.Localize("Encrypt.Crumb"));
         if (picked.Count == 0)
         {
             return;
@@ -211,7 +211,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     [RelayCommand]
     private void ChangeOutputFolder()
     {
-        string? folder = _fileDialogs.PickSaveFolder(Localization.Localize("Encrypt.PickFolder"));
+        string? folder = _fileDialogs.PickFolder(Localization.Localize("Encrypt.PickFolder"));
         // An empty or cancelled choice keeps the current folder.
         if (!string.IsNullOrWhiteSpace(folder))
         {
@@ -228,34 +228,34 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     {
         if (!HasFiles)
         {
-            _dialogs.Inform(Localization.Localize("Encrypt.NoFile"));
+            _dialogs.ShowInfo(Localization.Localize("Encrypt.NoFile"));
             return;
         }
 
         // 空口令不算加了密的 PDF，直接拦下。
         if (string.IsNullOrEmpty(UserPassword))
         {
-            _dialogs.Inform(Localization.Localize("Encrypt.EmptyPassword"));
+            _dialogs.ShowInfo(Localization.Localize("Encrypt.EmptyPassword"));
             return;
         }
 
         // The comparison is ordinal, so the two entries must match exactly, including case.
         if (!string.Equals(UserPassword, ConfirmPassword, StringComparison.Ordinal))
         {
-            _dialogs.Inform(Localization.Localize("Encrypt.PasswordMismatch"));
+            _dialogs.ShowInfo(Localization.Localize("Encrypt.PasswordMismatch"));
             return;
         }
 
         // An owner password is required only when at least one restriction is checked.
         if (HasPermissionLimits && string.IsNullOrEmpty(OwnerPassword))
         {
-            _dialogs.Inform(Localization.Localize("Encrypt.OwnerRequired"));
+            _dialogs.ShowInfo(Localization.Localize("Encrypt.OwnerRequired"));
             return;
         }
 
         if (!HasOutputDirectory)
         {
-            _dialogs.Inform(Localization.Localize("Encrypt.NeedFolder"));
+            _dialogs.ShowInfo(Localization.Localize("Encrypt.NeedFolder"));
             return;
         }
 
@@ -263,7 +263,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         if (!Directory.Exists(OutputDirectory))
         {
             // 手敲进来的路径：不检查就把一堆 IO 异常直接亮出来（需求 8.2.1）。
-            _dialogs.Warn(Localization.Localize("Encrypt.FolderGone"), Localization.Localize("Err.Title"));
+            _dialogs.ShowWarning(Localization.Localize("Encrypt.FolderGone"), Localization.Localize("Err.Title"));
             return;
         }
 
@@ -303,7 +303,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
                 string outputPath = UniqueOutputPath(item.Path);
 
                 // 一次只处理一个文件——批量加密是顺序执行的，不并发（需求 4.1.4）。
-                PdfOperationResult result = await _pdfOps.EncryptWithPasswordAsync(new PdfSecurityRequest
+                PdfOperationResult result = await _pdfOps.ProtectPdfAsync(new PdfSecurityRequest
                 {
                     InputPath = item.Path,
                     OutputPath = outputPath,
@@ -357,12 +357,12 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
             // count.
             if (sealed_ == 1 && singleOutputName is not null)
             {
-                _dialogs.Confirm(
+                _dialogs.ShowInfo(
                     Localization.LocalizeFormat(toVault ? "Encrypt.DoneSaved" : "Encrypt.Done", singleOutputName));
             }
             else
             {
-                _dialogs.Confirm(
+                _dialogs.ShowInfo(
                     Localization.LocalizeFormat(toVault ? "Encrypt.BatchDoneSaved" : "Encrypt.BatchDone", sealed_));
             }
 
@@ -398,7 +398,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
             text.Append('\n').Append(Localization.LocalizeFormat("Encrypt.BatchVaultFailed", vaultMissed));
         }
 
-        _dialogs.Warn(text.ToString(), Localization.Localize("Err.Title"));
+        _dialogs.ShowWarning(text.ToString(), Localization.Localize("Err.Title"));
     }
 
     /// <summary>把这份加密后的 PDF 登记进密码保险箱（需求 3.2.1）。成功或失败都别打断主流程。</summary>
@@ -423,7 +423,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     /// <summary>要把口令写进保险箱之前才问：解锁住就不用再输（需求 3.2.10）。没解锁就打开保险箱面板；取消就这次不存、把加密先做了（需求 3.2.1「可选」）。</summary>
     private bool UnlockVaultWithPrompt()
     {
-        if (_vault.Read().IsUnlocked)
+        if (_vault.GetStatus().IsUnlocked)
         {
             return true;
         }
@@ -439,15 +439,15 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         RefreshVaultDisplay();
         // OpenVault returning true is not treated as proof of an unlock. Only the current vault
         // state decides.
-        return _vault.Read().IsUnlocked;
+        return _vault.GetStatus().IsUnlocked;
     }
 
     private void RefreshVaultDisplay()
     {
-        VaultStatus status = _vault.Read();
+        VaultStatus status = _vault.GetStatus();
         // Locked and Unlocked both count as having a vault. Any other state falls through to the
         // not-created text.
-        HasVault = status.State is not VaultState.Absent;
+        HasVault = status.State is not VaultState.NotCreated;
         VaultStateText = status.State switch
         {
             VaultState.Locked => Localization.Localize("Encrypt.Vault.Locked"),
@@ -509,7 +509,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     {
         try
         {
-            PdfFileInfo info = _pdfOps.Open(path);
+            PdfFileInfo info = _pdfOps.GetFileInfo(path);
             detail = $"{info.PageCount} {Localization.Localize("Common.Pages")} · {info.ReadableSize}";
             return info.PageCount;
         }

@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using A;
+using App.Invoices;
 using Pelnovo.Models;
 using Pelnovo.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -24,13 +26,13 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
     /// </summary>
     private IReadOnlyList<ArchiveCheck> _lastChecks = Array.Empty<ArchiveCheck>();
 
-    public ArchiveViewModel(INavigate navigator, LicenseViewModel license, FileDialogService dialogs, NotificationService notifier, FeatureGate pdf, IRecentFilesStore recentFiles) : base(navigator, license, dialogs, notifier, pdf, recentFiles)
+    public ArchiveViewModel(INavigate navigator, LicenseViewModel license, FileDialogService dialogs, NotificationService notifier, IPdfService pdf, IRecentFilesStore recentFiles) : base(navigator, license, dialogs, notifier, pdf, recentFiles)
     {
-        _levels = new FixedReadOnlyList<ArchiveLevelOption>(new[]
+        _levels = new ReadOnlyCollection<ArchiveLevelOption>(new[]
         {
-            new ArchiveLevelOption(PdfAConformance.A1b, OnLevelToggled),
-            new ArchiveLevelOption(PdfAConformance.A2b, OnLevelToggled),
-            new ArchiveLevelOption(PdfAConformance.A3b, OnLevelToggled),
+            new ArchiveLevelOption(PdfAConformance.PdfA1b, OnLevelToggled),
+            new ArchiveLevelOption(PdfAConformance.PdfA2b, OnLevelToggled),
+            new ArchiveLevelOption(PdfAConformance.PdfA3b, OnLevelToggled),
         });
         // Labels are filled before the default selection so the first render already shows
         // localized text.
@@ -40,7 +42,7 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
         Levels[0].IsSelected = true;          // default level: PDF/A-1b
     }
 
-    protected override ToolFeature Feature => ToolFeature.Archive;
+    protected override FeatureCode Feature => FeatureCode.PdfArchive;
 
     /// <summary>The three selectable PDF/A conformance levels (A-1b / A-2b / A-3b), single-select.</summary>
     public IReadOnlyList<ArchiveLevelOption> Levels => _levels;
@@ -78,7 +80,7 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
     [RelayCommand]
     private void PickFile()
     {
-        var path = Dialogs.PickPdf(Localization.Localize("Archive.Crumb"));
+        var path = Dialogs.PickPdfFile(Localization.Localize("Archive.Crumb"));
         // Unlike the metadata screen, an empty string passed back here is stored as the path;
         // HasFile then stays false.
         if (path is not null) InputPath = path;
@@ -94,7 +96,7 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
 
         // The suggested name has no ".pdf" extension here, e.g. "report.pdf" becomes
         // "report_archived".
-        var outputPath = Dialogs.SavePdf(Localization.Localize("Archive.Export"), Path.GetFileNameWithoutExtension(InputPath) + "_archived");
+        var outputPath = Dialogs.SavePdfFile(Localization.Localize("Archive.Export"), Path.GetFileNameWithoutExtension(InputPath) + "_archived");
         if (outputPath is null) return;
 
         IsBusy = true;
@@ -113,7 +115,7 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
             // output path come only from the outcome.
             if (!result.Success || result.Outcome is null)
             {
-                Notifier.NotifyError(result.Message, Localization.Localize("Err.Title"));
+                Notifier.ShowError(result.Message, Localization.Localize("Err.Title"));
                 return;
             }
 
@@ -124,13 +126,13 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
             SummaryText = Localization.Localize(o.AllPassed ? "Archive.AllPassed" : "Archive.NotAllPassed");
             HasResult = true;
 
-            Notifier.Notify(Localization.LocalizeFormat("Archive.Done", new object[] { o.OutputPath }), Localization.Localize("Common.Success"));
+            Notifier.ShowInfo(Localization.LocalizeFormat("Archive.Done", new object[] { o.OutputPath }), Localization.Localize("Common.Success"));
             // Here the recent-files entry is the converted output, not the input.
             RecentFiles.Add(o.OutputPath, "Archive.Crumb");
         }
         catch (Exception ex)
         {
-            Notifier.NotifyError(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
         finally
         {

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using A;
-using a;
+using App.Invoices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnovo.Application.Contracts;
@@ -57,7 +57,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
     private string _outputPath = string.Empty;
 
     /// <inheritdoc />
-    protected override ToolFeature Feature => ToolFeature.Redaction;
+    protected override FeatureCode Feature => FeatureCode.TrueRedaction;
 
     /// <summary>初始化 ViewModel。</summary>
     public RedactionViewModel(
@@ -65,7 +65,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         LicenseViewModel license,
         FileDialogService dialogs,
         NotificationService notifier,
-        FeatureGate featureGate,
+        IPdfService featureGate,
         IRecentFilesStore recentFiles)
         : base(navigate, license, dialogs, notifier, featureGate, recentFiles)
     {
@@ -103,7 +103,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
     [RelayCommand]
     private async Task PickFileAsync()
     {
-        var selectedFile = Dialogs.PickPdf(Localization.Localize("Redact.Crumb"));
+        var selectedFile = Dialogs.PickPdfFile(Localization.Localize("Redact.Crumb"));
         if (selectedFile is null)
         {
             return;
@@ -132,7 +132,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         // rejected.
         if (!string.Equals(Path.GetExtension(InputPath), ".pdf", StringComparison.OrdinalIgnoreCase))
         {
-            Notifier.NotifyWarning(Localization.Localize("Redact.ImageExportUnsupported"), Localization.Localize("Err.Title"));
+            Notifier.ShowWarning(Localization.Localize("Redact.ImageExportUnsupported"), Localization.Localize("Err.Title"));
             return;
         }
 
@@ -140,7 +140,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         // already keeps CanExport false, and this check also covers a direct call to the command.
         if (_documentTextSource == DocumentTextSource.Ocr)
         {
-            Notifier.NotifyWarning(Localization.Localize("Redact.OcrExportUnsupported"), Localization.Localize("Err.Title"));
+            Notifier.ShowWarning(Localization.Localize("Redact.OcrExportUnsupported"), Localization.Localize("Err.Title"));
             return;
         }
 
@@ -150,13 +150,13 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         // enough.
         if (rules.Count == 0 && keywords.Count == 0)
         {
-            Notifier.NotifyWarning(Localization.Localize("Redact.NoKeyword"), Localization.Localize("Err.Title"));
+            Notifier.ShowWarning(Localization.Localize("Redact.NoKeyword"), Localization.Localize("Err.Title"));
             return;
         }
 
         // For example, "a.pdf" gives the suggested name "a_redacted".
         var suggestedFileName = $"{Path.GetFileNameWithoutExtension(InputPath)}_redacted";
-        var savePath = Dialogs.PickPdfSaveLocation(Localization.Localize("Redact.Export"), suggestedFileName);
+        var savePath = Dialogs.SavePdfFile(Localization.Localize("Redact.Export"), suggestedFileName);
         if (savePath is null)
         {
             return;
@@ -181,7 +181,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
             // used.
             if (!result.Success || result.Outcome is null)
             {
-                Notifier.NotifyError(result.Message, Localization.Localize("Err.Title"));
+                Notifier.ShowError(result.Message, Localization.Localize("Err.Title"));
                 return;
             }
 
@@ -193,11 +193,11 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
 
             if (outcome.HitCount == 0)
             {
-                Notifier.NotifyWarning(Localization.Localize("Batch.ZeroHit"), Localization.Localize("Err.Title"));
+                Notifier.ShowWarning(Localization.Localize("Batch.ZeroHit"), Localization.Localize("Err.Title"));
             }
             else
             {
-                Notifier.Notify(Localization.LocalizeFormat("Redact.Done",
+                Notifier.ShowInfo(Localization.LocalizeFormat("Redact.Done",
                     outcome.OutputPath, outcome.PageCount, outcome.HitCount), Localization.Localize("Common.Success"));
             }
 
@@ -206,7 +206,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         }
         catch (Exception ex)
         {
-            Notifier.NotifyError(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
         finally
         {
@@ -226,7 +226,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
 
         try
         {
-            var metadata = Pdf.ReadMetadata(InputPath);
+            var metadata = Pdf.OpenPdf(InputPath);
             var lines = new List<string>
             {
                 $"{Localization.Localize("Meta.Author")}: {Display(metadata.Author)}",
@@ -234,11 +234,11 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
                 $"{Localization.Localize("Meta.Time")}: {Display(metadata.CreationDate)} / {Display(metadata.ModificationDate)}",
                 $"{Localization.Localize("Meta.Embedded")}: {metadata.EmbeddedObjectCount}"
             };
-            Notifier.Notify(string.Join(Environment.NewLine, lines), Localization.Localize("Redact.PreviewMeta"));
+            Notifier.ShowInfo(string.Join(Environment.NewLine, lines), Localization.Localize("Redact.PreviewMeta"));
         }
         catch (Exception ex)
         {
-            Notifier.NotifyError(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
     }
 
@@ -257,7 +257,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         // allow a preview.
         if (rules.Count == 0)
         {
-            Notifier.NotifyWarning(Localization.Localize("Redact.NoKeyword"), Localization.Localize("Err.Title"));
+            Notifier.ShowWarning(Localization.Localize("Redact.NoKeyword"), Localization.Localize("Err.Title"));
             return;
         }
 
@@ -266,7 +266,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
             var values = Pdf.GetFieldValues(InputPath, rules);
             if (values.Count == 0)
             {
-                Notifier.NotifyWarning(Localization.Localize("Redact.NoValueFound"), Localization.Localize("Err.Title"));
+                Notifier.ShowWarning(Localization.Localize("Redact.NoValueFound"), Localization.Localize("Err.Title"));
                 return;
             }
 
@@ -278,11 +278,11 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
                 lines += $"{Environment.NewLine}… {values.Count} {Localization.Localize("Common.Items")}";
             }
 
-            Notifier.Notify(lines, Localization.Localize("Redact.PreviewValues"));
+            Notifier.ShowInfo(lines, Localization.Localize("Redact.PreviewValues"));
         }
         catch (Exception ex)
         {
-            Notifier.NotifyError(ex.Message, Localization.Localize("Err.Title"));
+            Notifier.ShowError(ex.Message, Localization.Localize("Err.Title"));
         }
     }
 
@@ -315,7 +315,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
             PreviewMessage = Localization.Localize("Redact.OnlyPdf");
             HasPreviewMessage = true;
             RefreshPreviewSourceText();
-            Notifier.NotifyWarning(PreviewMessage, Localization.Localize("Err.Title"));
+            Notifier.ShowWarning(PreviewMessage, Localization.Localize("Err.Title"));
             return;
         }
 
@@ -341,7 +341,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
                 RefreshPreviewSourceText();
                 if (HasPreviewMessage)
                 {
-                    Notifier.NotifyWarning(recognition.Message, Localization.Localize("Err.Title"));
+                    Notifier.ShowWarning(recognition.Message, Localization.Localize("Err.Title"));
                 }
                 return;
             }
@@ -403,28 +403,28 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         {
             InvoicePreviewRow.Create(
                 "Home.Invoice.Number",
-                invoice.InvoiceNumber ?? Value(SensitiveFieldRule.InvoiceNo),
-                SensitiveFieldRule.InvoiceNo),
+                invoice.InvoiceNumber ?? Value(SensitiveFieldRule.InvoiceNumber),
+                SensitiveFieldRule.InvoiceNumber),
             InvoicePreviewRow.Create("Home.Invoice.Seller", invoice.Seller),
             InvoicePreviewRow.Create(
                 "Home.Invoice.Amount",
-                invoice.Amount is null ? Value(SensitiveFieldRule.Amount) : $"¥{invoice.Amount.Value:#,##0.00}",
-                SensitiveFieldRule.Amount),
+                invoice.Amount is null ? Value(SensitiveFieldRule.MonetaryAmount) : $"¥{invoice.Amount.Value:#,##0.00}",
+                SensitiveFieldRule.MonetaryAmount),
             InvoicePreviewRow.Create(
                 "Home.Invoice.Date",
                 invoice.IssueDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.CurrentCulture)),
             InvoicePreviewRow.Create(
                 "Home.Invoice.TaxNo",
-                Value(SensitiveFieldRule.TaxNo),
-                SensitiveFieldRule.TaxNo),
+                Value(SensitiveFieldRule.TaxIdentifier),
+                SensitiveFieldRule.TaxIdentifier),
             InvoicePreviewRow.Create(
                 "Home.Invoice.Bank",
-                Value(SensitiveFieldRule.BankAccount),
-                SensitiveFieldRule.BankAccount),
+                Value(SensitiveFieldRule.BankAccountNumber),
+                SensitiveFieldRule.BankAccountNumber),
             InvoicePreviewRow.Create(
                 "Home.Invoice.Phone",
-                Value(SensitiveFieldRule.Phone),
-                SensitiveFieldRule.Phone),
+                Value(SensitiveFieldRule.ContactPhone),
+                SensitiveFieldRule.ContactPhone),
         };
 
         var isImagePdf = recognition.Source == DocumentTextSource.Ocr;

@@ -27,16 +27,16 @@ public sealed partial class BatchFieldOption : ObservableObject
     private bool _isSelected;
 
     /// <summary>
-    /// Invoice number, tax number and amount start selected; the tax label maps to the CreditNo
+    /// Invoice number, tax number and amount start selected; the tax label maps to the TaxIdentifier
     /// rule. The other three start cleared.
     /// </summary>
     public static List<BatchFieldOption> CreateDefaults() =>
     [
-        new BatchFieldOption { LabelKey = "Batch.Field.InvoiceNo", Rule = SensitiveFieldRule.InvoiceNo, IsSelected = true },
-        new BatchFieldOption { LabelKey = "Batch.Field.TaxNo", Rule = SensitiveFieldRule.CreditNo, IsSelected = true },
-        new BatchFieldOption { LabelKey = "Batch.Field.Amount", Rule = SensitiveFieldRule.Amount, IsSelected = true },
-        new BatchFieldOption { LabelKey = "Batch.Field.Bank", Rule = SensitiveFieldRule.Bank },
-        new BatchFieldOption { LabelKey = "Batch.Field.Phone", Rule = SensitiveFieldRule.Phone },
-        new BatchFieldOption { LabelKey = "Batch.Field.Address", Rule = SensitiveFieldRule.Address }
+        new BatchFieldOption { LabelKey = "Batch.Field.InvoiceNo", Rule = SensitiveFieldRule.InvoiceNumber, IsSelected = true },
+        new BatchFieldOption { LabelKey = "Batch.Field.TaxNo", Rule = SensitiveFieldRule.TaxIdentifier, IsSelected = true },
+        new BatchFieldOption { LabelKey = "Batch.Field.Amount", Rule = SensitiveFieldRule.MonetaryAmount, IsSelected = true },
+        new BatchFieldOption { LabelKey = "Batch.Field.Bank", Rule = SensitiveFieldRule.BankAccountNumber },
+        new BatchFieldOption { LabelKey = "Batch.Field.Phone", Rule = SensitiveFieldRule.ContactPhone },
+        new BatchFieldOption { LabelKey = "Batch.Field.Address", Rule = SensitiveFieldRule.MailingAddress }
     ];
 }

@@ -52,7 +52,7 @@ public sealed partial class InvoicePreviewRow : ObservableObject
     public double RedactWidth => Math.Clamp((RawValue?.Length ?? 4) * 7.2, 44, 150);
 
     /// <summary>用本地化标签和原始值创建一行；没有值时显示“未识别”。</summary>
-    public static InvoicePreviewRow Create(string labelKey, string value, SensitiveFieldRule? rule)
+    public static InvoicePreviewRow Create(string labelKey, string? value, SensitiveFieldRule? rule = null)
     {
         // Blank input becomes null rather than an empty string, which keeps HasValue false and
         // lets Value fall back to the "unrecognized" text.
