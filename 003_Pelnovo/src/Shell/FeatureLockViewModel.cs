@@ -84,7 +84,7 @@ public abstract partial class FeatureLockViewModel : NavigableViewModel
 
     /// <summary>
     /// Returns true when the feature is granted; otherwise asks the user and opens Activation only
-    /// if Notifier.C returns true, then returns false either way.
+    /// if Notifier.AskQuestion returns true, then returns false either way.
     /// </summary>
     protected bool RequireUnlock()
     {
@@ -93,7 +93,7 @@ public abstract partial class FeatureLockViewModel : NavigableViewModel
             return true;
         }
 
-        if (Notifier.C(LockBarText, Localization.Localize("Act.UnlockTitle")))
+        if (Notifier.AskQuestion(LockBarText, Localization.Localize("Act.UnlockTitle")))
         {
             Navigate.GoTo("Activation");
         }
@@ -103,7 +103,7 @@ public abstract partial class FeatureLockViewModel : NavigableViewModel
 
     protected void ShowError(string key)
     {
-        Notifier.a(Localization.Localize(key), Localization.Localize("Err.Title"));
+        Notifier.ShowError(Localization.Localize(key), Localization.Localize("Err.Title"));
     }
 
     /// <summary>

@@ -429,7 +429,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         }
 
         // 面板没走成（取消 / 本机未配置，那框里自己会讲明白）就这次不存（需求 3.2.1「可选」）。
-        if (!_vaultSetup.OpenVault())
+        if (!_vaultSetup.ShowUnlockDialog())
         {
             RefreshVaultDisplay();
             return false;
@@ -460,7 +460,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     [RelayCommand]
     private void ManageVault()
     {
-        _vaultSetup.OpenVault();
+        _vaultSetup.ShowUnlockDialog();
         RefreshVaultDisplay();
     }
 
