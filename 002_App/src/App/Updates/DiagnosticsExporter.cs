@@ -41,7 +41,7 @@ public sealed class DiagnosticsExporter : IDiagnosticsExporter
             Environment.Is64BitProcess,
             EngineExists(),
             _engineStatus.IsAvailable,
-            _licenseStore.GetUnlockFile() is not null,
+            _licenseStore.Load() is not null,
             logFileCount,
             logLineCount,
             LastErrorTime());
