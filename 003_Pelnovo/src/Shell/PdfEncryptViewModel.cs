@@ -437,7 +437,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
 
         // 面板走完了也不一定已经解锁，再看一次实际状态。
         RefreshVaultDisplay();
-        // OpenVault returning true is not treated as proof of an unlock. Only the current vault
+        // ShowUnlockDialog returning true is not treated as proof of an unlock. Only the current vault
         // state decides.
         return _vault.GetStatus().IsUnlocked;
     }
