@@ -1,3 +1,4 @@
+using System.Globalization;
 using A;
 using App.Updates;
 using Pelnovo.Application.Contracts;
@@ -192,7 +193,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
         }, InvoiceScanResult.Fail, ct);
 
     /// <summary>
-    /// 按模板（{销售方} {发票号} {金额} {日期}）在原文件夹内重命名；重复号码加「重复_」前缀，
+    /// 按模板（{销售方} {发票号} {金额}）在原文件夹内重命名；重复号码加「重复_」前缀，
     /// 与已有文件同名时加序号。
     /// </summary>
     public Task<PdfOperationResult> RenameInvoicesAsync(InvoiceScanResult scanResult, InvoiceRenameRequest request, CancellationToken ct = default) =>
@@ -207,8 +208,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
                 var name = request.Template
                     .Replace("{销售方}", invoice.Seller ?? string.Empty)
                     .Replace("{发票号}", invoice.InvoiceNumber ?? string.Empty)
-                    .Replace("{金额}", invoice.Amount?.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty)
-                    .Replace("{日期}", invoice.IssueDate?.ToString("yyyyMMdd") ?? string.Empty);
+                    .Replace("{金额}", invoice.Amount?.ToString("0.00", CultureInfo.InvariantCulture) ?? string.Empty);
                 name = string.Concat(name.Split(Path.GetInvalidFileNameChars()));
                 if (request.PrefixDuplicates && invoice.InvoiceNumber is not null && duplicates.Contains(invoice.InvoiceNumber))
                     name = "重复_" + name;
@@ -253,12 +253,21 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
         if (pages.Any(p => p.HasText)) return (pages, DocumentTextSource.TextLayer);
         if (!ocr.IsAvailable) return (pages, DocumentTextSource.None);
 
-        var recognized = engine.b(path).Select((image, i) =>
+        var images = engine.b(path);
+        try
         {
-            var text = ocr.RecognizeText(image, ocr.AvailableLanguages);
-            return new DocumentPage { PageNumber = i + 1, Text = text, Lines = text.Split('\n') };
-        }).ToList();
-        return (recognized, DocumentTextSource.Ocr);
+            var recognized = images.Select((image, i) =>
+            {
+                var text = ocr.RecognizeText(image, ocr.AvailableLanguages);
+                return new DocumentPage { PageNumber = i + 1, Text = text, Lines = text.Split('\n') };
+            }).ToList();
+            return (recognized, DocumentTextSource.Ocr);
+        }
+        finally
+        {
+            // 页面图像在引擎新建的临时文件夹里，用完即删。
+            if (images.Count > 0) Directory.Delete(Path.GetDirectoryName(images[0])!, true);
+        }
     }
 
     private DocumentContent ReadContent(string path)
