@@ -90,8 +90,6 @@ public partial class App : System.Windows.Application
 
     private static void RegisterInfrastructure(IServiceCollection services)
     {
-        services.AddSingleton<W, PdfSharpEngine>();
-        services.AddSingleton<OcrService>();
         services.AddSingleton<ILicenseStore, LicenseStore>();
         services.AddSingleton<StoreClient>();
         services.AddSingleton<IFeedbackClient, FeedbackClient>();
@@ -107,7 +105,6 @@ public partial class App : System.Windows.Application
         services.AddSingleton<MachineCodeProvider>();
         services.AddSingleton<LicenseCodeValidator>();
         services.AddSingleton<ILicenseService, LicenseService>();
-        services.AddSingleton<IPdfService, PdfService>();
         services.AddSingleton<IVaultService, VaultService>();
     }
 
