@@ -146,12 +146,7 @@ public sealed class DiagnosticsExporter : IDiagnosticsExporter
         return version is null ? "未知" : $"{version.Major}.{version.Minor}.{version.Build}";
     }
 
-    private static bool EngineExists()
-    {
-        var path = Path.Combine(AppContext.BaseDirectory,
-            EngineRelativePath.Replace('/', Path.DirectorySeparatorChar));
-        return File.Exists(path);
-    }
+    private static bool EngineExists() => QpdfTool.Locate().IsAvailable;
 
     private static string? LastErrorTime()
     {
@@ -268,7 +263,6 @@ public sealed class DiagnosticsExporter : IDiagnosticsExporter
     private const string SummaryEntryName = "system-info.txt";
     private const string ReadmeEntryName = "README.txt";
     private const string LogEntryPrefix = "logs/";
-    private const string EngineRelativePath = "tools/qpdf/qpdf.exe";
 
     private readonly ILogger _logger;
     private readonly IEngineStatus _engineStatus;
