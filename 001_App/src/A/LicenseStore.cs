@@ -39,10 +39,7 @@ public sealed class LicenseStore : ILicenseStore
 
     public void Save(LicenseRecord record)
     {
-        var directory = Path.GetDirectoryName(_path);
-        if (!string.IsNullOrEmpty(directory))
-            Directory.CreateDirectory(directory);
-
+        App.Updates.PdfFileHelper.EnsureDirectory(_path);
         File.WriteAllText(_path, JsonSerializer.Serialize(record, SerializerOptions));
     }
 
