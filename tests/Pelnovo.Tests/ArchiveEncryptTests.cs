@@ -52,17 +52,27 @@ public class ArchiveEncryptTests : IDisposable
         Assert.False(catalog.Elements.ContainsKey("/OpenAction") || catalog.Elements.ContainsKey("/AA")
             || saved.Pages[0].Elements.ContainsKey("/AA") || catalog.Elements.GetDictionary("/Names")!.Elements.ContainsKey("/JavaScript"));
         Assert.Equal("Pelnovo PDF/A Export", saved.Info.Producer.TrimEnd());
-        Assert.All(report.Checks.Where(c => c.NameKey != "Archive.Check.Xmp"), c => Assert.True(c.Passed, c.Detail));
+        Assert.All(report.Checks, c => Assert.True(c.Passed, c.Detail));
+        Assert.True(report.AllPassed);
         Assert.Equal("未检测到 JavaScript 或自动执行动作。", report.Checks[4].Detail);
         Assert.StartsWith("页面资源里没有字体对象", report.Checks[2].Detail);
 
-        // PDFsharp 6.2.4 replaces the catalog's XMP with its own packet on save, so the archiver's
-        // pdfaid packet is not in the file and the XMP check says so.
-        var xmp = Encoding.UTF8.GetString(((PdfDictionary)catalog.Elements.GetObject("/Metadata")!).Stream.UnfilteredValue);
-        Assert.DoesNotContain("pdfaid", xmp);
-        Assert.False(report.AllPassed);
-        Assert.Equal("XMP 中未找到期望的 pdfaid:part=2 / conformance=B。", report.Checks[1].Detail);
+        // The catalog's /Metadata holds the archiver's pdfaid packet, not PDFsharp's, at every level.
+        Assert.Contains("<pdfaid:part>2</pdfaid:part>", Xmp(saved));
+        Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", Xmp(saved));
+        Assert.Equal("XMP 已声明 pdfaid:part=2、conformance=B。", report.Checks[1].Detail);
+        foreach (var (level, part) in new[] { (PdfAConformance.PdfA1b, 1), (PdfAConformance.PdfA3b, 3) })
+        {
+            PdfAArchiver.CreateArchive(input, output, level);
+            using var other = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+            Assert.Contains($"<pdfaid:part>{part}</pdfaid:part>\n      <pdfaid:conformance>B</pdfaid:conformance>", Xmp(other));
+        }
+        // qpdf exits 2 on errors (3 is only its warning about PDFsharp's page content stream).
+        Assert.NotEqual(2, QpdfTool.Locate().Run(["--check", output], out _, out _));
     }
+
+    private static string Xmp(PdfDocument document) =>
+        Encoding.UTF8.GetString(((PdfDictionary)document.Internals.Catalog.Elements.GetObject("/Metadata")!).Stream.UnfilteredValue);
 
     [Fact]
     public void Archive_TransparencyFailsPdfA1bButPassesPdfA2b()

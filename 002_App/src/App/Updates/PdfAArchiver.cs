@@ -48,6 +48,7 @@ internal static class PdfAArchiver
         PdfFileHelper.EnsureDirectory(outputPath);
 
         IReadOnlyList<ArchiveCheck> checks;
+        string xmp;
         // Modify mode is required because the active content, metadata and XMP are edited in place
         // before saving.
         using (PdfDocument document = PdfTextExtractor.OpenDocument(inputPath, PdfDocumentOpenMode.Modify))
@@ -61,7 +62,7 @@ internal static class PdfAArchiver
             // /Producer is set after ClearMetadata, so it survives the clearing.
             document.Info.Elements.SetString("/Producer", "Pelnovo PDF/A Export");
 
-            WriteXmpPackage(document, conformance);
+            xmp = WriteXmpPackage(document, conformance);
 
             try
             {
@@ -78,6 +79,7 @@ internal static class PdfAArchiver
         // The output policy runs after the document is disposed and before inspection, so the
         // checks see the file exactly as it is left on disk.
         PdfProducerNormalizer.Normalize(outputPath);
+        RestoreXmpPackage(outputPath, xmp);
 
         checks = InspectResult(outputPath, conformance);
 
@@ -113,7 +115,7 @@ internal static class PdfAArchiver
     /// <summary>
     /// 写一个最小但形态正确的 XMP 包挂到 /Metadata，并声明 pdfaid 一致性。
     /// </summary>
-    private static void WriteXmpPackage(PdfDocument document, PdfAConformance conformance)
+    private static string WriteXmpPackage(PdfDocument document, PdfAConformance conformance)
     {
         (int part, string level) = conformance switch
         {
@@ -144,6 +146,42 @@ internal static class PdfAArchiver
         metadata.CreateStream(Encoding.UTF8.GetBytes(xmp));
         document.Internals.AddObject(metadata);
         document.Internals.Catalog.Elements.SetReference("/Metadata", metadata);
+        return xmp;
+    }
+
+    /// <summary>
+    /// PDFsharp 保存时会用自己生成的 XMP 取代 /Metadata。保存后把目录 /Metadata 指向的流内容
+    /// 原位改写为归档的 XMP 包，在包尾 &lt;?xpacket end&gt; 之前补空白到原长度，/Length 与 xref 都不变。
+    /// </summary>
+    private static void RestoreXmpPackage(string path, string xmp)
+    {
+        long position;
+        int length;
+        using (PdfDocument saved = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.Import))
+        {
+            PdfReference? reference = saved.Internals.Catalog.Elements.GetReference("/Metadata");
+            if (reference?.Value is not PdfDictionary { Stream: not null } metadata || metadata.Elements.ContainsKey("/Filter"))
+            {
+                return;
+            }
+
+            position = reference.Position;
+            length = metadata.Stream.Length;
+        }
+
+        // A packet longer than PDFsharp's stream cannot be written in place; the XMP check then reports it.
+        var padding = length - Encoding.UTF8.GetByteCount(xmp);
+        if (padding < 0)
+        {
+            return;
+        }
+
+        byte[] bytes = File.ReadAllBytes(path);
+        var start = Encoding.Latin1.GetString(bytes).IndexOf("stream", (int)position, StringComparison.Ordinal) + "stream".Length;
+        start += bytes[start] == '\r' ? 2 : 1;
+        var packet = xmp.Insert(xmp.LastIndexOf("<?xpacket end", StringComparison.Ordinal), new string(' ', padding));
+        Encoding.UTF8.GetBytes(packet).CopyTo(bytes, start);
+        File.WriteAllBytes(path, bytes);
     }
 
     // ---------------------------------------------------------------- 检查
