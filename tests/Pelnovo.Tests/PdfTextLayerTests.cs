@@ -50,6 +50,25 @@ public sealed class PdfTextLayerTests : IDisposable
     }
 
     [Fact]
+    public void Redact_MarkStartsAtTheHitNotAtTheLineStart()
+    {
+        var input = Pdf("in.pdf", document => Page(document, g => Lines(g, "Contact 13712345678 (mobile)")));
+        var output = Path.Combine(dir, "marked.pdf");
+        using var measure = XGraphics.CreateMeasureContext(new XSize(100, 100), XGraphicsUnit.Point, XPageDirection.Downwards);
+        var hitX = 50 + measure.MeasureString("Contact ", Font("Contact")).Width;
+
+        PdfTextRedactor.Redact(input, output, ["13712345678"], false);
+
+        // The mark is the last rectangle drawn on the page: "x y w h re".
+        using var saved = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        var contents = saved.Pages[0].Contents;
+        var mark = System.Text.Encoding.ASCII.GetString(contents.Elements.GetDictionary(contents.Elements.Count - 1)!.Stream.UnfilteredValue);
+        var operands = mark[..mark.LastIndexOf(" re", StringComparison.Ordinal)].Split(' ', '\n');
+        Assert.InRange(double.Parse(operands[^4], System.Globalization.CultureInfo.InvariantCulture), hitX - 0.5, hitX + 1);
+        Assert.Contains("Contact", PdfTextExtractor.ReadPages(output).Single().Text);
+    }
+
+    [Fact]
     public void Redact_WithoutKeywords_Throws()
     {
         var input = Pdf("in.pdf", document => Page(document, g => Lines(g, "text")));
@@ -151,18 +170,42 @@ public sealed class PdfTextLayerTests : IDisposable
     }
 
     [Fact]
-    public void CleanMetadata_EmptiesAuthorAndCreator_AndDropsTheLibraryProducer()
+    public void CleanMetadata_EmptiesAuthorAndCreator_DropsTheLibraryProducerAndEmbeddedFiles()
     {
-        var input = Pdf("doc.pdf", document => { document.Info.Author = "Alice"; document.Info.Creator = "Writer"; Page(document, g => Lines(g, "x")); });
+        var input = Pdf("doc.pdf", document =>
+        {
+            document.Info.Author = "Alice";
+            document.Info.Creator = "Writer";
+            document.Info.ModificationDate = new DateTime(2020, 5, 6, 7, 8, 9);
+            var page = Page(document, g => Lines(g, "x"));
+            var file = Object(document, "/Filespec", ("/F", new PdfString("budget.txt")));
+            file.Elements["/EF"] = new PdfDictionary { Elements = { ["/F"] = Stream(document, "42").Reference! } };
+            var tree = new PdfDictionary { Elements = { ["/Names"] = new PdfArray(document, new PdfString("budget.txt"), file.Reference!) } };
+            document.Internals.Catalog.Elements["/Names"] = new PdfDictionary { Elements = { ["/EmbeddedFiles"] = tree } };
+            page.Elements["/Annots"] = new PdfArray(document, Object(document, "/Annot", ("/Subtype", new PdfName("/FileAttachment")), ("/FS", file.Reference!)).Reference!);
+            var layer = Object(document, "/OCG", ("/Name", new PdfString("hidden")));
+            document.Internals.Catalog.Elements["/OCProperties"] = new PdfDictionary
+            {
+                Elements = { ["/OCGs"] = new PdfArray(document, layer.Reference!), ["/D"] = new PdfDictionary { Elements = { ["/OFF"] = new PdfArray(document, layer.Reference!) } } }
+            };
+        });
         var output = Path.Combine(dir, "clean.pdf");
 
         engine.A(input, output);
 
         var (before, after) = (engine.a(input), engine.a(output));
         Assert.Equal(("Alice", "Writer", "PDFsharp 6.2.4"), (before.Author, before.Creator, before.Producer));
+        // The scan reads the file's own date, not the time it was opened.
+        Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 9), before.ModificationDate);
+        // One file in the /EmbeddedFiles name tree, one /FileAttachment annotation.
+        Assert.Equal((2, true), (before.EmbeddedObjectCount, before.HasHiddenLayers));
         Assert.Equal(("", ""), (after.Author, after.Creator));
         // PDFsharp writes its own name into an emptied Producer; the normalizer replaces it.
         Assert.Equal("Pelnovo", after.Producer.Trim());
+        Assert.Equal(0, after.EmbeddedObjectCount);
+        using var cleaned = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        Assert.False(cleaned.Internals.Catalog.Elements.GetDictionary("/Names")!.Elements.ContainsKey("/EmbeddedFiles"));
+        Assert.Empty(cleaned.Pages[0].Elements.GetArray("/Annots")!.Elements);
     }
 
     private static XFont Font(string text) => text.Any(c => c > 0x2E80)

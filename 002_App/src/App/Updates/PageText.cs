@@ -56,6 +56,9 @@ internal sealed class TextGlyph
 
     public required int ByteLength { get; init; }
 
+    /// <summary>Where the glyph starts on the baseline, in page user space.</summary>
+    public double X { get; init; }
+
     /// <summary>Set once a keyword has claimed the glyph.</summary>
     public bool Removed { get; set; }
 }

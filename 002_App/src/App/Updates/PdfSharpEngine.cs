@@ -110,8 +110,7 @@ public sealed class PdfSharpEngine : W
     {
         var info = new FileInfo(path);
 
-        // Modify mode is used here even though the document is only read.
-        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         var metadata = document.Info;
 
         return new global::A.PdfMetadata
@@ -124,7 +123,8 @@ public sealed class PdfSharpEngine : W
             Producer = metadata.Producer ?? string.Empty,
             CreationDate = ToNullable(metadata.CreationDate),
             ModificationDate = ToNullable(metadata.ModificationDate),
-            HasHiddenLayers = false,
+            // A layer is hidden when the default configuration (/OCProperties /D) names it in /OFF.
+            HasHiddenLayers = document.Internals.Catalog.Elements.GetDictionary("/OCProperties")?.Elements.GetDictionary("/D")?.Elements.GetArray("/OFF")?.Elements.Count > 0,
             EmbeddedObjectCount = CountEmbeddedObjects(document)
         };
     }
@@ -133,6 +133,10 @@ public sealed class PdfSharpEngine : W
     {
         using var document = PdfReader.Open(inputPath, PdfDocumentOpenMode.Modify);
         PdfMetadataCleaner.ClearMetadata(document);
+        // Embedded files go too (the /EmbeddedFiles name tree and /FileAttachment annotations);
+        // hidden layers are only reported, not removed.
+        document.Internals.Catalog.Elements.GetDictionary("/Names")?.Elements.Remove("/EmbeddedFiles");
+        foreach (var (annotations, item) in FileAttachments(document).ToList()) annotations.Elements.Remove(item);
         Prepare(outputPath);
         document.Save(outputPath);
         PdfProducerNormalizer.Normalize(outputPath);
@@ -156,7 +160,32 @@ public sealed class PdfSharpEngine : W
     
     private static int CountEmbeddedObjects(PdfDocument document)
     {
-        return 0;
+        return CountNames(document.Internals.Catalog.Elements.GetDictionary("/Names")?.Elements.GetDictionary("/EmbeddedFiles"))
+               + FileAttachments(document).Count();
+    }
+
+    /// <summary>Entries of a name tree: /Names holds key/value pairs, /Kids are counted down.</summary>
+    private static int CountNames(PdfDictionary? node)
+    {
+        if (node == null) return 0;
+        int count = (node.Elements.GetArray("/Names")?.Elements.Count ?? 0) / 2;
+        var kids = node.Elements.GetArray("/Kids");
+        for (int i = 0; i < (kids?.Elements.Count ?? 0); i++) count += CountNames(kids!.Elements.GetDictionary(i));
+        return count;
+    }
+
+    /// <summary>The /FileAttachment annotations of every page, with the /Annots array holding each.</summary>
+    private static IEnumerable<(PdfArray Annotations, PdfItem Item)> FileAttachments(PdfDocument document)
+    {
+        foreach (var page in document.Pages)
+        {
+            var annotations = page.Elements.GetArray("/Annots");
+            for (int i = 0; i < (annotations?.Elements.Count ?? 0); i++)
+            {
+                if (annotations!.Elements.GetDictionary(i)?.Elements.GetName("/Subtype") == "/FileAttachment")
+                    yield return (annotations, annotations.Elements[i]);
+            }
+        }
     }
 
     private static DateTime? ToNullable(DateTime date)

@@ -185,7 +185,7 @@ internal sealed class PdfTextExtractor
                 current = new TextRun { X = x, Y = y, FontSize = size, PositionReliable = size > 0 && double.IsFinite(x) && double.IsFinite(y) };
                 runs.Add(current);
             }
-            current.Glyphs.Add(new TextGlyph { Chars = font.Text(text.Bytes, offset, length, code), Source = source, Token = text, ByteOffset = offset, ByteLength = length });
+            current.Glyphs.Add(new TextGlyph { Chars = font.Text(text.Bytes, offset, length, code), Source = source, Token = text, ByteOffset = offset, ByteLength = length, X = x });
             (current.EndX, current.EndY) = PdfMatrix.Transform(PdfMatrix.Multiply(tm, gs.Ctm), 0, gs.Ts);
         }
     }

@@ -303,8 +303,8 @@ internal static class PdfTextRedactor
             // With no usable font size, 12 points is assumed; the box spans 0.3 size below the
             // baseline to 1.1 above, so at 10 pt it is 14 points tall.
             double fontSize = run.FontSize > 0 ? run.FontSize : 12;
-            startX = Math.Max(run.X, originX);
-            // Keeps the width non-negative when the run starts inside the right 18-point margin.
+            startX = Math.Max(run.Glyphs.First(glyph => glyph.Removed).X, originX);
+            // Keeps the width non-negative when the hit starts inside the right 18-point margin.
             endX = Math.Max(originX + width - MinWidth, startX);
             minY = run.Y - fontSize * 0.3;
             maxY = run.Y + fontSize * 1.1;
