@@ -84,6 +84,31 @@ public sealed class PdfServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Compare_TextFilesAndWorkbooks_ReportLineChanges()
+    {
+        File.WriteAllLines(Path.Combine(_dir, "a.txt"), ["alpha", "beta line", "gamma", "delta"]);
+        File.WriteAllLines(Path.Combine(_dir, "b.txt"), ["alpha", "beta line changed", "delta", "epsilon"]);
+        var text = (await _service.CompareAsync(new DiffRequest { OriginalPath = Path.Combine(_dir, "a.txt"), RevisedPath = Path.Combine(_dir, "b.txt") })).Outcome!;
+        Assert.Equal((DocumentKind.Text, 1, 1, 1), (text.Revised.Kind, text.AddedCount, text.RemovedCount, text.ModifiedCount));
+
+        // Shared strings, inline strings and numbers; an empty row is skipped; the workbook lists
+        // sheet2.xml first.
+        string Row(params string[] cells) => "<row>" + string.Concat(cells) + "</row>";
+        const string Name = "<c t=\"s\"><v>0</v></c>", Bob = "<c t=\"s\"><v>1</v></c>";
+        string Inline(string value) => $"<c t=\"inlineStr\"><is><t>{value}</t></is></c>";
+        string Number(int value) => $"<c><v>{value}</v></c>";
+        var original = Workbook("a.xlsx", Row(Name, Number(1)) + Row(Inline("Alice"), Number(2)) + "<row><c/></row>", Row(Bob));
+        var revised = Workbook("b.xlsx", Row(Name, Number(1)) + Row(Inline("Alice"), Number(3)), Row(Bob) + Row(Inline("Carol")));
+        var sheets = (await _service.CompareAsync(new DiffRequest { OriginalPath = original, RevisedPath = revised })).Outcome!;
+        Assert.Equal(["Name\t1", "Alice\t2", "Bob"], sheets.Original.Lines);
+        Assert.Equal((DocumentKind.Xlsx, 1, 0, 1), (sheets.Revised.Kind, sheets.AddedCount, sheets.RemovedCount, sheets.ModifiedCount));
+
+        File.WriteAllText(Path.Combine(_dir, "c.xlsx"), "not a zip");
+        var broken = await _service.CompareAsync(new DiffRequest { OriginalPath = original, RevisedPath = Path.Combine(_dir, "c.xlsx") });
+        Assert.Equal("「c.xlsx」不是有效的 .xlsx 文件（可能是改了后缀的旧版 .xls）。", broken.Message);
+    }
+
+    [Fact]
     public async Task Ocr_MakesAScanSearchableExportsPlainTextAndReadsAScannedPdf()
     {
         Assert.True(_service.IsOcrAvailable);
@@ -241,6 +266,27 @@ public sealed class PdfServiceTests : IDisposable
         }
         var path = Path.Combine(_dir, name);
         document.Save(path);
+        return path;
+    }
+
+    /// <summary>A workbook whose first sheet (stored as sheet2.xml) and second sheet hold the given rows.</summary>
+    private string Workbook(string name, string firstSheet, string secondSheet)
+    {
+        const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        var path = Path.Combine(_dir, name);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        void Part(string part, string xml)
+        {
+            using var writer = new StreamWriter(zip.CreateEntry(part).Open());
+            writer.Write(xml);
+        }
+        Part("xl/workbook.xml", $"<workbook xmlns=\"{Main}\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">"
+            + "<sheets><sheet name=\"One\" r:id=\"rId1\"/><sheet name=\"Two\" r:id=\"rId2\"/></sheets></workbook>");
+        Part("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
+            + "<Relationship Id=\"rId1\" Target=\"worksheets/sheet2.xml\"/><Relationship Id=\"rId2\" Target=\"/xl/worksheets/sheet1.xml\"/></Relationships>");
+        Part("xl/sharedStrings.xml", $"<sst xmlns=\"{Main}\"><si><t>Name</t></si><si><r><t>Bo</t></r><r><t>b</t></r><rPh><t>ボブ</t></rPh></si></sst>");
+        Part("xl/worksheets/sheet2.xml", $"<worksheet xmlns=\"{Main}\"><sheetData>{firstSheet}</sheetData></worksheet>");
+        Part("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{Main}\"><sheetData>{secondSheet}</sheetData></worksheet>");
         return path;
     }
 

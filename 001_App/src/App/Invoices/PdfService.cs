@@ -272,8 +272,15 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
 
     private DocumentContent ReadContent(string path)
     {
-        if (string.Equals(Path.GetExtension(path), ".docx", StringComparison.OrdinalIgnoreCase))
-            return DocxTextReader.ExtractText(path);
+        switch (Path.GetExtension(path).ToLowerInvariant())
+        {
+            case ".docx" or ".docm":
+                return DocxTextReader.ExtractText(path);
+            case ".xlsx" or ".xlsm":
+                return XlsxTextReader.ExtractText(path);
+            case ".txt" or ".md" or ".csv" or ".tsv" or ".json" or ".xml" or ".html" or ".htm" or ".log":
+                return DocumentContent.Create(DocumentKind.Text, File.ReadAllLines(path, System.Text.Encoding.UTF8));
+        }
 
         var pages = engine.B(path);
         return new DocumentContent { Kind = DocumentKind.Pdf, Pages = pages, Lines = pages.SelectMany(p => p.Lines).ToList() };

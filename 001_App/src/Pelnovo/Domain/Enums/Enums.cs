@@ -82,6 +82,8 @@ public enum DocumentKind
 {
     Pdf = 0,
     Docx,
+    Xlsx,
+    Text,
 }
 
 /// <summary>PDF/A 归档级别。</summary>
