@@ -24,15 +24,13 @@ public class TMessageBox
         YesNoCancel,
     }
 
-    /// <summary>OK and Ok are the dialog's Yes.</summary>
     public enum TMessageBoxResult
     {
         Close,
         Yes,
         No,
         Cancel,
-        OK = Yes,
-        Ok = Yes,
+        Ok,
     }
 
     public static void Init(Type dialogType) => _dialogType = dialogType;

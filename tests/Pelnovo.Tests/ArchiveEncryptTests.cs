@@ -113,6 +113,29 @@ public class ArchiveEncryptTests : IDisposable
     }
 
     [Fact]
+    public void Encrypt_InPlaceReplacesTheInputWithTheLockedFile()
+    {
+        var input = MakePdf();
+
+        PdfEncryptor.Encrypt(input, input, new PdfSecurityOptions { UserPassword = "open-me" });
+
+        Assert.ThrowsAny<Exception>(() => PdfReader.Open(input, PdfDocumentOpenMode.Import).Dispose());
+        using var opened = PdfReader.Open(input, "open-me", PdfDocumentOpenMode.Import);
+        Assert.Equal(1, opened.PageCount);
+    }
+
+    [Fact]
+    public void ProducerNormalizer_KeepsTheOriginalProducersEscapesAndLetters()
+    {
+        var input = MakePdf(document => document.Info.Elements.SetString("/Producer", @"Acme :) \ Café"));
+
+        PdfProducerNormalizer.Normalize(input);
+
+        using var saved = PdfReader.Open(input, PdfDocumentOpenMode.Import);
+        Assert.Equal(@"Acme :) \ Café", saved.Info.Producer.TrimEnd());
+    }
+
+    [Fact]
     public void Encrypt_RefusesAnEmptyUserPasswordAndAMissingInput()
     {
         var input = MakePdf();

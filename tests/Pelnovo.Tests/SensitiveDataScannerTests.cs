@@ -1,4 +1,5 @@
 using App.Invoices;
+using Pelnovo.Application.Support;
 using Pelnovo.Domain.Enums;
 
 namespace Pelnovo.Tests;
@@ -21,7 +22,7 @@ public class SensitiveDataScannerTests
     }
 
     [Theory]
-    [InlineData(SensitiveFieldRule.InvoiceNumber, "发票号码：1234\n5678 合计", "1234|5678")]
+    [InlineData(SensitiveFieldRule.InvoiceNumber, "发票号码：1234\n5678 9012 合计", "1234|5678|9012")]
     [InlineData(SensitiveFieldRule.TaxIdentifier, "税号 9131 0000 MA1F L8XQ 2K", "9131|0000|MA1F|L8XQ")]
     [InlineData(SensitiveFieldRule.BankAccountNumber, "账号：6222 0212 3456 7890 123", "6222|0212|3456|7890")]
     [InlineData(SensitiveFieldRule.IdentityNumber, "身份证号 110105 19491231 002X", "110105|19491231|002X")]
@@ -29,6 +30,10 @@ public class SensitiveDataScannerTests
     {
         Assert.Equal(expected.Split('|'), SensitiveDataScanner.ExtractSensitiveValues(text, [rule]));
     }
+
+    [Fact]
+    public void InvoiceNumberContext_TakesEveryDigitGroup() =>
+        Assert.Equal("1234 5678 9012", InvoiceNumberContextRegex.InvoiceNumberContextPattern().Match("发票号码：1234 5678 9012 合计").Groups[1].Value);
 
     [Fact]
     public void NoRulesOrBlankText_FindNothing()

@@ -21,6 +21,8 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     [ObservableProperty] private bool _hasResult;
     [ObservableProperty] private bool _isIdentical;
     private DiffReport? current;
+    /// <summary>The two files the shown result compares; the pickers may name others since.</summary>
+    private (string Original, string Revised) comparedPaths;
     private readonly ObservableCollection<DiffLineModel> originalChanges = new();
     private readonly ObservableCollection<DiffLineModel> revisedChanges = new();
     [ObservableProperty] private string _addedText = string.Empty;
@@ -67,11 +69,13 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
         HasResult = false;
         try
         {
-            var response = await Pdf.CompareAsync(new() { OriginalPath = OriginalPath, RevisedPath = RevisedPath });
+            var compared = (OriginalPath, RevisedPath);
+            var response = await Pdf.CompareAsync(new() { OriginalPath = compared.OriginalPath, RevisedPath = compared.RevisedPath });
             // A failed response leaves HasResult false, so the panels stay hidden until a later
             // comparison succeeds.
             if (!response.Success || response.Outcome is null) { Notifier.ShowError(response.Message, Localization.Localize("Err.Title")); return; }
 
+            comparedPaths = compared;
             Render(response.Outcome);
             Notifier.ShowInfo(Localization.LocalizeFormat("Diff.Done", new object[] { response.Outcome.AddedCount, response.Outcome.RemovedCount, response.Outcome.ModifiedCount }), Localization.Localize("Common.Success"));
             RecentFiles.Add(RevisedPath, "Diff.Crumb");
@@ -159,8 +163,8 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     {
         var sb = new StringBuilder();
         sb.AppendLine(Localization.Localize("Diff.Report.Title"));
-        sb.AppendLine($"{Localization.Localize("Diff.Original")}: {OriginalPath}");
-        sb.AppendLine($"{Localization.Localize("Diff.Modified")}: {RevisedPath}");
+        sb.AppendLine($"{Localization.Localize("Diff.Original")}: {comparedPaths.Original}");
+        sb.AppendLine($"{Localization.Localize("Diff.Modified")}: {comparedPaths.Revised}");
         sb.AppendLine(Localization.LocalizeFormat("Diff.Progress.Detail", new object[] { Describe(outcome.Original), Describe(outcome.Revised) }));
         // This reuses the labels SyncMetrics built, so the report's counts match what the screen
         // shows.

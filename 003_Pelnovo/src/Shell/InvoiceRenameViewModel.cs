@@ -78,16 +78,16 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
 
         IsBusy = true;
         HasResult = false;
-        // Old rows are cleared before scanning so a failed scan never leaves stale results on
-        // screen.
+        // Old rows and the old scan are cleared before scanning so a failed scan never leaves
+        // stale results on screen or for ApplyAsync.
         Invoices.Clear();
+        _scan = null;
         try
         {
             var result = await Pdf.ScanInvoicesAsync(new InvoiceScanRequest { InputDirectory = InputDirectory, Recursive = false });
             if (!result.Success) { Notifier.ShowError(result.Message, Localization.Localize("Err.Title")); return; }
 
-            // Stored only on success; a failed scan keeps the previous result, which ApplyAsync
-            // would still use.
+            // Stored only on success; after a failed scan ApplyAsync has nothing to rename.
             _scan = result;
             // Duplicate numbers are matched ignoring case, the same way ToRow checks each row.
             var dupSet = new HashSet<string>(result.DuplicateNumbers, StringComparer.OrdinalIgnoreCase);

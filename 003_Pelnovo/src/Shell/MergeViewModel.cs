@@ -248,7 +248,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 
 		if (string.IsNullOrWhiteSpace(OutputDirectory))
 		{
-			_toast.ShowWarning(Localization.Localize("Merge.NoFile"));
+			_toast.ShowWarning(Localization.Localize("Merge.NeedFolder"));
 			return;
 		}
 

@@ -14,18 +14,19 @@ public sealed class MessageBoxService : NotificationService
         Show(caption, message, TMessageBox.MessageLevel.Error);
 
     /// <summary>
-    /// True only for an OK result; any other result, such as closing the box, counts as No.
+    /// True only for a Yes result (the dialog's primary button); any other result, such as
+    /// closing the box, counts as No.
     /// </summary>
     public bool AskQuestion(string message, string? caption = null) =>
         Show(caption, message, TMessageBox.MessageLevel.Question) ==
-        TMessageBox.TMessageBoxResult.OK;
+        TMessageBox.TMessageBoxResult.Yes;
 
     /// <summary>
-    /// Same as AskQuestion but with the Attention level; only OK confirms.
+    /// Same as AskQuestion but with the Attention level; only Yes confirms.
     /// </summary>
     public bool ConfirmDanger(string message, string? caption = null) =>
         Show(caption, message, TMessageBox.MessageLevel.Attention) ==
-        TMessageBox.TMessageBoxResult.OK;
+        TMessageBox.TMessageBoxResult.Yes;
 
     private static TMessageBox.TMessageBoxResult Show(
         string? caption,

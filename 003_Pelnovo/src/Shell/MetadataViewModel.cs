@@ -123,7 +123,8 @@ public sealed partial class MetadataViewModel : NavigableViewModel
             if (verified is not null) FillRows(VerifiedRows, verified);
             // HasResidual and IsCleanConfirmed read VerifiedRows.Count, which raises no
             // notification of its own, so both are raised by hand once the rows are final.
-            IsCleaned = true;
+            // A re-scan that fails to read leaves the clean unverified, so no card claims it clean.
+            IsCleaned = verified is not null;
             OnPropertyChanged(nameof(IsCleanConfirmed));
             OnPropertyChanged(nameof(HasResidual));
 

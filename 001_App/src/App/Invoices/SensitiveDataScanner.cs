@@ -135,7 +135,7 @@ internal static partial class SensitiveDataScanner
     /// Lazy quantifiers allow up to three whitespace characters between digits, giving 8 to 25
     /// digits in total.
     /// </summary>
-    [GeneratedRegex(@"发票号码\s*[:：]?\s*([0-9](?:[ \t\r\n]{0,3}?[0-9]){7,24}?)(?![0-9])")]
+    [GeneratedRegex(@"发票号码\s*[:：]?\s*([0-9](?:[ \t\r\n]{0,3}[0-9]){7,24})(?![0-9])")]
     private static partial Regex FlexibleInvoiceNumberLabeled();
 
     [GeneratedRegex(@"(?:纳税人识别号|统一社会信用代码|税号)\s*[:：]?\s*([0-9A-Za-z]{15,20})")]

@@ -590,16 +590,15 @@ internal static class PdfAArchiver
                 }
 
                 // Subset prefixes are stripped, so "ABCDEF+Arial" is stored as "Arial". Fonts are
-                // keyed by this name, so a later occurrence overwrites an earlier one. If the same
-                // font is embedded on one page but not on another, the result depends on page
-                // order.
+                // keyed by this name; once one occurrence is not embedded, the font stays marked
+                // as not embedded, whatever the page order.
                 baseFont = baseFont.TrimStart('/');
                 if (baseFont.Contains('+', StringComparison.Ordinal))
                 {
                     baseFont = baseFont[(baseFont.IndexOf('+') + 1)..];
                 }
 
-                fontUsage[baseFont] = HasEmbeddedFont(font);
+                fontUsage[baseFont] = HasEmbeddedFont(font) && fontUsage.GetValueOrDefault(baseFont, true);
             }
         }
 

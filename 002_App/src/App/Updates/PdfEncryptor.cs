@@ -28,6 +28,8 @@ internal static class PdfEncryptor
         // Without an owner password, a random one is used, so nobody can later unlock the
         // permissions.
         string owner = string.IsNullOrEmpty(settings.OwnerPassword) ? GenerateOwnerPassword() : settings.OwnerPassword;
+        // Encrypting a file in place hands qpdf --replace-input, so the input is never deleted first.
+        bool inPlace = string.Equals(Path.GetFullPath(inputPath), Path.GetFullPath(outputPath), StringComparison.OrdinalIgnoreCase);
 
         var args = new List<string>
         {
@@ -35,18 +37,18 @@ internal static class PdfEncryptor
             "--print=" + (settings.AllowPrint ? "full" : "none"),
             "--modify=" + (settings.AllowEdit ? "all" : "none"),
             "--extract=" + (settings.AllowCopy ? "y" : "n"),
-            "--", inputPath, outputPath
+            "--", inputPath, inPlace ? "--replace-input" : outputPath
         };
 
         // Never leave a previous success's file behind as if it were this run's result
-        DeleteQuietly(outputPath);
+        if (!inPlace) DeleteQuietly(outputPath);
 
         var result = tool.Run(args, out var stdout, out var stderr);
 
         // A zero exit code alone is not taken as success; an empty or missing file also fails.
         if (result != 0 || !File.Exists(outputPath) || new FileInfo(outputPath).Length == 0)
         {
-            DeleteQuietly(outputPath);
+            if (!inPlace) DeleteQuietly(outputPath);
             string reason = string.IsNullOrWhiteSpace(stderr) ? stdout : stderr;
             reason = string.IsNullOrWhiteSpace(reason) ? $"qpdf 退出码 {result}" : reason.Trim();
             throw new EmptyPageListException("加密失败，未生成任何输出文件。qpdf 报告：" + reason);

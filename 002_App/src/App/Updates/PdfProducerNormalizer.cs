@@ -39,12 +39,13 @@ internal static class PdfProducerNormalizer
         // Skipping an unchanged value avoids rewriting the file at all.
         if (cleaned == old) return;
 
-        // Pad with trailing spaces so the string keeps its byte length and no offset in the file moves
-        string replacement = cleaned.PadRight(length);
+        // Escaped again as a string literal, and padded with trailing spaces so the string keeps its
+        // byte length and no offset in the file moves
+        string replacement = cleaned.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").PadRight(length);
 
-        var repBytes = Encoding.ASCII.GetBytes(replacement);
-        // This assumes the cleaned text is ASCII and no longer than the original span; a longer
-        // result or non-ASCII characters would not keep one byte per char.
+        // Latin-1 writes each char back as the byte it was read from. PDFsharp escapes every
+        // parenthesis and backslash it writes, so the escaped text stays within the span.
+        var repBytes = Encoding.Latin1.GetBytes(replacement);
         for (int i = 0; i < length; i++) bytes[keyStart + i] = repBytes[i];
 
         File.WriteAllBytes(path, bytes);

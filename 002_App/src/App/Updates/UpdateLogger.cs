@@ -13,10 +13,12 @@ internal static class UpdateLogger
                                  "Pelnovo", "logs");
             Directory.CreateDirectory(logDir);
             var logPath = Path.Combine(logDir, "updater.log");
-            var info = new FileInfo(logPath);
-            if (info.Exists && info.Length > 2 * 1024 * 1024) File.WriteAllText(logPath, string.Empty);
             lock (sync)
+            {
+                var info = new FileInfo(logPath);
+                if (info.Exists && info.Length > 2 * 1024 * 1024) File.WriteAllText(logPath, string.Empty);
                 File.AppendAllText(logPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {message}{Environment.NewLine}");
+            }
         }
         catch { }
     }

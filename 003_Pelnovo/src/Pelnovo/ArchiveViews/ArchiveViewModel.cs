@@ -140,11 +140,12 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
         }
     }
 
-    /// <summary>Re-applies the active locale to the level labels and the checklist (culture-switch in place).</summary>
+    /// <summary>Re-applies the active locale to the level labels, the checklist and the headline (culture-switch in place).</summary>
     protected override void RefreshLocalizedText()
     {
         RelocalizeLevels();
         ReloadChecks();
+        if (HasResult) SummaryText = Localization.Localize(_lastChecks.All(c => c.Passed) ? "Archive.AllPassed" : "Archive.NotAllPassed");
     }
 
     /// <summary>

@@ -110,7 +110,17 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         }
 
         InputPath = selectedFile;
-        await PreviewCurrentFileAsync(selectedFile);
+        // Busy while the new file is recognized, so export (CanExport) waits for its own text
+        // source instead of using the previous file's.
+        IsBusy = true;
+        try
+        {
+            await PreviewCurrentFileAsync(selectedFile);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     /// <summary>导出已脱敏的 PDF。</summary>

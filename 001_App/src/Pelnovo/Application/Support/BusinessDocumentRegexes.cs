@@ -29,7 +29,7 @@ internal static partial class InvoiceNumberContextRegex
     /// Digits may be separated by up to three spaces, tabs or line breaks, so the capture can
     /// contain whitespace; it holds 8 to 25 digits in total.
     /// </summary>
-    [GeneratedRegex(@"发票号码\s*[:：]?\s*([0-9](?:[ \t\r\n]{0,3}?[0-9]){7,24}?)(?![0-9])")]
+    [GeneratedRegex(@"发票号码\s*[:：]?\s*([0-9](?:[ \t\r\n]{0,3}[0-9]){7,24})(?![0-9])")]
     internal static partial Regex InvoiceNumberContextPattern();
 }
 
