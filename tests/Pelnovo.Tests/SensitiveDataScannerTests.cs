@@ -23,7 +23,7 @@ public class SensitiveDataScannerTests
 
     [Theory]
     [InlineData(SensitiveFieldRule.InvoiceNumber, "发票号码：1234\n5678 9012 合计", "1234|5678|9012")]
-    [InlineData(SensitiveFieldRule.TaxIdentifier, "税号 9131 0000 MA1F L8XQ 2K", "9131|0000|MA1F|L8XQ")]
+    [InlineData(SensitiveFieldRule.TaxIdentifier, "税号 9131 0000 MA1F L8XQ 2K34", "9131|0000|MA1F|L8XQ|2K34")]
     [InlineData(SensitiveFieldRule.BankAccountNumber, "账号：6222 0212 3456 7890 123", "6222|0212|3456|7890")]
     [InlineData(SensitiveFieldRule.IdentityNumber, "身份证号 110105 19491231 002X", "110105|19491231|002X")]
     public void SplitValues_AreFoundAsPiecesOfFourOrMore(SensitiveFieldRule rule, string text, string expected)

@@ -148,7 +148,7 @@ internal static partial class SensitiveDataScanner
     [GeneratedRegex(@"(?<![0-9A-Z])(?=[0-9A-Z]{18}(?![0-9A-Z]))(?=[0-9A-Z]*[0-9])([0-9A-Z]{18})")]
     private static partial Regex BareEighteenDigit();
 
-    [GeneratedRegex(@"(?:纳税人识别号|统一社会信用代码|税号)\s*[:：]?\s*([0-9A-Za-z](?:[ \t\r\n]{0,3}?[0-9A-Za-z]){14,19}?)(?![0-9A-Za-z])")]
+    [GeneratedRegex(@"(?:纳税人识别号|统一社会信用代码|税号)\s*[:：]?\s*([0-9A-Za-z](?:[ \t\r\n]{0,3}[0-9A-Za-z]){14,19})(?![0-9A-Za-z])")]
     private static partial Regex FlexibleTaxIdLabeled();
 
     [GeneratedRegex(@"(?:价税合计|小写|合计金额|金额)\s*[:：]?\s*[¥￥]?\s*([0-9][0-9,，]*\.?[0-9]{0,2})")]
