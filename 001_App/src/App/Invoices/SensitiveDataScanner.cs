@@ -132,8 +132,8 @@ internal static partial class SensitiveDataScanner
     private static partial Regex BareInvoiceNumber();
 
     /// <summary>
-    /// Lazy quantifiers allow up to three whitespace characters between digits, giving 8 to 25
-    /// digits in total.
+    /// Up to three whitespace characters are allowed between digits, giving 8 to 25 digits in
+    /// total; the repetition is greedy, so every digit group after the label is taken.
     /// </summary>
     [GeneratedRegex(@"发票号码\s*[:：]?\s*([0-9](?:[ \t\r\n]{0,3}[0-9]){7,24})(?![0-9])")]
     private static partial Regex FlexibleInvoiceNumberLabeled();
