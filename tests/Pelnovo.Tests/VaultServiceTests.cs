@@ -102,9 +102,9 @@ public sealed class VaultServiceTests : IDisposable
         Assert.Equal(first.Id, a.Id);
         Assert.True(a.HasOwnerSecret);
         Assert.Equal("new", _vault.GetEntryPassword(a.Id));
-        Assert.Equal("owner", _vault.GetEntryNotes(a.Id));
+        Assert.Equal("owner", _vault.GetEntryOwnerSecret(a.Id));
         var b = Assert.Single(_vault.SearchEntries("contract"));
-        Assert.Null(_vault.GetEntryNotes(b.Id));
+        Assert.Null(_vault.GetEntryOwnerSecret(b.Id));
 
         Assert.True(_vault.DeleteEntry(b.Id).Success);
         Assert.False(_vault.DeleteEntry(b.Id).Success);

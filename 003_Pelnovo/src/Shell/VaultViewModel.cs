@@ -254,7 +254,7 @@ public sealed partial class VaultViewModel : ObservableObject
         if (item is null) return;
         ClearMessages();
 
-        var owner = _application.GetEntryNotes(item.Entry.Id);
+        var owner = _application.GetEntryOwnerSecret(item.Entry.Id);
         if (string.IsNullOrEmpty(owner))
         {
             ErrorMessage = Localization.Localize("Vault.Browse.OwnerMissing");

@@ -23,11 +23,11 @@ public interface IVaultService
 
     public string? GetEntryPassword(Guid id);
 
-    public string? GetEntryNotes(Guid id);
+    public string? GetEntryOwnerSecret(Guid id);
 
     public VaultOperationResult DeleteEntry(Guid id);
 
-    public VaultCreationResult RestoreFromMnemonic(string mnemonic);
+    public VaultCreationResult RestoreFromMnemonic(string newPassword);
 
     public VaultCreationResult CreateRecoveryVault();
 

@@ -67,9 +67,8 @@ internal static partial class SensitiveDataScanner
 
     private static void Push(string normalized, List<string> list, HashSet<string> seen)
     {
-        // Same threshold as MinValueLength; values of three characters or fewer are never
-        // returned.
-        if (normalized.Length < 4)
+        // Values of three characters or fewer are never returned.
+        if (normalized.Length < MinValueLength)
             return; // 短数字（如 "100"）基本不会是敏感真值，过滤以减少误杀
 
         // HashSet.Add returns false for a repeat, which keeps the list unique and in first-seen

@@ -199,7 +199,7 @@ public sealed class VaultService : IVaultService
                 // A key that opens the envelope but not the payload is wiped and not counted as a
                 // failure.
                 CryptographicOperations.ZeroMemory(key);
-                return VaultUnlockResult.Fail("密码簿数据已损坏或被外部修改，无法解开。", MnemonicError.None,
+                return VaultUnlockResult.Fail(VaultCorruptedMessage, MnemonicError.None,
                     RemainingAttempts(current), 0, CreateLockedStatus(current, now), VaultFailureReason.Corrupted);
             }
 
@@ -252,8 +252,7 @@ public sealed class VaultService : IVaultService
             {
                 var replacement = entry.Copy();
                 replacement.Id = entries[existing].Id;
-                entry = replacement;
-                entries[existing] = entry;
+                entries[existing] = replacement;
             }
             else
             {
@@ -310,7 +309,7 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    public string? GetEntryNotes(Guid id)
+    public string? GetEntryOwnerSecret(Guid id)
     {
         lock (gate)
         {
@@ -319,9 +318,9 @@ public sealed class VaultService : IVaultService
                 return null;
             }
 
-            var secondary = entries.FirstOrDefault(entry => entry.Id == id)?.OwnerSecret;
-            // Returns the owner secret; an empty one is reported as null.
-            return string.IsNullOrEmpty(secondary) ? null : secondary;
+            var ownerSecret = entries.FirstOrDefault(entry => entry.Id == id)?.OwnerSecret;
+            // An empty owner secret is reported as null.
+            return string.IsNullOrEmpty(ownerSecret) ? null : ownerSecret;
         }
     }
 
@@ -544,7 +543,7 @@ public sealed class VaultService : IVaultService
     private static int RemainingAttempts(VaultHeader current)
     {
         // e.g. 3 failures leave 2, and 7 are floored to 0.
-        return Math.Max(0, 5 - current.FailedAttempts);
+        return Math.Max(0, VaultHeader.MaxFailedAttempts - current.FailedAttempts);
     }
 
     private static VaultEntryView AsView(VaultEntry entry)
