@@ -118,7 +118,7 @@ public sealed class VaultServiceTests : IDisposable
     {
         var phrase = CreateVault();
 
-        Assert.True(_vault.RestoreFromMnemonic("brand-new-pass").Success);
+        Assert.True(_vault.ChangeMasterPassword("brand-new-pass").Success);
         _vault.Lock();
 
         Assert.Equal(VaultFailureReason.Credential, _vault.Unlock(Password, VaultUnlockMode.MasterPassword).Reason);
@@ -131,7 +131,7 @@ public sealed class VaultServiceTests : IDisposable
     {
         var oldPhrase = CreateVault();
 
-        var renewed = _vault.CreateRecoveryVault();
+        var renewed = _vault.RotateMnemonic();
         _vault.Lock();
 
         Assert.Equal(VaultFailureReason.Credential, _vault.Unlock(oldPhrase, VaultUnlockMode.Mnemonic).Reason);
@@ -143,7 +143,7 @@ public sealed class VaultServiceTests : IDisposable
     {
         CreateVault();
 
-        _vault.Close();
+        _vault.DestroyVault();
 
         Assert.Equal(VaultState.NotCreated, _vault.GetStatus().State);
         Assert.False(File.Exists(_path));

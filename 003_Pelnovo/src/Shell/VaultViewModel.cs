@@ -341,7 +341,7 @@ public sealed partial class VaultViewModel : ObservableObject
             return;
         }
 
-        if (!_application.RestoreFromMnemonic(password).Success)
+        if (!_application.ChangeMasterPassword(password).Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
             return;
@@ -360,7 +360,7 @@ public sealed partial class VaultViewModel : ObservableObject
         ClearMessages();
         if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.RotateConfirm"), null)) return;
 
-        var result = _application.CreateRecoveryVault();
+        var result = _application.RotateMnemonic();
         if (!result.Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
@@ -376,7 +376,7 @@ public sealed partial class VaultViewModel : ObservableObject
         ClearMessages();
         if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.DestroyConfirm"), null)) return;
 
-        _application.Close();
+        _application.DestroyVault();
         // After destroy, only creation is possible, so the view goes back to Create with an empty
         // list.
         Entries.Clear();

@@ -27,9 +27,9 @@ public interface IVaultService
 
     public VaultOperationResult DeleteEntry(Guid id);
 
-    public VaultCreationResult RestoreFromMnemonic(string newPassword);
+    public VaultCreationResult ChangeMasterPassword(string newPassword);
 
-    public VaultCreationResult CreateRecoveryVault();
+    public VaultCreationResult RotateMnemonic();
 
-    public void Close();
+    public void DestroyVault();
 }

@@ -346,7 +346,7 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    public VaultCreationResult RestoreFromMnemonic(string newPassword)
+    public VaultCreationResult ChangeMasterPassword(string newPassword)
     {
         lock (gate)
         {
@@ -370,7 +370,7 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    public VaultCreationResult CreateRecoveryVault()
+    public VaultCreationResult RotateMnemonic()
     {
         lock (gate)
         {
@@ -390,7 +390,7 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    public void Close()
+    public void DestroyVault()
     {
         lock (gate)
         {
