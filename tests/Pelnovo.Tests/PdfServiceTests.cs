@@ -290,7 +290,7 @@ public sealed class PdfServiceTests : IDisposable
         return path;
     }
 
-    private string Text(string path) => string.Join('\n', new PdfSharpEngine().B(path).Select(p => p.Text));
+    private string Text(string path) => string.Join('\n', new PdfSharpEngine().ReadPages(path).Select(p => p.Text));
 
     private sealed class Reports : IProgress<int>
     {

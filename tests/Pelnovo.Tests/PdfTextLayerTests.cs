@@ -16,7 +16,7 @@ namespace Pelnovo.Tests;
 public sealed class PdfTextLayerTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("pelnovo-text").FullName;
-    private readonly W engine = new PdfSharpEngine();
+    private readonly IPdfEngine engine = new PdfSharpEngine();
 
     static PdfTextLayerTests() => EncodingFallbackNotifier.AssertFontInfrastructure();
 
@@ -134,11 +134,11 @@ public sealed class PdfTextLayerTests : IDisposable
         var b = Pdf("b.pdf", document => Page(document, g => Lines(g, "b1")));
         string marked = Path.Combine(dir, "out", "marked.pdf"), plain = Path.Combine(dir, "out", "plain.pdf");
 
-        engine.A([a, b], marked);
-        engine.A([a, b], plain, addBookmarks: false);
+        engine.Merge([a, b], marked);
+        engine.Merge([a, b], plain, addBookmarks: false);
 
-        Assert.Equal(3, engine.A(marked));
-        Assert.Equal(["a1", "a2", "b1"], engine.B(plain).Select(page => page.Text));
+        Assert.Equal(3, engine.GetPageCount(marked));
+        Assert.Equal(["a1", "a2", "b1"], engine.ReadPages(plain).Select(page => page.Text));
         using (var document = PdfReader.Open(marked, PdfDocumentOpenMode.Import))
             Assert.Equal(["a", "b"], document.Outlines.Single().Outlines.Select(outline => outline.Title));
         using (var document = PdfReader.Open(plain, PdfDocumentOpenMode.Import))
@@ -150,10 +150,10 @@ public sealed class PdfTextLayerTests : IDisposable
     {
         var input = Pdf("doc.pdf", document => { foreach (var text in new[] { "p1", "p2", "p3" }) Page(document, g => Lines(g, text)); });
 
-        var parts = engine.A(input, PageRange.Parse("1,2-3", 3), Path.Combine(dir, "parts"), "{name}_{range}");
+        var parts = engine.Split(input, PageRange.Parse("1,2-3", 3), Path.Combine(dir, "parts"), "{name}_{range}");
 
         Assert.Equal(["doc_1.pdf", "doc_2-3.pdf"], parts.Select(Path.GetFileName));
-        Assert.Equal([["p1"], ["p2", "p3"]], parts.Select(part => engine.B(part).Select(page => page.Text)));
+        Assert.Equal([["p1"], ["p2", "p3"]], parts.Select(part => engine.ReadPages(part).Select(page => page.Text)));
     }
 
     [Fact]
@@ -162,11 +162,11 @@ public sealed class PdfTextLayerTests : IDisposable
         var input = Pdf("doc.pdf", document => Page(document, g => Lines(g, Enumerable.Repeat("the same line again", 20).ToArray())));
         string none = Path.Combine(dir, "none.pdf"), balanced = Path.Combine(dir, "balanced.pdf");
 
-        engine.A(input, none, CompressionLevel.None);
-        engine.A(input, balanced, CompressionLevel.Balanced);
+        engine.Compress(input, none, CompressionLevel.None);
+        engine.Compress(input, balanced, CompressionLevel.Balanced);
 
         Assert.True(new FileInfo(balanced).Length < new FileInfo(none).Length);
-        Assert.Equal(20, engine.B(balanced).Single().Lines.Count(line => line == "the same line again"));
+        Assert.Equal(20, engine.ReadPages(balanced).Single().Lines.Count(line => line == "the same line again"));
     }
 
     [Fact]
@@ -191,9 +191,9 @@ public sealed class PdfTextLayerTests : IDisposable
         });
         var output = Path.Combine(dir, "clean.pdf");
 
-        engine.A(input, output);
+        engine.CleanMetadata(input, output);
 
-        var (before, after) = (engine.a(input), engine.a(output));
+        var (before, after) = (engine.ReadMetadata(input), engine.ReadMetadata(output));
         Assert.Equal(("Alice", "Writer", "PDFsharp 6.2.4"), (before.Author, before.Creator, before.Producer));
         // The scan reads the file's own date, not the time it was opened.
         Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 9), before.ModificationDate);

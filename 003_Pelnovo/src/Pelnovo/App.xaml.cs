@@ -90,7 +90,7 @@ public partial class App : System.Windows.Application
 
     private static void RegisterInfrastructure(IServiceCollection services)
     {
-        services.AddSingleton<W, PdfSharpEngine>();
+        services.AddSingleton<IPdfEngine, PdfSharpEngine>();
         services.AddSingleton<OcrService>();
         services.AddSingleton<IEngineStatus>(sp => sp.GetRequiredService<OcrService>());
         services.AddSingleton<ILicenseStore, LicenseStore>();

@@ -10,16 +10,16 @@ namespace App.Invoices;
 /// <summary>
 /// PDF 服务：各 PDF 页面的唯一入口，经引擎端口、OCR 与文本规则完成工作；预期内的失败以结果对象的消息返回。
 /// </summary>
-public sealed class PdfService(W engine, OcrService ocr) : IPdfService
+public sealed class PdfService(IPdfEngine engine, OcrService ocr) : IPdfService
 {
-    public int GetPageCount(string inputPath) => engine.A(inputPath);
+    public int GetPageCount(string inputPath) => engine.GetPageCount(inputPath);
 
     public PdfFileInfo GetFileInfo(string inputPath)
     {
         var file = new FileInfo(inputPath);
         return new PdfFileInfo
         {
-            FilePath = inputPath, FileName = file.Name, PageCount = engine.A(inputPath),
+            FilePath = inputPath, FileName = file.Name, PageCount = engine.GetPageCount(inputPath),
             SizeBytes = file.Length, ReadableSize = ReadableSize(file.Length),
         };
     }
@@ -52,7 +52,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
     public Task<PdfOperationResult> MergeAsync(MergeRequest request, CancellationToken ct = default) =>
         Run(() =>
         {
-            engine.A(request.InputPaths, request.OutputPath, request.AddBookmarks);
+            engine.Merge(request.InputPaths, request.OutputPath, request.AddBookmarks);
             return PdfOperationResult.Ok($"已合并 {request.InputPaths.Count} 个文件", [request.OutputPath]);
         }, PdfOperationResult.Fail, ct);
 
@@ -60,34 +60,34 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
     public Task<PdfOperationResult> SplitAsync(SplitRequest request, CancellationToken ct = default) =>
         Run(() =>
         {
-            int pageCount = engine.A(request.InputPath);
+            int pageCount = engine.GetPageCount(request.InputPath);
             var ranges = string.IsNullOrWhiteSpace(request.RangeExpression)
                 ? Enumerable.Range(1, pageCount).Select(page => new PageRange(page, page)).ToList()
                 : PageRange.Parse(request.RangeExpression, pageCount);
-            var outputs = engine.A(request.InputPath, ranges, request.OutputDirectory, request.FileNameTemplate);
+            var outputs = engine.Split(request.InputPath, ranges, request.OutputDirectory, request.FileNameTemplate);
             return PdfOperationResult.Ok($"已拆分为 {outputs.Count} 个文件", outputs);
         }, PdfOperationResult.Fail, ct);
 
     public Task<PdfOperationResult> CompressAsync(CompressRequest request, CancellationToken ct = default) =>
         Run(() =>
         {
-            engine.A(request.InputPath, request.OutputPath, request.Level);
+            engine.Compress(request.InputPath, request.OutputPath, request.Level);
             return PdfOperationResult.Ok("压缩完成", [request.OutputPath]);
         }, PdfOperationResult.Fail, ct);
 
-    public PdfMetadata OpenPdf(string inputPath) => engine.a(inputPath);
+    public PdfMetadata OpenPdf(string inputPath) => engine.ReadMetadata(inputPath);
 
     public Task<PdfOperationResult> CleanMetadataAsync(MetadataCleanRequest request, CancellationToken ct = default) =>
         Run(() =>
         {
-            engine.A(request.InputPath, request.OutputPath);
+            engine.CleanMetadata(request.InputPath, request.OutputPath);
             return PdfOperationResult.Ok("元数据已清除", [request.OutputPath]);
         }, PdfOperationResult.Fail, ct);
 
     public Task<PdfOperationResult> ProtectPdfAsync(PdfSecurityRequest request, CancellationToken ct = default) =>
         Run(() =>
         {
-            engine.A(request.InputPath, request.OutputPath, new PdfSecurityOptions
+            engine.Encrypt(request.InputPath, request.OutputPath, new PdfSecurityOptions
             {
                 UserPassword = request.UserPassword, OwnerPassword = request.OwnerPassword,
                 AllowCopy = request.AllowCopy, AllowPrint = request.AllowPrint, AllowEdit = request.AllowEdit,
@@ -97,7 +97,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
 
     /// <summary>遮盖关键词与所选字段规则在文档文字中找到的值。</summary>
     public Task<RedactionResult> RedactAsync(RedactionRequest request, CancellationToken ct = default) =>
-        Run(() => RedactionResult.Ok(engine.A(request.InputPath, request.OutputPath,
+        Run(() => RedactionResult.Ok(engine.Redact(request.InputPath, request.OutputPath,
                 RedactionTerms(request.InputPath, request.Keywords, request.FieldRules), request.ClearMetadata)),
             RedactionResult.Fail, ct);
 
@@ -106,7 +106,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
 
     /// <summary>文件文字中所选规则找到的值；读不出文件时抛出异常。</summary>
     public IReadOnlyList<string> GetFieldValues(string inputPath, IReadOnlyList<SensitiveFieldRule> rules) =>
-        SensitiveDataScanner.ExtractSensitiveValues(JoinText(engine.B(inputPath)), rules);
+        SensitiveDataScanner.ExtractSensitiveValues(JoinText(engine.ReadPages(inputPath)), rules);
 
     public Task<DiffResult> CompareAsync(DiffRequest request, CancellationToken ct = default) =>
         Run(() =>
@@ -124,7 +124,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
         }, DiffResult.Fail, ct);
 
     public Task<ArchiveResult> ArchiveAsync(ArchiveRequest request, CancellationToken ct = default) =>
-        Run(() => ArchiveResult.Ok(engine.A(request.InputPath, request.OutputPath, request.Conformance)), ArchiveResult.Fail, ct);
+        Run(() => ArchiveResult.Ok(engine.CreateArchive(request.InputPath, request.OutputPath, request.Conformance)), ArchiveResult.Fail, ct);
 
     /// <summary>
     /// 逐个脱敏文件夹里的 PDF，进度报告已处理的文件数；未指定输出文件夹时用输入文件夹旁的「名称_redacted」。
@@ -152,7 +152,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
                     else
                     {
                         var output = Path.Combine(outputDir, Path.GetRelativePath(input, files[i]));
-                        hits += engine.A(files[i], output, terms, request.ClearMetadata).HitCount;
+                        hits += engine.Redact(files[i], output, terms, request.ClearMetadata).HitCount;
                         succeeded++;
                     }
                 }
@@ -249,11 +249,11 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
     /// <summary>文字层优先；没有文字层且 OCR 可用时识别页面图像；都不行时来源为 None。</summary>
     private (IReadOnlyList<DocumentPage> Pages, DocumentTextSource Source) ReadPages(string path)
     {
-        var pages = engine.B(path);
+        var pages = engine.ReadPages(path);
         if (pages.Any(p => p.HasText)) return (pages, DocumentTextSource.TextLayer);
         if (!ocr.IsAvailable) return (pages, DocumentTextSource.None);
 
-        var images = engine.b(path);
+        var images = engine.ExtractImages(path);
         try
         {
             var recognized = images.Select((image, i) =>
@@ -282,7 +282,7 @@ public sealed class PdfService(W engine, OcrService ocr) : IPdfService
                 return DocumentContent.Create(DocumentKind.Text, File.ReadAllLines(path, System.Text.Encoding.UTF8));
         }
 
-        var pages = engine.B(path);
+        var pages = engine.ReadPages(path);
         return new DocumentContent { Kind = DocumentKind.Pdf, Pages = pages, Lines = pages.SelectMany(p => p.Lines).ToList() };
     }
 

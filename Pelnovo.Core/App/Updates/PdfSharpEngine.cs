@@ -9,7 +9,7 @@ namespace App.Updates;
 /// <summary>
 /// PDF engine adapter: implements the document ports over PDFsharp.
 /// </summary>
-public sealed class PdfSharpEngine : W
+public sealed class PdfSharpEngine : IPdfEngine
 {
     /// <summary>
     /// The code page provider must be registered before any document is opened.
@@ -18,13 +18,13 @@ public sealed class PdfSharpEngine : W
     {
         EncodingFallbackNotifier.Register();
     }
-    public int A(string path)
+    public int GetPageCount(string path)
     {
         using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         return document.PageCount;
     }
 
-    public void A(IReadOnlyList<string> inputPaths, string outputPath, bool addBookmarks = true)
+    public void Merge(IReadOnlyList<string> inputPaths, string outputPath, bool addBookmarks = true)
     {
         using var target = new PdfDocument();
         target.Options.CompressContentStreams = true;
@@ -60,7 +60,7 @@ public sealed class PdfSharpEngine : W
         PdfProducerNormalizer.Normalize(outputPath);
     }
 
-    public IReadOnlyList<string> A(string inputPath, IReadOnlyList<PageRange> ranges, string outputFolder, string nameTemplate)
+    public IReadOnlyList<string> Split(string inputPath, IReadOnlyList<PageRange> ranges, string outputFolder, string nameTemplate)
     {
         string name = Path.GetFileNameWithoutExtension(inputPath);
         var outputs = new List<string>();
@@ -88,7 +88,7 @@ public sealed class PdfSharpEngine : W
         return outputs;
     }
 
-    public void A(string inputPath, string outputPath, CompressionLevel level)
+    public void Compress(string inputPath, string outputPath, CompressionLevel level)
     {
         using var source = PdfReader.Open(inputPath, PdfDocumentOpenMode.Import);
         using var target = new PdfDocument();
@@ -106,7 +106,7 @@ public sealed class PdfSharpEngine : W
         PdfProducerNormalizer.Normalize(outputPath);
     }
 
-    public global::A.PdfMetadata a(string path)
+    public global::A.PdfMetadata ReadMetadata(string path)
     {
         var info = new FileInfo(path);
 
@@ -129,7 +129,7 @@ public sealed class PdfSharpEngine : W
         };
     }
 
-    public void A(string inputPath, string outputPath)
+    public void CleanMetadata(string inputPath, string outputPath)
     {
         using var document = PdfReader.Open(inputPath, PdfDocumentOpenMode.Modify);
         PdfMetadataCleaner.ClearMetadata(document);
@@ -142,21 +142,21 @@ public sealed class PdfSharpEngine : W
         PdfProducerNormalizer.Normalize(outputPath);
     }
 
-    public IReadOnlyList<DocumentPage> B(string path)
+    public IReadOnlyList<DocumentPage> ReadPages(string path)
     {
         return PdfTextExtractor.ReadPages(path);
     }
 
-    public IReadOnlyList<string> b(string path)
+    public IReadOnlyList<string> ExtractImages(string path)
     {
         return PdfTextExtractor.ExtractImages(path);
     }
 
-    public RedactionReport A(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata) => PdfTextRedactor.Redact(inputPath, outputPath, keywords, clearMetadata);
+    public RedactionReport Redact(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata) => PdfTextRedactor.Redact(inputPath, outputPath, keywords, clearMetadata);
 
-    public void A(string inputPath, string outputPath, PdfSecurityOptions settings) => PdfEncryptor.Encrypt(inputPath, outputPath, settings);
+    public void Encrypt(string inputPath, string outputPath, PdfSecurityOptions settings) => PdfEncryptor.Encrypt(inputPath, outputPath, settings);
 
-    public ArchiveReport A(string inputPath, string outputPath, Pelnovo.Domain.Enums.PdfAConformance conformance) => PdfAArchiver.CreateArchive(inputPath, outputPath, conformance);
+    public ArchiveReport CreateArchive(string inputPath, string outputPath, Pelnovo.Domain.Enums.PdfAConformance conformance) => PdfAArchiver.CreateArchive(inputPath, outputPath, conformance);
     
     private static int CountEmbeddedObjects(PdfDocument document)
     {
