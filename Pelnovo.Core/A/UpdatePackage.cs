@@ -15,7 +15,7 @@ public sealed record ApplyResult(bool Success, string Message, string? Version, 
 }
 
 /// <summary>更新包内的清单 update-manifest.json。</summary>
-public sealed class UpdateManifest2
+public sealed class PackageManifest
 {
     public string Version { get; set; } = string.Empty;
 

@@ -141,11 +141,11 @@ public class ArchiveEncryptTests : IDisposable
         var input = MakePdf();
         var output = Path.Combine(dir, "locked.pdf");
 
-        var empty = Assert.Throws<EmptyPageListException>(() =>
+        var empty = Assert.Throws<PdfProcessingException>(() =>
             PdfEncryptor.Encrypt(input, output, new PdfSecurityOptions { UserPassword = "" }));
         Assert.Equal("请设置打开密码。", empty.Message);
 
-        var missing = Assert.Throws<EmptyPageListException>(() =>
+        var missing = Assert.Throws<PdfProcessingException>(() =>
             PdfEncryptor.Encrypt(Path.Combine(dir, "nope.pdf"), output, new PdfSecurityOptions { UserPassword = "x" }));
         Assert.StartsWith("找不到要加密的文件：", missing.Message);
         Assert.False(File.Exists(output));

@@ -79,7 +79,7 @@ public class OcrTests : IDisposable
     [Fact]
     public void Refuses_APdfWithATextLayerAndAnUnsupportedExtension()
     {
-        EncodingFallbackNotifier.AssertFontInfrastructure();
+        PdfSharpSetup.EnsureFontResolver();
         var digital = Path.Combine(dir, "digital.pdf");
         using (var document = new PdfDocument())
         {
@@ -90,9 +90,9 @@ public class OcrTests : IDisposable
         var tiff = Path.Combine(dir, "scan.tiff");
         File.WriteAllBytes(tiff, [0x49, 0x49, 0x2A, 0]);
 
-        var layered = Assert.Throws<FontNotFoundException>(() => ocr.ExportText(digital, Path.Combine(dir, "a.txt"), []));
+        var layered = Assert.Throws<TextRecognitionException>(() => ocr.ExportText(digital, Path.Combine(dir, "a.txt"), []));
         Assert.StartsWith("这个 PDF 里已经有可搜索文字层", layered.Message);
-        var unsupported = Assert.Throws<FontNotFoundException>(() => ocr.ExportText(tiff, Path.Combine(dir, "b.txt"), []));
+        var unsupported = Assert.Throws<TextRecognitionException>(() => ocr.ExportText(tiff, Path.Combine(dir, "b.txt"), []));
         Assert.StartsWith("不支持的文件类型 .tiff。", unsupported.Message);
     }
 }

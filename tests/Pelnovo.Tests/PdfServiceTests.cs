@@ -255,7 +255,7 @@ public sealed class PdfServiceTests : IDisposable
 
     private string Pdf(string name, string? author, string[][] pages)
     {
-        EncodingFallbackNotifier.AssertFontInfrastructure();
+        PdfSharpSetup.EnsureFontResolver();
         using var document = new PdfDocument();
         if (author is not null) document.Info.Author = author;
         foreach (var lines in pages)

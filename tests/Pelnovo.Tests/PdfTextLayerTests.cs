@@ -18,7 +18,7 @@ public sealed class PdfTextLayerTests : IDisposable
     private readonly string dir = Directory.CreateTempSubdirectory("pelnovo-text").FullName;
     private readonly IPdfEngine engine = new PdfSharpEngine();
 
-    static PdfTextLayerTests() => EncodingFallbackNotifier.AssertFontInfrastructure();
+    static PdfTextLayerTests() => PdfSharpSetup.EnsureFontResolver();
 
     public void Dispose() => Directory.Delete(dir, true);
 
@@ -73,7 +73,7 @@ public sealed class PdfTextLayerTests : IDisposable
     {
         var input = Pdf("in.pdf", document => Page(document, g => Lines(g, "text")));
 
-        Assert.Throws<EmptyPageListException>(() => PdfTextRedactor.Redact(input, Path.Combine(dir, "out.pdf"), [" ", ""], false));
+        Assert.Throws<PdfProcessingException>(() => PdfTextRedactor.Redact(input, Path.Combine(dir, "out.pdf"), [" ", ""], false));
     }
 
     [Fact]

@@ -68,7 +68,7 @@ public sealed class OcrService : IEngineStatus, IDisposable
     public int ExportSearchablePdf(string inputPath, string outputPath, IReadOnlyList<string> languageTags, bool emitText)
     {
         if (string.IsNullOrWhiteSpace(outputPath))
-            throw new EmptyPageListException("请先选择输出文件位置。");
+            throw new PdfProcessingException("请先选择输出文件位置。");
 
         var (pages, textReport, workDir) = RunRecognition(inputPath, languageTags);
         try
@@ -93,7 +93,7 @@ public sealed class OcrService : IEngineStatus, IDisposable
     public int ExportText(string inputPath, string outputPath, IReadOnlyList<string> languageTags)
     {
         if (string.IsNullOrWhiteSpace(outputPath))
-            throw new EmptyPageListException("请先选择输出文件位置。");
+            throw new PdfProcessingException("请先选择输出文件位置。");
 
         var (pages, textReport, workDir) = RunRecognition(inputPath, languageTags);
         try
@@ -116,15 +116,15 @@ public sealed class OcrService : IEngineStatus, IDisposable
     private (List<OcrPage> Pages, string TextReport, string WorkDir) RunRecognition(string inputPath, IReadOnlyList<string> languageTags)
     {
         if (!IsTextRecognitionAvailable)
-            throw new FontNotFoundException("本机尚未安装离线识别模型，暂时无法进行 OCR。确认 tools\\rapidocr\\models 下的模型文件完整后即可断网使用。");
+            throw new TextRecognitionException("本机尚未安装离线识别模型，暂时无法进行 OCR。确认 tools\\rapidocr\\models 下的模型文件完整后即可断网使用。");
 
         if (!File.Exists(inputPath))
             throw new FileNotFoundException("找不到待识别的文件。", inputPath);
 
         var engine = EnsureEngine()
-            ?? throw new FontNotFoundException("本地 OCR 初始化失败：" + (initFailure ?? "未知原因"));
+            ?? throw new TextRecognitionException("本地 OCR 初始化失败：" + (initFailure ?? "未知原因"));
 
-        EncodingFallbackNotifier.Register();
+        PdfSharpSetup.RegisterCodePages();
 
         // Each run gets its own GUID directory, so concurrent runs never share or delete each
         // other's files.
@@ -143,19 +143,19 @@ public sealed class OcrService : IEngineStatus, IDisposable
                 // A PDF with a text layer is refused before rendering, so its vector text is never
                 // flattened into an image.
                 if (HasSearchableText(inputPath))
-                    throw new FontNotFoundException("这个 PDF 里已经有可搜索文字层（电子版页面，或此前做过 OCR）。为免把原本清晰的矢量文字压成图片，本次没有输出；如需单独识别其中的扫描页，请把扫描页拆分出来或改用原始扫描图片。");
+                    throw new TextRecognitionException("这个 PDF 里已经有可搜索文字层（电子版页面，或此前做过 OCR）。为免把原本清晰的矢量文字压成图片，本次没有输出；如需单独识别其中的扫描页，请把扫描页拆分出来或改用原始扫描图片。");
 
                 // Rendering every page with no page cap is deliberate, since any page left out
                 // would never reach the output.
                 var scannedPages = PdfImageExtractor.ExtractPageImages(inputPath, workDir, int.MaxValue);
                 if (scannedPages.Count == 0)
-                    throw new EmptyPageListException("这个 PDF 没有可识别的页面。");
+                    throw new PdfProcessingException("这个 PDF 没有可识别的页面。");
 
                 // Any page that fails to render aborts the whole job, so the result can never have
                 // a page missing or unsearchable.
                 var failedPages = scannedPages.Where(p => p.ImagePath == null).Select(p => p.PageNumber).ToList();
                 if (failedPages.Count > 0)
-                    throw new FontNotFoundException("第 " + string.Join("、", failedPages) + " 页无法取出可识别的内容（PDF 可能加密、损坏，或该页渲染失败）。其余页没有输出——不会产出缺页或搜不到的结果。");
+                    throw new TextRecognitionException("第 " + string.Join("、", failedPages) + " 页无法取出可识别的内容（PDF 可能加密、损坏，或该页渲染失败）。其余页没有输出——不会产出缺页或搜不到的结果。");
 
                 foreach (var scanned in scannedPages)
                 {
@@ -174,7 +174,7 @@ public sealed class OcrService : IEngineStatus, IDisposable
             }
             else
             {
-                throw new FontNotFoundException("不支持的文件类型 " + extension + "。可识别的输入：PDF 扫描件，或 PNG / JPG / BMP 图片。");
+                throw new TextRecognitionException("不支持的文件类型 " + extension + "。可识别的输入：PDF 扫描件，或 PNG / JPG / BMP 图片。");
             }
 
             return (pages, textReport.ToString(), workDir);
@@ -194,7 +194,7 @@ public sealed class OcrService : IEngineStatus, IDisposable
             throw new FileNotFoundException("找不到待识别的图片。", imagePath);
 
         var engine = EnsureEngine()
-            ?? throw new FontNotFoundException("本地 OCR 初始化失败：" + (initFailure ?? "未知原因"));
+            ?? throw new TextRecognitionException("本地 OCR 初始化失败：" + (initFailure ?? "未知原因"));
         lock (gate)
         {
             return engine.Detect(imagePath, RapidOcrOptions.Default).StrRes ?? string.Empty;
@@ -312,13 +312,13 @@ public sealed class OcrService : IEngineStatus, IDisposable
         }
         catch (Exception exception)
         {
-            throw new EmptyPageListException("识别结果无法重新打开：" + exception.Message, exception);
+            throw new PdfProcessingException("识别结果无法重新打开：" + exception.Message, exception);
         }
 
         // A page count mismatch aborts before the text sidecar is written, so no partial result is
         // produced.
         if (actual != pages.Count)
-            throw new EmptyPageListException($"识别结果页数（{actual}）与源文件（{pages.Count}）不一致，已终止。");
+            throw new PdfProcessingException($"识别结果页数（{actual}）与源文件（{pages.Count}）不一致，已终止。");
 
         // 页数一致只证明「没丢页」；这里再核一次文字层真的被写进了输出。
         var extracted = PdfTextExtractor.ReadPages(outputPath);
@@ -329,7 +329,7 @@ public sealed class OcrService : IEngineStatus, IDisposable
         // This passes if even one output page yields text, so it catches a missing layer across
         // the whole file rather than on each page.
         if (recognized > 0 && textualPages == 0)
-            throw new EmptyPageListException("文字层写入校验未通过：识别结果里读不到任何文字，已终止以免交付一个搜不到的 PDF。");
+            throw new PdfProcessingException("文字层写入校验未通过：识别结果里读不到任何文字，已终止以免交付一个搜不到的 PDF。");
     }
 
     // ---------------------------------------------------------------------

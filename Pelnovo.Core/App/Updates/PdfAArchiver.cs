@@ -35,15 +35,15 @@ internal static class PdfAArchiver
         // created or the document is opened.
         if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath))
         {
-            throw new EmptyPageListException("找不到要归档的文件：" + inputPath);
+            throw new PdfProcessingException("找不到要归档的文件：" + inputPath);
         }
 
         if (string.IsNullOrWhiteSpace(outputPath))
         {
-            throw new EmptyPageListException("没有指定归档文件的输出位置。");
+            throw new PdfProcessingException("没有指定归档文件的输出位置。");
         }
 
-        EncodingFallbackNotifier.AssertFontInfrastructure();
+        PdfSharpSetup.EnsureFontResolver();
         // The output directory is created only after both paths have been validated.
         PdfFileHelper.EnsureDirectory(outputPath);
 
@@ -72,7 +72,7 @@ internal static class PdfAArchiver
             {
                 // The original exception is kept as the inner exception, while its message is
                 // folded into the user-facing text.
-                throw new EmptyPageListException("保存归档文件失败：" + ex.Message, ex);
+                throw new PdfProcessingException("保存归档文件失败：" + ex.Message, ex);
             }
         }
 
@@ -336,14 +336,13 @@ internal static class PdfAArchiver
         {
             // Transparency groups and ExtGState are read from page-level resources only; form
             // XObject resources are not visited here.
-            var pageDict = (PdfDictionary)page;
-            PdfDictionary? group = pageDict.Elements.GetDictionary("/Group");
+            PdfDictionary? group = page.Elements.GetDictionary("/Group");
             if (group is not null && string.Equals(group.Elements.GetName("/S"), "/Transparency", StringComparison.Ordinal))
             {
                 groupPages++;
             }
 
-            PdfDictionary? resources = pageDict.Elements.GetDictionary("/Resources");
+            PdfDictionary? resources = page.Elements.GetDictionary("/Resources");
             PdfDictionary? extGStates = resources?.Elements.GetDictionary("/ExtGState");
             if (extGStates is null)
             {
@@ -366,16 +365,15 @@ internal static class PdfAArchiver
             }
         }
 
-        var translucentStateNames = translucentStates;
         var issues = new List<string>();
         if (groupPages > 0)
         {
             issues.Add($"{groupPages} 个页面带 /Group /S /Transparency（PdfSharp 保存时会自动写入，本引擎无法移除）");
         }
 
-        if (translucentStateNames.Count > 0)
+        if (translucentStates.Count > 0)
         {
-            issues.Add("ExtGState " + string.Join("、", translucentStateNames.Take(4)) + " 的透明度小于 1");
+            issues.Add("ExtGState " + string.Join("、", translucentStates.Take(4)) + " 的透明度小于 1");
         }
 
         // Every level other than 1b always passes this check; detected transparency is only

@@ -15,15 +15,15 @@ internal static class PdfEncryptor
 
     public static void Encrypt(string inputPath, string outputPath, PdfSecurityOptions settings)
     {
-        if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath)) throw new EmptyPageListException("找不到要加密的文件：" + inputPath);
-        if (string.IsNullOrWhiteSpace(outputPath)) throw new EmptyPageListException("没有指定加密文件的输出位置。");
+        if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath)) throw new PdfProcessingException("找不到要加密的文件：" + inputPath);
+        if (string.IsNullOrWhiteSpace(outputPath)) throw new PdfProcessingException("没有指定加密文件的输出位置。");
         // An empty user password is refused; only the owner password may be generated.
-        if (string.IsNullOrEmpty(settings.UserPassword)) throw new EmptyPageListException("请设置打开密码。");
+        if (string.IsNullOrEmpty(settings.UserPassword)) throw new PdfProcessingException("请设置打开密码。");
 
         PdfFileHelper.EnsureDirectory(outputPath);
 
         var tool = QpdfTool.Locate();
-        if (!tool.IsAvailable) throw new EmptyPageListException("本机未安装 qpdf 组件（用于 PDF 加密与权限设置），请将 qpdf.exe 放入程序目录下的 tools\\qpdf\\ 后重试。");
+        if (!tool.IsAvailable) throw new PdfProcessingException("本机未安装 qpdf 组件（用于 PDF 加密与权限设置），请将 qpdf.exe 放入程序目录下的 tools\\qpdf\\ 后重试。");
 
         // Without an owner password, a random one is used, so nobody can later unlock the
         // permissions.
@@ -51,7 +51,7 @@ internal static class PdfEncryptor
             if (!inPlace) DeleteQuietly(outputPath);
             string reason = string.IsNullOrWhiteSpace(stderr) ? stdout : stderr;
             reason = string.IsNullOrWhiteSpace(reason) ? $"qpdf 退出码 {result}" : reason.Trim();
-            throw new EmptyPageListException("加密失败，未生成任何输出文件。qpdf 报告：" + reason);
+            throw new PdfProcessingException("加密失败，未生成任何输出文件。qpdf 报告：" + reason);
         }
     }
 

@@ -25,8 +25,7 @@ internal static class PdfFileHelper
     {
         StringBuilder sb = new StringBuilder(bytes.Length * 2 + 2);
         sb.Append('<');
-        byte[] array = bytes;
-        foreach (byte value in array)
+        foreach (byte value in bytes)
         {
             sb.Append(value.ToString("X2"));
         }

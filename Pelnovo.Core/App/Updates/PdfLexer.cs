@@ -39,62 +39,62 @@ internal static class PdfLexer
                     continue;
                 // A comment runs to the next CR or LF; the line break itself is left for the
                 // whitespace case.
-                case 37:
+                case Percent:
                     while (pos < length && bytes[pos] != 10 && bytes[pos] != 13)
                     {
                         pos++;
                     }
                     continue;
-                case 40:
+                case OpenParen:
                     tokens.Add(ReadLiteralString(bytes, ref pos));
                     continue;
                 // Two '<' bytes open a dictionary; a single '<' starts a hex string, so this
-                // guarded case must stay ahead of the plain 60 case.
-                case 60 when pos + 1 < length && bytes[pos + 1] == 60:
+                // guarded case must stay ahead of the plain LessThan case.
+                case LessThan when pos + 1 < length && bytes[pos + 1] == LessThan:
                     tokens.Add(new PdfToken
                     {
-                        Kind = DigitGroup.Part6,
+                        Kind = PdfTokenKind.DictionaryStart,
                         Start = pos,
                         End = pos + 2
                     });
                     pos += 2;
                     continue;
-                case 60:
+                case LessThan:
                     tokens.Add(ReadHexString(bytes, ref pos));
                     continue;
-                case 62:
+                case GreaterThan:
                     {
                         // Both '>>' and a stray '>' produce the same token kind, with width 2 or
                         // 1.
-                        int width = ((pos + 1 < length && bytes[pos + 1] == 62) ? 2 : 1);
+                        int width = ((pos + 1 < length && bytes[pos + 1] == GreaterThan) ? 2 : 1);
                         tokens.Add(new PdfToken
                         {
-                            Kind = DigitGroup.Part7,
+                            Kind = PdfTokenKind.DictionaryEnd,
                             Start = pos,
                             End = pos + width
                         });
                         pos += width;
                         continue;
                     }
-                case 91:
+                case OpenBracket:
                     tokens.Add(new PdfToken
                     {
-                        Kind = DigitGroup.Part4,
+                        Kind = PdfTokenKind.ArrayStart,
                         Start = pos,
                         End = pos + 1
                     });
                     pos++;
                     continue;
-                case 93:
+                case CloseBracket:
                     tokens.Add(new PdfToken
                     {
-                        Kind = DigitGroup.Part5,
+                        Kind = PdfTokenKind.ArrayEnd,
                         Start = pos,
                         End = pos + 1
                     });
                     pos++;
                     continue;
-                case 47:
+                case Slash:
                     tokens.Add(ReadName(bytes, ref pos));
                     continue;
                 // Braces are kept as single-character tokens, sharing the kind used for unknown
@@ -103,7 +103,7 @@ internal static class PdfLexer
                 case 125:
                     tokens.Add(new PdfToken
                     {
-                        Kind = DigitGroup.Part10,
+                        Kind = PdfTokenKind.Other,
                         Start = pos,
                         End = pos + 1,
                         Text = ((char)bytes[pos]).ToString()
@@ -124,7 +124,7 @@ internal static class PdfLexer
                 bool isNumber = PdfLexer.IsNumber(text);
                 tokens.Add(new PdfToken
                 {
-                    Kind = (isNumber ? DigitGroup.Part0 : DigitGroup.Part8),
+                    Kind = (isNumber ? PdfTokenKind.Number : PdfTokenKind.Operator),
                     Start = start,
                     End = pos,
                     Text = text
@@ -140,7 +140,7 @@ internal static class PdfLexer
             {
                 tokens.Add(new PdfToken
                 {
-                    Kind = DigitGroup.Part10,
+                    Kind = PdfTokenKind.Other,
                     Start = pos,
                     End = pos + 1,
                     Text = ((char)bytes[pos]).ToString()
@@ -166,7 +166,7 @@ internal static class PdfLexer
         while (pos < bytes.Length)
         {
             byte b = bytes[pos];
-            if (b == 92)
+            if (b == Backslash)
             {
                 // A trailing lone backslash at end of input is dropped.
                 pos++;
@@ -197,16 +197,16 @@ internal static class PdfLexer
                         buffer.Add(12);
                         pos++;
                         continue;
-                    case 40:
-                        buffer.Add((byte)40);
+                    case OpenParen:
+                        buffer.Add(OpenParen);
                         pos++;
                         continue;
-                    case 41:
-                        buffer.Add((byte)41);
+                    case CloseParen:
+                        buffer.Add(CloseParen);
                         pos++;
                         continue;
-                    case 92:
-                        buffer.Add((byte)92);
+                    case Backslash:
+                        buffer.Add(Backslash);
                         pos++;
                         continue;
                     // Backslash followed by CR, LF or CRLF is a line continuation and contributes
@@ -241,11 +241,11 @@ internal static class PdfLexer
                 pos++;
                 continue;
             }
-            if (b == 40)
+            if (b == OpenParen)
             {
                 depth++;
             }
-            else if (b == 41)
+            else if (b == CloseParen)
             {
                 depth--;
                 if (depth == 0)
@@ -254,7 +254,7 @@ internal static class PdfLexer
                     pos = end;
                     return new PdfToken
                     {
-                        Kind = DigitGroup.Part2,
+                        Kind = PdfTokenKind.LiteralString,
                         Start = start,
                         End = end,
                         ContentStart = contentStart,
@@ -269,7 +269,7 @@ internal static class PdfLexer
         // No closing parenthesis: the token runs to the end of the input.
         return new PdfToken
         {
-            Kind = DigitGroup.Part2,
+            Kind = PdfTokenKind.LiteralString,
             Start = start,
             End = bytes.Length,
             ContentStart = contentStart,
@@ -311,7 +311,7 @@ internal static class PdfLexer
         }
         return new PdfToken
         {
-            Kind = DigitGroup.Part3,
+            Kind = PdfTokenKind.HexString,
             Start = start,
             End = pos,
             ContentStart = contentStart,
@@ -335,7 +335,7 @@ internal static class PdfLexer
         }
         return new PdfToken
         {
-            Kind = DigitGroup.Part1,
+            Kind = PdfTokenKind.Name,
             Start = start,
             End = pos,
             ContentStart = contentStart,
@@ -365,7 +365,7 @@ internal static class PdfLexer
         pos = Math.Min(pos + 2, bytes.Length);
         return new PdfToken
         {
-            Kind = DigitGroup.Part9,
+            Kind = PdfTokenKind.InlineImageData,
             Start = start,
             End = Math.Min(pos, bytes.Length)
         };
@@ -473,14 +473,14 @@ internal static class PdfLexer
     {
         switch (value)
         {
-            case 37:
-            case 40:
-            case 41:
-            case 47:
-            case 60:
-            case 62:
-            case 91:
-            case 93:
+            case Percent:
+            case OpenParen:
+            case CloseParen:
+            case Slash:
+            case LessThan:
+            case GreaterThan:
+            case OpenBracket:
+            case CloseBracket:
             case 123:
             case 125:
                 return true;

@@ -21,6 +21,6 @@ internal static class PdfMetadataCleaner
         document.Info.Title = string.Empty;
         document.Info.CreationDate = DateTime.Now;
         document.Info.ModificationDate = DateTime.Now;
-        ((PdfDictionary)document.Info).Elements.SetString("/Producer", string.Empty);
+        document.Info.Elements.SetString("/Producer", string.Empty);
     }
 }

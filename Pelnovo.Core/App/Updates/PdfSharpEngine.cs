@@ -16,7 +16,7 @@ public sealed class PdfSharpEngine : IPdfEngine
     /// </summary>
     static PdfSharpEngine()
     {
-        EncodingFallbackNotifier.Register();
+        PdfSharpSetup.RegisterCodePages();
     }
     public int GetPageCount(string path)
     {

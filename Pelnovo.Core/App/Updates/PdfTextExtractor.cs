@@ -30,7 +30,7 @@ internal sealed class PdfTextExtractor
     static PdfTextExtractor()
     {
         // WinAnsi, MacRoman and the CJK code pages all need the code page provider.
-        EncodingFallbackNotifier.Register();
+        PdfSharpSetup.RegisterCodePages();
         DefaultFont = new FontInfo(null);
     }
 
@@ -40,7 +40,7 @@ internal sealed class PdfTextExtractor
     /// </summary>
     public static PdfDocument OpenDocument(string path, PdfDocumentOpenMode mode)
     {
-        EncodingFallbackNotifier.Register();
+        PdfSharpSetup.RegisterCodePages();
         try
         {
             return PdfReader.Open(new MemoryStream(File.ReadAllBytes(path)), mode);
@@ -113,10 +113,10 @@ internal sealed class PdfTextExtractor
     {
         foreach (var token in source.Tokens)
         {
-            if (token.Kind != DigitGroup.Part8)
+            if (token.Kind != PdfTokenKind.Operator)
             {
-                // Inline image data (Part9) is no operand.
-                if (token.Kind != DigitGroup.Part9) ops.Add(token);
+                // Inline image data is no operand.
+                if (token.Kind != PdfTokenKind.InlineImageData) ops.Add(token);
                 continue;
             }
             switch (token.Text)
@@ -127,25 +127,25 @@ internal sealed class PdfTextExtractor
                 case "BT": tm = tlm = PdfMatrix.Identity; break;
                 case "Tf":
                     gs.Font = ops.Count >= 2 ? Font(source.Resources, ops[^2].Text) : DefaultFont;
-                    gs.Size = N(1);
+                    gs.Size = NumberOperand(1);
                     break;
-                case "Tc": gs.Tc = N(1); break;
-                case "Tw": gs.Tw = N(1); break;
-                case "Tz": gs.Th = N(1) / 100; break;
-                case "TL": gs.TL = N(1); break;
-                case "Ts": gs.Ts = N(1); break;
-                case "TD": gs.TL = -N(1); tm = tlm = PdfMatrix.Multiply(PdfMatrix.Translation(N(2), N(1)), tlm); break;
-                case "Td": tm = tlm = PdfMatrix.Multiply(PdfMatrix.Translation(N(2), N(1)), tlm); break;
+                case "Tc": gs.Tc = NumberOperand(1); break;
+                case "Tw": gs.Tw = NumberOperand(1); break;
+                case "Tz": gs.Th = NumberOperand(1) / 100; break;
+                case "TL": gs.TL = NumberOperand(1); break;
+                case "Ts": gs.Ts = NumberOperand(1); break;
+                case "TD": gs.TL = -NumberOperand(1); tm = tlm = PdfMatrix.Multiply(PdfMatrix.Translation(NumberOperand(2), NumberOperand(1)), tlm); break;
+                case "Td": tm = tlm = PdfMatrix.Multiply(PdfMatrix.Translation(NumberOperand(2), NumberOperand(1)), tlm); break;
                 case "Tm": tm = tlm = OperandMatrix(); break;
                 case "T*": NextLine(); break;
                 case "Tj": ShowLast(source); break;
                 case "'": NextLine(); ShowLast(source); break;
-                case "\"": gs.Tw = N(3); gs.Tc = N(2); NextLine(); ShowLast(source); break;
+                case "\"": gs.Tw = NumberOperand(3); gs.Tc = NumberOperand(2); NextLine(); ShowLast(source); break;
                 case "TJ":
                     foreach (var element in ops)
                     {
                         if (element.IsString) Show(source, element);
-                        else if (element.Kind == DigitGroup.Part0) tm = PdfMatrix.Multiply(PdfMatrix.Translation(-element.ParseNumber() / 1000 * gs.Size * gs.Th, 0), tm);
+                        else if (element.Kind == PdfTokenKind.Number) tm = PdfMatrix.Multiply(PdfMatrix.Translation(-element.ParseNumber() / 1000 * gs.Size * gs.Th, 0), tm);
                     }
                     break;
                 case "Do": Form(source, depth); break;
@@ -154,9 +154,9 @@ internal sealed class PdfTextExtractor
         }
     }
 
-    private double N(int back) => ops.Count >= back ? ops[^back].ParseNumber() : 0;
+    private double NumberOperand(int back) => ops.Count >= back ? ops[^back].ParseNumber() : 0;
 
-    private double[] OperandMatrix() => PdfMatrix.FromElements(N(6), N(5), N(4), N(3), N(2), N(1));
+    private double[] OperandMatrix() => PdfMatrix.FromElements(NumberOperand(6), NumberOperand(5), NumberOperand(4), NumberOperand(3), NumberOperand(2), NumberOperand(1));
 
     private void NextLine() => tm = tlm = PdfMatrix.Multiply(PdfMatrix.Translation(0, -gs.TL), tlm);
 
@@ -388,7 +388,7 @@ internal sealed class PdfTextExtractor
         private static void ReadCMap(byte[] data, Dictionary<int, string> map, List<(int, int, int)> ranges)
         {
             var tokens = PdfLexer.Tokenize(data);
-            bool IsCode(int i) => i < tokens.Count && tokens[i].Kind == DigitGroup.Part3;
+            bool IsCode(int i) => i < tokens.Count && tokens[i].Kind == PdfTokenKind.HexString;
             for (int i = 0; i < tokens.Count; i++)
             {
                 switch (tokens[i].Text)
@@ -405,10 +405,10 @@ internal sealed class PdfTextExtractor
                         for (i++; IsCode(i) && IsCode(i + 1) && i + 2 < tokens.Count;)
                         {
                             int low = Value(tokens[i].Bytes, 0, tokens[i].Bytes.Length), high = Value(tokens[i + 1].Bytes, 0, tokens[i + 1].Bytes.Length);
-                            if (tokens[i + 2].Kind == DigitGroup.Part4)
+                            if (tokens[i + 2].Kind == PdfTokenKind.ArrayStart)
                             {
                                 int j = i + 3;
-                                for (int c = low; j < tokens.Count && tokens[j].Kind != DigitGroup.Part5; j++, c++) map[c] = Target(tokens[j]);
+                                for (int c = low; j < tokens.Count && tokens[j].Kind != PdfTokenKind.ArrayEnd; j++, c++) map[c] = Target(tokens[j]);
                                 i = j + 1;
                             }
                             else
@@ -425,7 +425,7 @@ internal sealed class PdfTextExtractor
         }
 
         private static string Target(PdfToken token) =>
-            token.Kind == DigitGroup.Part1 ? GlyphName(token.Text) ?? string.Empty : Encoding.BigEndianUnicode.GetString(token.Bytes);
+            token.Kind == PdfTokenKind.Name ? GlyphName(token.Text) ?? string.Empty : Encoding.BigEndianUnicode.GetString(token.Bytes);
 
         /// <summary>
         /// Unicode for a glyph name: the ASCII names, a few common others, a letter with an accent

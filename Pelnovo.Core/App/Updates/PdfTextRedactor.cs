@@ -38,8 +38,8 @@ internal static class PdfTextRedactor
     /// </summary>
     public static RedactionReport Redact(string inputPath, string outputPath, IReadOnlyList<string> keywords, bool clearMetadata)
     {
-        if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath)) throw new EmptyPageListException("找不到要脱敏的文件：" + inputPath);
-        if (string.IsNullOrWhiteSpace(outputPath)) throw new EmptyPageListException("没有指定脱敏结果的输出位置。");
+        if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath)) throw new PdfProcessingException("找不到要脱敏的文件：" + inputPath);
+        if (string.IsNullOrWhiteSpace(outputPath)) throw new PdfProcessingException("没有指定脱敏结果的输出位置。");
 
         // Keywords are trimmed, blanks dropped, and case-insensitive duplicates removed, so "ID"
         // and "id" count once.
@@ -48,9 +48,9 @@ internal static class PdfTextRedactor
             .Where(keyword => keyword.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        if (terms.Count == 0) throw new EmptyPageListException("没有可用的遮盖关键字。");
+        if (terms.Count == 0) throw new PdfProcessingException("没有可用的遮盖关键字。");
 
-        EncodingFallbackNotifier.Register();
+        PdfSharpSetup.RegisterCodePages();
         PdfFileHelper.EnsureDirectory(outputPath);
 
         using var document = PdfTextExtractor.OpenDocument(inputPath, PdfDocumentOpenMode.Modify);
@@ -69,7 +69,7 @@ internal static class PdfTextRedactor
 
             foreach (var run in info.Runs)
             {
-                int before = 0;
+                int runHits = 0;
                 foreach (var key in terms)
                 {
                     foreach (var (start, length) in FindMatches(run, key))
@@ -77,14 +77,14 @@ internal static class PdfTextRedactor
                         // A glyph already marked by an earlier keyword is skipped inside
                         // MarkRemoved, so overlapping keywords do not remove bytes twice.
                         MarkRemoved(run, start, length, removals);
-                        before++;
+                        runHits++;
                         if (!hitKeywords.Contains(key, StringComparer.OrdinalIgnoreCase)) hitKeywords.Add(key);
                     }
                 }
 
-                if (before > 0)
+                if (runHits > 0)
                 {
-                    hits += before;
+                    hits += runHits;
                     hitRuns.Add(run);
                 }
             }
@@ -110,7 +110,7 @@ internal static class PdfTextRedactor
         }
         catch (Exception exception)
         {
-            throw new EmptyPageListException("保存脱敏结果失败：" + exception.Message, exception);
+            throw new PdfProcessingException("保存脱敏结果失败：" + exception.Message, exception);
         }
 
         // Normalization runs after Save because it patches the written file bytes.
@@ -329,15 +329,15 @@ internal static class PdfTextRedactor
         {
             using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
             // A page-count mismatch is rethrown as is, not wrapped as an open failure.
-            if (doc.PageCount != expectedPages) throw new EmptyPageListException("脱敏结果页数与原文不一致，已终止以防产生损坏文件。");
+            if (doc.PageCount != expectedPages) throw new PdfProcessingException("脱敏结果页数与原文不一致，已终止以防产生损坏文件。");
         }
-        catch (EmptyPageListException)
+        catch (PdfProcessingException)
         {
             throw;
         }
         catch (Exception exception)
         {
-            throw new EmptyPageListException("脱敏结果无法重新打开：" + exception.Message, exception);
+            throw new PdfProcessingException("脱敏结果无法重新打开：" + exception.Message, exception);
         }
     }
 }

@@ -4,7 +4,7 @@ namespace App.Updates;
 
 internal sealed class PdfToken
 {
-    public DigitGroup Kind { get; init; }
+    public PdfTokenKind Kind { get; init; }
 
     public int Start { get; init; }
 
@@ -21,7 +21,7 @@ internal sealed class PdfToken
     /// <summary>
     /// Both literal and hex strings count as strings.
     /// </summary>
-    public bool IsString => Kind is DigitGroup.Part2 or DigitGroup.Part3;
+    public bool IsString => Kind is PdfTokenKind.LiteralString or PdfTokenKind.HexString;
 
     public double ParseNumber()
     {

@@ -10,7 +10,7 @@ internal static class PdfWriter
 {
     public static void WritePdf(string outputPath, IReadOnlyList<OcrPage> pages)
     {
-        EncodingFallbackNotifier.AssertFontInfrastructure();
+        PdfSharpSetup.EnsureFontResolver();
         PdfFileHelper.EnsureDirectory(outputPath);
 
         using var document = new PdfDocument();

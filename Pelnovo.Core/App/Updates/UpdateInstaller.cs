@@ -62,11 +62,11 @@ public static class UpdateInstaller
             if (!File.Exists(manifestPath))
                 return ApplyResult.Failed("更新包缺少清单文件，可能不是本产品的更新包，已拒绝");
 
-            UpdateManifest2? manifest;
+            PackageManifest? manifest;
             try
             {
                 var json = await File.ReadAllTextAsync(manifestPath, cancellation);
-                manifest = JsonSerializer.Deserialize<UpdateManifest2>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                manifest = JsonSerializer.Deserialize<PackageManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             }
             catch (JsonException)
             {
@@ -244,7 +244,7 @@ public static class UpdateInstaller
     }
 
     /// <summary>按清单逐文件校验长度和 SHA256，任意一份不对就整体拒绝。</summary>
-    private static string? VerifyStage(string stageDir, UpdateManifest2 manifest, CancellationToken ct)
+    private static string? VerifyStage(string stageDir, PackageManifest manifest, CancellationToken ct)
     {
         foreach (var file in manifest.Files)
         {
@@ -268,7 +268,7 @@ public static class UpdateInstaller
     /// <summary>只备份即将被覆盖的文件（本次清单里的 + 上一次清单里的），不碰其它目录。</summary>
     private static BackupResult BackupFiles(
         string installDir,
-        UpdateManifest2 manifest,
+        PackageManifest manifest,
         IReadOnlyList<string> previousInventory,
         string backupDir,
         CancellationToken ct)

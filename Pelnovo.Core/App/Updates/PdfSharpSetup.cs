@@ -8,7 +8,7 @@ namespace App.Updates;
 /// PDFsharp needs the .NET legacy code page provider to read documents whose text is in
 /// GB2312 / Shift-JIS. The provider is registered once per process.
 /// </summary>
-internal static class EncodingFallbackNotifier
+internal static class PdfSharpSetup
 {
     /// <summary>
     /// Holds 1 once the provider has been registered.
@@ -17,7 +17,7 @@ internal static class EncodingFallbackNotifier
 
     private static readonly object FontLock = new();
 
-    internal static void Register()
+    internal static void RegisterCodePages()
     {
         // Exchange makes registration happen once even with concurrent callers.
         if (Interlocked.Exchange(ref REGISTERED, 1) == 1) return;
@@ -29,9 +29,9 @@ internal static class EncodingFallbackNotifier
     /// Registers the code pages and, once per process, gives PDFsharp a font resolver over the
     /// system font folders, so that text can be drawn on Windows and on Linux alike.
     /// </summary>
-    internal static void AssertFontInfrastructure()
+    internal static void EnsureFontResolver()
     {
-        Register();
+        RegisterCodePages();
         lock (FontLock)
         {
             GlobalFontSettings.FontResolver ??= new SystemFontResolver();
