@@ -118,7 +118,7 @@ public partial class App : System.Windows.Application
         // the same object.
         services.AddSingleton(_ => AppSettings.Load());
         services.AddSingleton<IRecentFilesStore, JsonRecentFilesStore>();
-        services.AddSingleton<FileDialogService, FileDialogService2>();
+        services.AddSingleton<FileDialogService, WpfFileDialogService>();
         services.AddSingleton<NotificationService, MessageBoxService>();
         services.AddSingleton<WindowHostBase, WindowStateController>();
         services.AddSingleton<VaultServiceBase, PasswordVaultService>();

@@ -13,12 +13,12 @@ internal static class Program
     {
         // When the update launcher handles the arguments, the process ends before any
         // single-instance check or UI setup.
-        if (UpdateLauncher.Run2(args))
+        if (UpdateLauncher.TryRunUpdater(args))
         {
             return;
         }
 
-        TelemetrySession.Start();
+        LogSession.Start();
         GlobalExceptionHandler.RegisterProcessHandlers();
         AppInitializer.Initialize();
 
@@ -36,7 +36,7 @@ internal static class Program
         var app = new App();
         app.InitializeComponent();
         app.Run();
-        TelemetrySession.Stop();
+        LogSession.Stop();
         // Keeps the mutex alive until Run returns, so it is not collected and released while the
         // app is open.
         GC.KeepAlive(_singleInstance);

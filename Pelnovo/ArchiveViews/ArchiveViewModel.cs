@@ -119,16 +119,16 @@ public sealed partial class ArchiveViewModel : FeatureLockViewModel
                 return;
             }
 
-            var o = result.Outcome;
-            OutputPath = o.OutputPath;
-            _lastChecks = o.Checks;
+            var outcome = result.Outcome;
+            OutputPath = outcome.OutputPath;
+            _lastChecks = outcome.Checks;
             ReloadChecks();
-            SummaryText = Localization.Localize(o.AllPassed ? "Archive.AllPassed" : "Archive.NotAllPassed");
+            SummaryText = Localization.Localize(outcome.AllPassed ? "Archive.AllPassed" : "Archive.NotAllPassed");
             HasResult = true;
 
-            Notifier.ShowInfo(Localization.LocalizeFormat("Archive.Done", new object[] { o.OutputPath }), Localization.Localize("Common.Success"));
+            Notifier.ShowInfo(Localization.LocalizeFormat("Archive.Done", outcome.OutputPath), Localization.Localize("Common.Success"));
             // Here the recent-files entry is the converted output, not the input.
-            RecentFiles.Add(o.OutputPath, "Archive.Crumb");
+            RecentFiles.Add(outcome.OutputPath, "Archive.Crumb");
         }
         catch (Exception ex)
         {

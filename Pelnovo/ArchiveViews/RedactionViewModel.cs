@@ -65,9 +65,9 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
         LicenseViewModel license,
         FileDialogService dialogs,
         NotificationService notifier,
-        IPdfService featureGate,
+        IPdfService pdf,
         IRecentFilesStore recentFiles)
-        : base(navigate, license, dialogs, notifier, featureGate, recentFiles)
+        : base(navigate, license, dialogs, notifier, pdf, recentFiles)
     {
         _fieldOptions = BatchFieldOption.CreateDefaults();
         RefreshFieldOptionLabels();

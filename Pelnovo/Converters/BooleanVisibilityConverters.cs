@@ -9,7 +9,7 @@ public sealed class InverseBooleanConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         // Only true maps to false; false, null and non-bool values all give true.
-        return value is true != true;
+        return value is not true;
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

@@ -70,7 +70,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
         EngineText = info.EngineReady ? Localization.Localize("About.Ready") : Localization.Localize("About.Missing");
         OcrText = info.OcrReady ? Localization.Localize("About.Ready") : Localization.Localize("About.Missing");
         LicenseText = info.Activated ? Localization.Localize("About.Activated") : Localization.Localize("About.NotActivated");
-        LogText = Localization.LocalizeFormat("About.LogLine", new object[] { info.LogFileCount, info.LogLineCount });
+        LogText = Localization.LocalizeFormat("About.LogLine", info.LogFileCount, info.LogLineCount);
         LastErrorText = info.LastErrorTime ?? Localization.Localize("About.NoError");
         HasMissingComponent = !info.EngineReady || !info.OcrReady;
         LogDirectory = _diagnostics.LogDirectory;
@@ -98,12 +98,12 @@ public sealed partial class AboutViewModel : NavigableViewModel
             }
             if (!check.HasUpdate || check.Manifest is null)
             {
-                UpdateStatus = Localization.LocalizeFormat("About.UpdateLatest", new object[] { check.CurrentVersion });
+                UpdateStatus = Localization.LocalizeFormat("About.UpdateLatest", check.CurrentVersion);
                 return;
             }
             _pendingManifest = check.Manifest;
             HasPendingUpdate = true;
-            UpdateStatus = Localization.LocalizeFormat("About.UpdateAvailable", new object[] { check.Manifest.Latest, check.Manifest.Notes });
+            UpdateStatus = Localization.LocalizeFormat("About.UpdateAvailable", check.Manifest.Latest, check.Manifest.Notes);
         }
         finally
         {
@@ -118,7 +118,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
         IsUpdateBusy = true;
         var manifest = _pendingManifest;
         var progress = new Progress<double>(rate =>
-            UpdateStatus = Localization.LocalizeFormat("About.UpdateDownloading", new object[] { manifest.Latest, (int)Math.Round(rate * 100) }));
+            UpdateStatus = Localization.LocalizeFormat("About.UpdateDownloading", manifest.Latest, (int)Math.Round(rate * 100)));
         try
         {
             var download = await _updates.DownloadAsync(manifest, progress);
@@ -237,7 +237,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
             _logger.Info("[反馈] 已提交");
             FeedbackSteps = string.Empty;
             FeedbackExpect = string.Empty;
-            _notifications.ShowInfo(Localization.LocalizeFormat("About.FbDone", new object[] { result.TicketNo }));
+            _notifications.ShowInfo(Localization.LocalizeFormat("About.FbDone", result.TicketNo));
         }
         finally
         {
@@ -292,7 +292,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
         try
         {
             DiagnosticBundle result = _diagnostics.Export(directory);
-            _notifications.ShowInfo(Localization.LocalizeFormat("About.ExportDone", new object[] { global::System.IO.Path.GetFileName(result.FilePath) }));
+            _notifications.ShowInfo(Localization.LocalizeFormat("About.ExportDone", global::System.IO.Path.GetFileName(result.FilePath)));
             RevealInFolder(result.FilePath);
         }
         catch (global::System.Exception ex)

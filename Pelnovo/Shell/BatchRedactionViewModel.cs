@@ -69,9 +69,9 @@ public sealed partial class BatchRedactionViewModel : FeatureLockViewModel
         LicenseViewModel license,
         FileDialogService dialogs,
         NotificationService notifier,
-        IPdfService featureGate,
+        IPdfService pdf,
         IRecentFilesStore recentFiles)
-        : base(navigate, license, dialogs, notifier, featureGate, recentFiles)
+        : base(navigate, license, dialogs, notifier, pdf, recentFiles)
     {
         // Options must exist before RefreshText fills their labels from the localization keys.
         FieldOptions = BatchFieldOption.CreateDefaults();

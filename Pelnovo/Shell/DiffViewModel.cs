@@ -30,7 +30,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
     [ObservableProperty] private string _modifiedText = string.Empty;
     [ObservableProperty] private string _progressText = string.Empty;
 
-    public DiffViewModel(INavigate router, LicenseViewModel license, FileDialogService dialogs, NotificationService notifier, IPdfService gate, IRecentFilesStore recentFiles) : base(router, license, dialogs, notifier, gate, recentFiles)
+    public DiffViewModel(INavigate router, LicenseViewModel license, FileDialogService dialogs, NotificationService notifier, IPdfService pdf, IRecentFilesStore recentFiles) : base(router, license, dialogs, notifier, pdf, recentFiles)
     {
         RefreshLocalizedText();
     }
@@ -77,7 +77,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
 
             comparedPaths = compared;
             Render(response.Outcome);
-            Notifier.ShowInfo(Localization.LocalizeFormat("Diff.Done", new object[] { response.Outcome.AddedCount, response.Outcome.RemovedCount, response.Outcome.ModifiedCount }), Localization.Localize("Common.Success"));
+            Notifier.ShowInfo(Localization.LocalizeFormat("Diff.Done", response.Outcome.AddedCount, response.Outcome.RemovedCount, response.Outcome.ModifiedCount), Localization.Localize("Common.Success"));
             RecentFiles.Add(RevisedPath, "Diff.Crumb");
         }
         catch (Exception ex) { Notifier.ShowError(ex.Message, Localization.Localize("Err.Title")); }
@@ -98,7 +98,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
             // reuses the name, and WriteAllText replaces that file.
             var file = Path.Combine(Dialogs.DefaultOutputDirectory, $"DiffReport_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
             File.WriteAllText(file, Build(current), Encoding.UTF8);
-            Notifier.ShowInfo(Localization.LocalizeFormat("Diff.ExportDone", new object[] { file }), Localization.Localize("Common.Success"));
+            Notifier.ShowInfo(Localization.LocalizeFormat("Diff.ExportDone", file), Localization.Localize("Common.Success"));
         }
         catch (Exception ex) { Notifier.ShowError(ex.Message, Localization.Localize("Err.Title")); }
     }
@@ -149,7 +149,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
         AddedText = $"{Localization.Localize("Diff.Added")} {added}";
         RemovedText = $"{Localization.Localize("Diff.Removed")} {removed}";
         ModifiedText = $"{Localization.Localize("Diff.Changed")} {modified}";
-        ProgressText = outcome is null ? Localization.Localize("Diff.Progress") : Localization.LocalizeFormat("Diff.Progress.Detail", new object[] { Describe(outcome.Original), Describe(outcome.Revised) });
+        ProgressText = outcome is null ? Localization.Localize("Diff.Progress") : Localization.LocalizeFormat("Diff.Progress.Detail", Describe(outcome.Original), Describe(outcome.Revised));
     }
 
     /// <summary>
@@ -165,7 +165,7 @@ public sealed partial class DiffViewModel : FeatureLockViewModel
         sb.AppendLine(Localization.Localize("Diff.Report.Title"));
         sb.AppendLine($"{Localization.Localize("Diff.Original")}: {comparedPaths.Original}");
         sb.AppendLine($"{Localization.Localize("Diff.Modified")}: {comparedPaths.Revised}");
-        sb.AppendLine(Localization.LocalizeFormat("Diff.Progress.Detail", new object[] { Describe(outcome.Original), Describe(outcome.Revised) }));
+        sb.AppendLine(Localization.LocalizeFormat("Diff.Progress.Detail", Describe(outcome.Original), Describe(outcome.Revised)));
         // This reuses the labels SyncMetrics built, so the report's counts match what the screen
         // shows.
         sb.AppendLine($"{AddedText}    {RemovedText}    {ModifiedText}");

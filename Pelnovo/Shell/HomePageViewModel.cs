@@ -126,7 +126,7 @@ public sealed partial class HomePageViewModel : NavigableViewModel
             ? Localization.Localize("Home.Status.Free")
             : _activation.Status.IsFullPackage
                 ? Localization.Localize("Home.Status.Activated")
-                : Localization.LocalizeFormat("Home.Status.Partial", new object[] { _activation.GrantedFeatureCount });
+                : Localization.LocalizeFormat("Home.Status.Partial", _activation.GrantedFeatureCount);
     }
 
     private void OnActivationChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)

@@ -31,8 +31,8 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
 
     private InvoiceScanResult? _scan;
 
-    public InvoiceRenameViewModel(INavigate navigate, LicenseViewModel activation, FileDialogService dialogs, NotificationService notifier, IPdfService gate, IRecentFilesStore recent)
-        : base(navigate, activation, dialogs, notifier, gate, recent)
+    public InvoiceRenameViewModel(INavigate navigate, LicenseViewModel activation, FileDialogService dialogs, NotificationService notifier, IPdfService pdf, IRecentFilesStore recent)
+        : base(navigate, activation, dialogs, notifier, pdf, recent)
     {
         // Reassigned after the base constructor runs, in case base setup has touched Template.
         Template = DefaultTemplate;
@@ -94,9 +94,9 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
             foreach (var invoice in result.Invoices)
                 Invoices.Add(ToRow(invoice, dupSet));
 
-            DuplicateCountText = Localization.LocalizeFormat("Invoice.DuplicateCount", new object[] { result.DuplicateNumbers.Count });
+            DuplicateCountText = Localization.LocalizeFormat("Invoice.DuplicateCount", result.DuplicateNumbers.Count);
             ExcludedCountText = result.ExcludedCount > 0
-                ? Localization.LocalizeFormat("Invoice.ExcludedCount", new object[] { result.ExcludedCount })
+                ? Localization.LocalizeFormat("Invoice.ExcludedCount", result.ExcludedCount)
                 : string.Empty;
             EmptyHintText = result.Invoices.Count == 0 ? Localization.Localize("Invoice.NoInvoice") : string.Empty;
             HasResult = true;
@@ -141,7 +141,7 @@ public sealed partial class InvoiceRenameViewModel : FeatureLockViewModel
                 return;
             }
             Notifier.ShowInfo(
-                Localization.LocalizeFormat("Invoice.Done", new object[] { result.OutputPaths.Count, _scan.DuplicateNumbers.Count }),
+                Localization.LocalizeFormat("Invoice.Done", result.OutputPaths.Count, _scan.DuplicateNumbers.Count),
                 Localization.Localize("Common.Success"));
             // Rescans so the rows show the new file names; ScanAsync sets IsBusy to false itself
             // before this method's finally does.

@@ -17,7 +17,7 @@ namespace Shell;
 /// </summary>
 public sealed partial class MergeViewModel : NavigableViewModel
 {
-	private const string IntermediateMergeName = "_merged";
+	private const string MergedSuffix = "_merged";
 	/// <summary>
 	/// {name} and {index} are placeholders filled per output part by the split service.
 	/// </summary>
@@ -174,7 +174,7 @@ public sealed partial class MergeViewModel : NavigableViewModel
 
 		// The suggested name comes from the first queued file, so "report.pdf" suggests
 		// "report_merged.pdf".
-		var suggested = Path.GetFileNameWithoutExtension(MergeFiles[0].FileName) + IntermediateMergeName + ".pdf";
+		var suggested = Path.GetFileNameWithoutExtension(MergeFiles[0].FileName) + MergedSuffix + ".pdf";
 		var output = _filePicker.SavePdfFile(Localization.Localize("Merge.MergeExport"), suggested);
 		// A cancelled save dialog returns an empty path and ends the command before IsBusy is set.
 		if (string.IsNullOrWhiteSpace(output))

@@ -130,7 +130,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
 
             // The recent-files entry records the input path, not the cleaned output.
             _recentFiles.Add(SelectedPath!, "Meta.Crumb");
-            _notifier.ShowInfo(Localization.LocalizeFormat("Meta.Done", new object[] { Path.GetFileName(output) }), null);
+            _notifier.ShowInfo(Localization.LocalizeFormat("Meta.Done", Path.GetFileName(output)), null);
         }
         finally { IsBusy = false; }
     }

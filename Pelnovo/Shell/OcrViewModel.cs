@@ -21,21 +21,21 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
 {
     public OcrViewModel(
         INavigate navigation,
-        LicenseViewModel viewModel,
+        LicenseViewModel license,
         FileDialogService dialogs,
         NotificationService notifier,
-        IPdfService session,
+        IPdfService pdf,
         IRecentFilesStore recentFiles)
-        : base(navigation, viewModel, dialogs, notifier, session, recentFiles)
+        : base(navigation, license, dialogs, notifier, pdf, recentFiles)
     {
-        // One option per language tag the session offers, in the session's order.
-        foreach (var language in session.OcrLanguages)
+        // One option per language tag the PDF service offers, in its order.
+        foreach (var language in pdf.OcrLanguages)
             Languages.Add(new OcrLanguageOption { Tag = language });
 
         FreeTierText = ComputeFreeTierText();
         // Subscribes to the license view model's events with no matching unsubscribe in this
         // class.
-        viewModel.PropertyChanged += OnViewModelPropertyChanged;
+        license.PropertyChanged += OnLicensePropertyChanged;
         PropertyChanged += OnSelfPropertyChanged;
     }
 
@@ -157,8 +157,8 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
             // dialog when none is returned.
             OutputPath = result.OutputPaths.FirstOrDefault() ?? outputPath;
             ResultText = textSidecar
-                ? Localization.LocalizeFormat("Ocr.DoneText", new object[] { OutputPath })
-                : Localization.LocalizeFormat("Ocr.Done", new object[] { Pdf.GetFileSize(OutputPath), OutputPath });
+                ? Localization.LocalizeFormat("Ocr.DoneText", OutputPath)
+                : Localization.LocalizeFormat("Ocr.Done", Pdf.GetFileSize(OutputPath), OutputPath);
             HasResult = true;
             Notifier.ShowInfo(ResultText, Localization.Localize("Common.Success"));
             RecentFiles.Add(OutputPath, "Ocr.Crumb");
@@ -183,13 +183,13 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
     private string ComputeFreeTierText()
         => Session.IsUnlimitedPages
             ? Localization.Localize("Ocr.Opt3.Unlimited")
-            : Localization.LocalizeFormat("Ocr.Opt3.Desc", new object[] { LicenseViewModel.FreeMaxPages });
+            : Localization.LocalizeFormat("Ocr.Opt3.Desc", LicenseViewModel.FreeMaxPages);
 
     /// <summary>
     /// The free-tier text depends on license state, so it is rebuilt when activation or status
     /// changes.
     /// </summary>
-    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void OnLicensePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName is nameof(LicenseViewModel.IsActivated) or nameof(LicenseViewModel.Status))
             FreeTierText = ComputeFreeTierText();

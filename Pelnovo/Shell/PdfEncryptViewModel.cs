@@ -11,8 +11,8 @@ namespace Shell;
 
 /// <summary>
 /// 加密工作区：给选中的 PDF 加打开密码，可选再加授权口令；"更改权限"一项拆成「禁止复制 / 禁止打印 / 禁止修改」三项可选，
-/// 不要当成非要全选的整体，也要能按需单独拆开（需求 4.1.1）。
-/// 多个文件时逐个顺序加密；加密成功的文件可以把口令记进密码保险箱（需求 3.2.1）。
+/// 不要当成非要全选的整体，也要能按需单独拆开。
+/// 多个文件时逐个顺序加密；加密成功的文件可以把口令记进密码保险箱。
 /// </summary>
 public sealed partial class PdfEncryptViewModel : NavigableViewModel
 {
@@ -69,7 +69,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     [ObservableProperty] private bool _noEdit;
     [ObservableProperty] private bool _isBusy;
 
-    /// <summary>待加密的文件。1 个就是先前那种单文件流程，2 个及以上走批量（需求 4.1.4：只做顺序批量）。</summary>
+    /// <summary>待加密的文件。1 个就是先前那种单文件流程，2 个及以上走批量（只做顺序批量）。</summary>
     public ObservableCollection<DocumentInfo> Files { get; } = new();
     public bool HasFiles => Files.Count > 0;
 
@@ -119,7 +119,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     /// <summary>授权口令：能打开文档但 <b>不受上面那些禁止项约束</b> 的口令——真的要去掉或改这些限制得用它。</summary>
     [ObservableProperty] private string _ownerPassword = string.Empty;
 
-    /// <summary>要不要把它记进密码保险箱（需求 3.2.1「加密密码记录在文档保险箱，用于统一管理与日后验证」）。</summary>
+    /// <summary>要不要把它记进密码保险箱（加密密码记录在文档保险箱，用于统一管理与日后验证）。</summary>
     [ObservableProperty] private bool _rememberPassword = true;
 
     /// <summary>
@@ -135,7 +135,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     /// </summary>
     public double PasswordStrengthPercent => PasswordStrengthScore * 100d;
 
-    /// <summary>一个禁止项都没选时根本不用摸授权口令——硬塞一个进去反而显得这件事要紧得很，其实不是（需求 4.1.1）。</summary>
+    /// <summary>一个禁止项都没选时根本不用摸授权口令——硬塞一个进去反而显得这件事要紧得很，其实不是。</summary>
     public bool HasPermissionLimits => NoCopy || NoPrint || NoEdit;
 
     /// <summary>授权口令那行现在要不要出现：选了任何一条禁止项才要。</summary>
@@ -220,7 +220,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     }
 
     /// <summary>
-    /// 逐个顺序加密，全部做完后一次性报告结果——没有什么"批量向导"（需求 8.2.3）。
+    /// 逐个顺序加密，全部做完后一次性报告结果——没有什么"批量向导"。
     /// 先做成的文件已经写到输出文件夹里了，后面失败不会回退它们。
     /// </summary>
     [RelayCommand]
@@ -262,7 +262,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         // This check runs before any vault prompt and before any file is touched.
         if (!Directory.Exists(OutputDirectory))
         {
-            // 手敲进来的路径：不检查就把一堆 IO 异常直接亮出来（需求 8.2.1）。
+            // 手敲进来的路径：不检查就把一堆 IO 异常直接亮出来。
             _dialogs.ShowWarning(Localization.Localize("Encrypt.FolderGone"), Localization.Localize("Err.Title"));
             return;
         }
@@ -276,8 +276,8 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         bool toVault = RememberPassword && UnlockVaultWithPrompt();
         IsBusy = true;
 
-        // 进度文字要让人看出来在干什么（需求 4.3.1「处理中显示明确状态」）。
-        int sealed_ = 0, vaultMissed = 0;
+        // 进度文字要让人看出来在干什么（处理中显示明确状态）。
+        int encryptedCount = 0, vaultMissed = 0;
         var failures = new List<string>();
         string? singleOutputName = null;
 
@@ -302,7 +302,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
                 // the same stem in one batch get separate names.
                 string outputPath = UniqueOutputPath(item.Path);
 
-                // 一次只处理一个文件——批量加密是顺序执行的，不并发（需求 4.1.4）。
+                // 一次只处理一个文件——批量加密是顺序执行的，不并发。
                 PdfOperationResult result = await _pdfOps.ProtectPdfAsync(new PdfSecurityRequest
                 {
                     InputPath = item.Path,
@@ -320,7 +320,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
                     continue;
                 }
 
-                sealed_++;
+                encryptedCount++;
                 // The file name is kept only for a one-file batch. ReportResult uses it to name
                 // the single output.
                 if (queue.Count == 1)
@@ -330,7 +330,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
 
                 _recents.Add(item.Path, "Encrypt.Crumb");
 
-                // 跟 PDF 一起存。保险箱那边是给「想起来文件都加密过了」用的，不存口令就是个空壳（需求定稿：保险箱是密码管理器，不是一个"已保护"标志位）。
+                // 跟 PDF 一起存。保险箱那边是给「想起来文件都加密过了」用的，不存口令就是个空壳（保险箱是密码管理器，不是一个"已保护"标志位）。
                 if (toVault && !RecordInVault(outputPath, item.PageCount))
                 {
                     vaultMissed++;
@@ -344,18 +344,18 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
             ProgressText = string.Empty;
         }
 
-        ReportResult(sealed_, failures, vaultMissed, singleOutputName, toVault);
+        ReportResult(encryptedCount, failures, vaultMissed, singleOutputName, toVault);
     }
 
     /// <summary>都做完之后一次性说结果：全部成功就一句话，有失败就列出来。</summary>
-    private void ReportResult(int sealed_, List<string> failures, int vaultMissed,
+    private void ReportResult(int encryptedCount, List<string> failures, int vaultMissed,
         string? singleOutputName, bool toVault)
     {
         if (failures.Count == 0 && vaultMissed == 0)
         {
             // A one-file success names the output file. Any other full success reports only the
             // count.
-            if (sealed_ == 1 && singleOutputName is not null)
+            if (encryptedCount == 1 && singleOutputName is not null)
             {
                 _dialogs.ShowInfo(
                     Localization.LocalizeFormat(toVault ? "Encrypt.DoneSaved" : "Encrypt.Done", singleOutputName));
@@ -363,17 +363,17 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
             else
             {
                 _dialogs.ShowInfo(
-                    Localization.LocalizeFormat(toVault ? "Encrypt.BatchDoneSaved" : "Encrypt.BatchDone", sealed_));
+                    Localization.LocalizeFormat(toVault ? "Encrypt.BatchDoneSaved" : "Encrypt.BatchDone", encryptedCount));
             }
 
             return;
         }
 
-        // 成功的数量一定要在失败条目之前就声明（需求 5.3.1）：30 个里崩了 1 个，用户看到的不能只剩一长串报错。
+        // 成功的数量一定要在失败条目之前就声明：30 个里崩了 1 个，用户看到的不能只剩一长串报错。
         var text = new System.Text.StringBuilder();
         if (failures.Count > 0)
         {
-            text.Append(Localization.LocalizeFormat("Encrypt.BatchPartial", sealed_, failures.Count));
+            text.Append(Localization.LocalizeFormat("Encrypt.BatchPartial", encryptedCount, failures.Count));
             // Lists at most 6 failures. With 9 failures, 6 lines appear and the "more" line
             // reports 3.
             foreach (string line in failures.Take(6))
@@ -390,7 +390,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         {
             // No file failed here, so the warning only exists because some vault entries could not
             // be saved.
-            text.Append(Localization.LocalizeFormat("Encrypt.BatchDone", sealed_));
+            text.Append(Localization.LocalizeFormat("Encrypt.BatchDone", encryptedCount));
         }
 
         if (vaultMissed > 0)
@@ -401,7 +401,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         _dialogs.ShowWarning(text.ToString(), Localization.Localize("Err.Title"));
     }
 
-    /// <summary>把这份加密后的 PDF 登记进密码保险箱（需求 3.2.1）。成功或失败都别打断主流程。</summary>
+    /// <summary>把这份加密后的 PDF 登记进密码保险箱。成功或失败都别打断主流程。</summary>
     private bool RecordInVault(string outputPath, int pageCount)
     {
         VaultOperationResult entry = _vault.AddEntry(new VaultEntryInput
@@ -420,7 +420,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         return entry.Success;
     }
 
-    /// <summary>要把口令写进保险箱之前才问：解锁住就不用再输（需求 3.2.10）。没解锁就打开保险箱面板；取消就这次不存、把加密先做了（需求 3.2.1「可选」）。</summary>
+    /// <summary>要把口令写进保险箱之前才问：解锁住就不用再输。没解锁就打开保险箱面板；取消就这次不存、把加密先做了（可选）。</summary>
     private bool UnlockVaultWithPrompt()
     {
         if (_vault.GetStatus().IsUnlocked)
@@ -428,7 +428,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
             return true;
         }
 
-        // 面板没走成（取消 / 本机未配置，那框里自己会讲明白）就这次不存（需求 3.2.1「可选」）。
+        // 面板没走成（取消 / 本机未配置，那框里自己会讲明白）就这次不存（可选）。
         if (!_vaultSetup.ShowUnlockDialog())
         {
             RefreshVaultDisplay();
@@ -456,7 +456,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         };
     }
 
-    /// <summary>打开保险箱面板——不改变任何加密结果（需求 3.2.9）。</summary>
+    /// <summary>打开保险箱面板——不改变任何加密结果。</summary>
     [RelayCommand]
     private void ManageVault()
     {
@@ -504,7 +504,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         OnPropertyChanged(nameof(FileSummaryText));
     }
 
-    /// <summary>「47 页 · 3.2 MB」那种。读不到文档就报「文件已损坏」、页数记 0（需求 1.4.2 概括指标）。</summary>
+    /// <summary>「47 页 · 3.2 MB」那种。读不到文档就报「文件已损坏」、页数记 0。</summary>
     private int TryReadPageCount(string path, out string detail)
     {
         try

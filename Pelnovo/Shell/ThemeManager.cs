@@ -44,7 +44,7 @@ public static class ThemeManager
 
         // Finds the first merged dictionary whose file name starts with "Palette.", whatever its
         // folder.
-        var index = FindPalettes(merged);
+        var index = FindPaletteIndex(merged);
 
         // Replace in place so the palette slot keeps its merged-dictionary ordering
         if (index >= 0)
@@ -83,7 +83,7 @@ public static class ThemeManager
         return AppTheme.Light;
     }
 
-    private static int FindPalettes(System.Collections.Generic.IList<ResourceDictionary> merged)
+    private static int FindPaletteIndex(System.Collections.Generic.IList<ResourceDictionary> merged)
     {
         for (var i = 0; i < merged.Count; i++)
         {

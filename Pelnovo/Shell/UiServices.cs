@@ -16,7 +16,7 @@ public interface NotificationService
     bool ConfirmDanger(string message, string? caption = null);
 }
 
-/// <summary>文件选择与保存对话框；FileDialogService2 实现。</summary>
+/// <summary>文件选择与保存对话框；WpfFileDialogService 实现。</summary>
 public interface FileDialogService
 {
     string DefaultOutputDirectory { get; }

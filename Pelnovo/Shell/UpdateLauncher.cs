@@ -10,7 +10,7 @@ internal static class UpdateLauncher
     /// Returns false when the arguments carry no update handoff, so the caller can start normally;
     /// true means this process ran as the updater.
     /// </summary>
-    public static bool Run2(string[] args)
+    public static bool TryRunUpdater(string[] args)
     {
         if (!UpdateInstaller.TryParseUpdateArgs(args, out ApplyOptions? handoff) || handoff is null)
         {

@@ -13,7 +13,7 @@ namespace Shell;
 // 输入的密码用过即清空。
 public sealed partial class VaultViewModel : ObservableObject
 {
-    private readonly IVaultService _application;
+    private readonly IVaultService _vault;
     private readonly NotificationService _dialogs;
     private string _mnemonic = string.Empty;
     /// <summary>
@@ -57,9 +57,9 @@ public sealed partial class VaultViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(HasInfo))]
     private string _infoMessage = string.Empty;
 
-    public VaultViewModel(IVaultService application, NotificationService dialogs)
+    public VaultViewModel(IVaultService vault, NotificationService dialogs)
     {
-        _application = application;
+        _vault = vault;
         _dialogs = dialogs;
         // The starting step comes from the vault state reported at construction time.
         InitializeStep();
@@ -93,7 +93,7 @@ public sealed partial class VaultViewModel : ObservableObject
     {
         get
         {
-            var status = _application.GetStatus();
+            var status = _vault.GetStatus();
             return status.State switch
             {
                 VaultState.Unlocked => Localization.LocalizeFormat("Vault.Status.Unlocked", status.EntryCount),
@@ -135,7 +135,7 @@ public sealed partial class VaultViewModel : ObservableObject
             return;
         }
 
-        var result = _application.Create(password);
+        var result = _vault.Create(password);
         if (!result.Success)
         {
             ErrorMessage = Localization.Localize("Vault.CreateFailed");
@@ -202,7 +202,7 @@ public sealed partial class VaultViewModel : ObservableObject
             return;
         }
 
-        var result = _application.Unlock(
+        var result = _vault.Unlock(
             secret,
             useMnemonic ? VaultUnlockMode.Mnemonic : VaultUnlockMode.MasterPassword);
         if (!result.Success)
@@ -227,7 +227,7 @@ public sealed partial class VaultViewModel : ObservableObject
         if (item is null) return;
         ClearMessages();
 
-        var password = _application.GetEntryPassword(item.Entry.Id);
+        var password = _vault.GetEntryPassword(item.Entry.Id);
         // An empty or null password is reported as a locked vault rather than as a missing entry.
         if (string.IsNullOrEmpty(password))
         {
@@ -254,7 +254,7 @@ public sealed partial class VaultViewModel : ObservableObject
         if (item is null) return;
         ClearMessages();
 
-        var owner = _application.GetEntryOwnerSecret(item.Entry.Id);
+        var owner = _vault.GetEntryOwnerSecret(item.Entry.Id);
         if (string.IsNullOrEmpty(owner))
         {
             ErrorMessage = Localization.Localize("Vault.Browse.OwnerMissing");
@@ -281,7 +281,7 @@ public sealed partial class VaultViewModel : ObservableObject
         // Declining the dialog returns silently, and the messages were already cleared above.
         if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.DeleteConfirm"), null)) return;
 
-        if (!_application.DeleteEntry(item.Entry.Id).Success)
+        if (!_vault.DeleteEntry(item.Entry.Id).Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
             return;
@@ -297,7 +297,7 @@ public sealed partial class VaultViewModel : ObservableObject
     private void LockVault()
     {
         ClearMessages();
-        _application.Lock();
+        _vault.Lock();
         // Entries are dropped on lock so no entry data stays visible behind the unlock screen.
         Entries.Clear();
         Step = VaultStep.Unlock;
@@ -341,7 +341,7 @@ public sealed partial class VaultViewModel : ObservableObject
             return;
         }
 
-        if (!_application.ChangeMasterPassword(password).Success)
+        if (!_vault.ChangeMasterPassword(password).Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
             return;
@@ -360,7 +360,7 @@ public sealed partial class VaultViewModel : ObservableObject
         ClearMessages();
         if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.RotateConfirm"), null)) return;
 
-        var result = _application.RotateMnemonic();
+        var result = _vault.RotateMnemonic();
         if (!result.Success)
         {
             ErrorMessage = Localization.Localize("Vault.SaveFailed");
@@ -376,7 +376,7 @@ public sealed partial class VaultViewModel : ObservableObject
         ClearMessages();
         if (!_dialogs.ConfirmDanger(Localization.Localize("Vault.Browse.DestroyConfirm"), null)) return;
 
-        _application.DestroyVault();
+        _vault.DestroyVault();
         // After destroy, only creation is possible, so the view goes back to Create with an empty
         // list.
         Entries.Clear();
@@ -388,7 +388,7 @@ public sealed partial class VaultViewModel : ObservableObject
     private void Close()
     {
         // The host is told whether the vault is still unlocked at close time.
-        CloseRequested?.Invoke(_application.GetStatus().IsUnlocked);
+        CloseRequested?.Invoke(_vault.GetStatus().IsUnlocked);
     }
 
     partial void OnStepChanged(VaultStep value)
@@ -412,7 +412,7 @@ public sealed partial class VaultViewModel : ObservableObject
 
     private void InitializeStep()
     {
-        Step = _application.GetStatus().State switch
+        Step = _vault.GetStatus().State switch
         {
             VaultState.Unlocked => VaultStep.Browse,
             VaultState.Locked => VaultStep.Unlock,
@@ -444,7 +444,7 @@ public sealed partial class VaultViewModel : ObservableObject
     private void LoadEntries()
     {
         Entries.Clear();
-        foreach (var entry in _application.SearchEntries(SearchKeyword))
+        foreach (var entry in _vault.SearchEntries(SearchKeyword))
             Entries.Add(new VaultEntryViewModel(entry));
 
         // These values are computed from Entries.Count and are not raised by the collection, so

@@ -7,7 +7,7 @@ public sealed partial class OcrLanguageOption : ObservableObject
     public required string Tag { get; init; }
 
     /// <summary>
-    /// New options start selected, so every language from the session is used until the user clears
+    /// New options start selected, so every language the PDF service offers is used until the user clears
     /// it.
     /// </summary>
     [ObservableProperty]

@@ -8,7 +8,7 @@ namespace Shell;
 /// Only the folder picker and the two save dialogs record the chosen folder; the open-file pickers
 /// leave the remembered output folder untouched.
 /// </summary>
-public sealed class FileDialogService2 : FileDialogService
+public sealed class WpfFileDialogService : FileDialogService
 {
     /// <summary>
     /// Filters are label|pattern pairs separated by '|'; the pattern half may list several
@@ -37,7 +37,7 @@ public sealed class FileDialogService2 : FileDialogService
     /// </summary>
     private readonly AppSettings _settings;
 
-    public FileDialogService2(AppSettings settings)
+    public WpfFileDialogService(AppSettings settings)
     {
         _settings = settings;
     }
