@@ -135,7 +135,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
                 return;
             }
             UpdateStatus = Localization.Localize("About.UpdateHandover");
-            global::System.Windows.Application.Current?.Shutdown();
+            Application.Current?.Shutdown();
         }
         finally
         {
@@ -251,13 +251,13 @@ public sealed partial class AboutViewModel : NavigableViewModel
     {
         try
         {
-            global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = FeedbackUrl,
                 UseShellExecute = true
             });
         }
-        catch (global::System.Exception)
+        catch (Exception)
         {
             _logger.Warn("[反馈] 打开官网反馈页失败");
             _notifications.ShowWarning(Localization.Localize("About.OpenWebsiteFailed"));
@@ -269,11 +269,11 @@ public sealed partial class AboutViewModel : NavigableViewModel
     {
         try
         {
-            global::System.Windows.Clipboard.SetText(_diagnostics.BuildSummaryText());
+            Clipboard.SetText(_diagnostics.BuildSummaryText());
             _logger.Info("[诊断] 已复制诊断摘要");
             _notifications.ShowInfo(Localization.Localize("About.CopyDone"));
         }
-        catch (global::System.Exception)
+        catch (Exception)
         {
             _logger.Warn("[诊断] 复制诊断摘要失败，剪贴板不可用");
             _notifications.ShowWarning(Localization.Localize("About.CopyFailed"));
@@ -292,10 +292,10 @@ public sealed partial class AboutViewModel : NavigableViewModel
         try
         {
             DiagnosticBundle result = _diagnostics.Export(directory);
-            _notifications.ShowInfo(Localization.LocalizeFormat("About.ExportDone", global::System.IO.Path.GetFileName(result.FilePath)));
+            _notifications.ShowInfo(Localization.LocalizeFormat("About.ExportDone", Path.GetFileName(result.FilePath)));
             RevealInFolder(result.FilePath);
         }
-        catch (global::System.Exception ex)
+        catch (Exception ex)
         {
             _logger.Error("", ex);
             _notifications.ShowError(Localization.Localize("About.ExportFailed"));
@@ -308,14 +308,14 @@ public sealed partial class AboutViewModel : NavigableViewModel
         try
         {
             string directory = _diagnostics.LogDirectory;
-            global::System.IO.Directory.CreateDirectory(directory);
-            global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo
+            Directory.CreateDirectory(directory);
+            Process.Start(new ProcessStartInfo
             {
                 FileName = directory,
                 UseShellExecute = true
             });
         }
-        catch (global::System.Exception)
+        catch (Exception)
         {
             _logger.Warn("[诊断] 打开日志目录失败");
             _notifications.ShowWarning(Localization.Localize("About.OpenFailed"));
@@ -326,7 +326,7 @@ public sealed partial class AboutViewModel : NavigableViewModel
     {
         try
         {
-            global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = "explorer.exe",
                 Arguments = $"/select,\"{filePath}\"",

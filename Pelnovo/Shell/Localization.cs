@@ -133,7 +133,7 @@ public static class Localization
         }
     }
 
-    private static int FindLocalizedDictionaryIndex(System.Collections.Generic.IList<ResourceDictionary> merged)
+    private static int FindLocalizedDictionaryIndex(IList<ResourceDictionary> merged)
     {
         for (var i = 0; i < merged.Count; i++)
         {

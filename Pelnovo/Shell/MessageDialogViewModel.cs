@@ -13,7 +13,7 @@ namespace Shell
     {
         private readonly string _message;
         private readonly string _caption;
-        private readonly YoYo.Toolkit.Notifies.TMessageBox.MessageLevel _level;
+        private readonly TMessageBox.MessageLevel _level;
 
         // 按钮组合 —— 由消息级别决定
         private readonly bool _showPrimary;
@@ -27,7 +27,7 @@ namespace Shell
         /// <summary>
         /// 构造函数：标题为空时使用应用名。
         /// </summary>
-        public MessageDialogViewModel(string caption, string message, YoYo.Toolkit.Notifies.TMessageBox.MessageLevel level)
+        public MessageDialogViewModel(string caption, string message, TMessageBox.MessageLevel level)
         {
             // A null, empty or whitespace-only caption falls back to the localized application
             // name.
@@ -39,15 +39,15 @@ namespace Shell
             // read-only afterwards and do not follow a later language switch.
             switch (level)
             {
-                case YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.YesNo:
-                case YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.YesNoWithCaution:
+                case TMessageBox.MessageLevel.YesNo:
+                case TMessageBox.MessageLevel.YesNoWithCaution:
                     _showPrimary = true;
                     _showSecondary = true;
                     _primaryText = Localization.Localize("Common.Yes");
                     _secondaryText = Localization.Localize("Common.No");
                     break;
 
-                case YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.YesNoCancel:
+                case TMessageBox.MessageLevel.YesNoCancel:
                     _showPrimary = true;
                     _showSecondary = true;
                     _showTertiary = true;
@@ -74,18 +74,18 @@ namespace Shell
         /// <summary>
         /// 消息级别。
         /// </summary>
-        public YoYo.Toolkit.Notifies.TMessageBox.MessageLevel Level => this._level;
+        public TMessageBox.MessageLevel Level => this._level;
 
         /// <summary>
         /// 级别类别——给样式层的语义色映射用。
         /// </summary>
         public string LevelKind => Level switch
         {
-            YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.Warn => "Warn",
-            YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.Critical => "Error",
-            YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.YesNo => "Question",
-            YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.YesNoWithCaution => "Question",
-            YoYo.Toolkit.Notifies.TMessageBox.MessageLevel.YesNoCancel => "Question",
+            TMessageBox.MessageLevel.Warn => "Warn",
+            TMessageBox.MessageLevel.Critical => "Error",
+            TMessageBox.MessageLevel.YesNo => "Question",
+            TMessageBox.MessageLevel.YesNoWithCaution => "Question",
+            TMessageBox.MessageLevel.YesNoCancel => "Question",
             _ => "Info",
         };
 
@@ -117,8 +117,8 @@ namespace Shell
         public string TertiaryText => this._tertiaryText;
 
         /// <summary>主按钮结果。</summary>
-        private static YoYo.Toolkit.Notifies.TMessageBox.TMessageBoxResult PrimaryResult
-                   => YoYo.Toolkit.Notifies.TMessageBox.TMessageBoxResult.Yes;
+        private static TMessageBox.TMessageBoxResult PrimaryResult
+                   => TMessageBox.TMessageBoxResult.Yes;
 
         /// <summary>
         /// Primary always closes with Yes, even when it is the single "OK" button of an
@@ -130,15 +130,15 @@ namespace Shell
         /// The secondary button closes with No and the tertiary with Cancel.
         /// </summary>
         [RelayCommand]
-        private void Secondary() => Close(YoYo.Toolkit.Notifies.TMessageBox.TMessageBoxResult.No);
+        private void Secondary() => Close(TMessageBox.TMessageBoxResult.No);
         [RelayCommand]
-        private void Tertiary() => Close(YoYo.Toolkit.Notifies.TMessageBox.TMessageBoxResult.Cancel);
+        private void Tertiary() => Close(TMessageBox.TMessageBoxResult.Cancel);
         /// <summary>
         /// Closing the dialog without pressing a button gives Close, which is a different result
         /// from Cancel, so callers must handle both.
         /// </summary>
         [RelayCommand]
-        private void CloseDialog() => Close(YoYo.Toolkit.Notifies.TMessageBox.TMessageBoxResult.Close);
+        private void CloseDialog() => Close(TMessageBox.TMessageBoxResult.Close);
 
     }
 }

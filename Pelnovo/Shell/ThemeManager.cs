@@ -83,7 +83,7 @@ public static class ThemeManager
         return AppTheme.Light;
     }
 
-    private static int FindPaletteIndex(System.Collections.Generic.IList<ResourceDictionary> merged)
+    private static int FindPaletteIndex(IList<ResourceDictionary> merged)
     {
         for (var i = 0; i < merged.Count; i++)
         {
