@@ -157,7 +157,7 @@ internal static class PdfAArchiver
     {
         long position;
         int length;
-        using (PdfDocument saved = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.Import))
+        using (PdfDocument saved = PdfReader.Open(path, PdfDocumentOpenMode.Import))
         {
             PdfReference? reference = saved.Internals.Catalog.Elements.GetReference("/Metadata");
             if (reference?.Value is not PdfDictionary { Stream: not null } metadata || metadata.Elements.ContainsKey("/Filter"))
@@ -198,7 +198,7 @@ internal static class PdfAArchiver
         {
             // The checks read the saved file rather than the in-memory document, so they only
             // report what survived saving and the output policy.
-            reopened = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+            reopened = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
         }
         catch (Exception ex)
         {

@@ -23,7 +23,7 @@ internal static class PdfLexer
     /// Splits raw content bytes into tokens with byte offsets; never throws on malformed input, and
     /// an unterminated string, hex string or inline image simply runs to the end of the buffer.
     /// </summary>
-    public static System.Collections.Generic.List<PdfToken> Tokenize(byte[] bytes)
+    public static List<PdfToken> Tokenize(byte[] bytes)
     {
         // Capacity guess of one token per eight bytes, floored at 16, to limit list regrowth on
         // large streams.
@@ -34,7 +34,7 @@ internal static class PdfLexer
         {
             switch (bytes[pos])
             {
-                case byte b when PdfLexer.IsWhitespace(b):
+                case byte b when IsWhitespace(b):
                     pos++;
                     continue;
                 // A comment runs to the next CR or LF; the line break itself is left for the
@@ -113,15 +113,15 @@ internal static class PdfLexer
             }
             // Any run of regular bytes is one token: a number if IsNumber accepts it, otherwise an
             // operator or keyword such as "true", "null" or "BI".
-            if (PdfLexer.IsRegular(bytes[pos]))
+            if (IsRegular(bytes[pos]))
             {
                 int start = pos;
-                while (pos < length && PdfLexer.IsRegular(bytes[pos]))
+                while (pos < length && IsRegular(bytes[pos]))
                 {
                     pos++;
                 }
                 string text = Encoding.ASCII.GetString(bytes, start, pos - start);
-                bool isNumber = PdfLexer.IsNumber(text);
+                bool isNumber = IsNumber(text);
                 tokens.Add(new PdfToken
                 {
                     Kind = (isNumber ? PdfTokenKind.Number : PdfTokenKind.Operator),
@@ -329,7 +329,7 @@ internal static class PdfLexer
         int start = pos;
         pos++;
         int contentStart = pos;
-        while (pos < bytes.Length && PdfLexer.IsRegular(bytes[pos]))
+        while (pos < bytes.Length && IsRegular(bytes[pos]))
         {
             pos++;
         }
@@ -352,11 +352,11 @@ internal static class PdfLexer
     private static PdfToken ReadInlineImageData(byte[] bytes, ref int pos)
     {
         int start = pos;
-        if (pos < bytes.Length && PdfLexer.IsWhitespace(bytes[pos]))
+        if (pos < bytes.Length && IsWhitespace(bytes[pos]))
         {
             pos++;
         }
-        while (pos < bytes.Length && (bytes[pos] != 69 || pos + 1 >= bytes.Length || bytes[pos + 1] != 73 || ((pos != 0 && !PdfLexer.IsWhitespace(bytes[pos - 1])) || (pos + 2 < bytes.Length && !PdfLexer.IsWhitespace(bytes[pos + 2]) && !PdfLexer.IsDelimiter(bytes[pos + 2])))))
+        while (pos < bytes.Length && (bytes[pos] != 69 || pos + 1 >= bytes.Length || bytes[pos + 1] != 73 || ((pos != 0 && !IsWhitespace(bytes[pos - 1])) || (pos + 2 < bytes.Length && !IsWhitespace(bytes[pos + 2]) && !IsDelimiter(bytes[pos + 2])))))
         {
             pos++;
         }
@@ -495,9 +495,9 @@ internal static class PdfLexer
     /// </summary>
     private static bool IsRegular(byte value)
     {
-        if (!PdfLexer.IsWhitespace(value))
+        if (!IsWhitespace(value))
         {
-            return !PdfLexer.IsDelimiter(value);
+            return !IsDelimiter(value);
         }
         return false;
     }

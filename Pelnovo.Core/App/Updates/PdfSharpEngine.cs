@@ -156,7 +156,7 @@ public sealed class PdfSharpEngine : IPdfEngine
 
     public void Encrypt(string inputPath, string outputPath, PdfSecurityOptions settings) => PdfEncryptor.Encrypt(inputPath, outputPath, settings);
 
-    public ArchiveReport CreateArchive(string inputPath, string outputPath, Pelnovo.Domain.Enums.PdfAConformance conformance) => PdfAArchiver.CreateArchive(inputPath, outputPath, conformance);
+    public ArchiveReport CreateArchive(string inputPath, string outputPath, PdfAConformance conformance) => PdfAArchiver.CreateArchive(inputPath, outputPath, conformance);
     
     private static int CountEmbeddedObjects(PdfDocument document)
     {
