@@ -236,7 +236,7 @@ public sealed partial class RedactionViewModel : FeatureLockViewModel
 
         try
         {
-            var metadata = Pdf.OpenPdf(InputPath);
+            var metadata = Pdf.ReadMetadata(InputPath);
             var lines = new List<string>
             {
                 $"{Localization.Localize("Meta.Author")}: {Display(metadata.Author)}",

@@ -151,7 +151,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
     /// rather than an uncaught exception.</summary>
     private PdfMetadata? ScanMetadata(string path)
     {
-        try { return _pdf.OpenPdf(path); }
+        try { return _pdf.ReadMetadata(path); }
         catch (Exception) { _notifier.ShowError(Localization.Localize("Err.PdfCorrupted"), Localization.Localize("Err.Title")); return null; }
     }
 

@@ -168,8 +168,8 @@ public sealed class PdfServiceTests : IDisposable
         var result = await _service.CleanMetadataAsync(new MetadataCleanRequest { InputPath = input, OutputPath = Path.Combine(_dir, "clean.pdf") });
 
         Assert.True(result.Success, result.Message);
-        Assert.Equal("Alice", _service.OpenPdf(input).Author);
-        Assert.Equal(string.Empty, _service.OpenPdf(result.OutputPaths[0]).Author);
+        Assert.Equal("Alice", _service.ReadMetadata(input).Author);
+        Assert.Equal(string.Empty, _service.ReadMetadata(result.OutputPaths[0]).Author);
     }
 
     [Fact]

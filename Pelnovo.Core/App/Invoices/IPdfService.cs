@@ -28,7 +28,7 @@ public interface IPdfService
 
     public Task<PdfOperationResult> CompressAsync(CompressRequest request, CancellationToken ct = default);
 
-    public A.PdfMetadata OpenPdf(string inputPath);
+    public A.PdfMetadata ReadMetadata(string inputPath);
 
     public Task<PdfOperationResult> CleanMetadataAsync(MetadataCleanRequest request, CancellationToken ct = default);
 

@@ -111,7 +111,7 @@ internal static class LineDiff
                 }
                 else
                 {
-                    // The delete/insert pair is merged into one Replace by BuildSegments.
+                    // The delete/insert pair is merged into one Modified change by BuildSegments.
                     ops.Add(new DiffOp(DiffOpKind.Delete, i, -1));
                     ops.Add(new DiffOp(DiffOpKind.Insert, -1, i));
                 }
@@ -131,8 +131,8 @@ internal static class LineDiff
 
     /// <summary>
     /// Each run of deletes and inserts between Equal ops becomes one group. The i-th delete pairs
-    /// with the i-th insert as a Replace, and any extras stay Delete or Insert. For example, 3
-    /// deletes and 1 insert give 1 Replace and 2 Deletes. Line numbers are 1-based.
+    /// with the i-th insert as a Modified change, and any extras become Removed or Added. For
+    /// example, 3 deletes and 1 insert give 1 Modified and 2 Removed. Line numbers are 1-based.
     /// </summary>
     private static List<DiffChange> BuildSegments(
         List<DiffOp> ops,

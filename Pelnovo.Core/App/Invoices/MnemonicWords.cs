@@ -18,11 +18,11 @@ public static class MnemonicWords
     /// <summary>由独立熵生成、决定内容的词条数量。</summary>
     public const int PayloadWordCount = 11;
 
-    // 对照表上限为 2^8（每词 1 字节），故必须是恰好 256 个彼此不重复、含义隔绝的词汇。
-    // 每个词均为两个汉字。
     private static readonly char[] Separators =
         { ' ', '\t', '\r', '\n', '\u3000', ',', '，', '、', ';', '；', '/', '|', '-', '_', '.', '·' };
 
+    // 对照表上限为 2^8（每词 1 字节），故必须是恰好 256 个彼此不重复、含义隔绝的词汇。
+    // 每个词均为两个汉字。
     /// <summary>
     /// A random byte and the first hash byte both index this table directly, and a word's position
     /// is its checksum value, so reordering or replacing words makes existing phrases fail their

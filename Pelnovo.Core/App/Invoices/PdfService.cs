@@ -75,7 +75,7 @@ public sealed class PdfService(IPdfEngine engine, OcrService ocr) : IPdfService
             return PdfOperationResult.Ok("压缩完成", [request.OutputPath]);
         }, PdfOperationResult.Fail, ct);
 
-    public PdfMetadata OpenPdf(string inputPath) => engine.ReadMetadata(inputPath);
+    public PdfMetadata ReadMetadata(string inputPath) => engine.ReadMetadata(inputPath);
 
     public Task<PdfOperationResult> CleanMetadataAsync(MetadataCleanRequest request, CancellationToken ct = default) =>
         Run(() =>

@@ -101,7 +101,7 @@ internal static partial class SensitiveDataScanner
     private static Regex[] PrecisionPatterns(SensitiveFieldRule rule) => rule switch
     {
         SensitiveFieldRule.InvoiceNumber => [InvoiceNumberLabeled(), BareInvoiceNumber()],
-        SensitiveFieldRule.TaxIdentifier => [TaxIdLabeled(), BareEighteenDigit()],
+        SensitiveFieldRule.TaxIdentifier => [TaxIdLabeled(), BareTaxId()],
         SensitiveFieldRule.MonetaryAmount => [MonetaryLabeled(), CurrencyAfterSymbol()],
         SensitiveFieldRule.BankAccountNumber => [BankAccountLabeled(), BareBankDigits()],
         SensitiveFieldRule.ContactPhone => [ContactPhoneLabeled(), BareChinaMobile()],
@@ -145,7 +145,7 @@ internal static partial class SensitiveDataScanner
     /// digit, so an 18-letter word does not match.
     /// </summary>
     [GeneratedRegex(@"(?<![0-9A-Z])(?=[0-9A-Z]{18}(?![0-9A-Z]))(?=[0-9A-Z]*[0-9])([0-9A-Z]{18})")]
-    private static partial Regex BareEighteenDigit();
+    private static partial Regex BareTaxId();
 
     [GeneratedRegex(@"(?:纳税人识别号|统一社会信用代码|税号)\s*[:：]?\s*([0-9A-Za-z](?:[ \t\r\n]{0,3}[0-9A-Za-z]){14,19})(?![0-9A-Za-z])")]
     private static partial Regex FlexibleTaxIdLabeled();

@@ -138,7 +138,7 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    public VaultUnlockResult Unlock(string password, VaultUnlockMode mode)
+    public VaultUnlockResult Unlock(string secret, VaultUnlockMode mode)
     {
         lock (gate)
         {
@@ -164,7 +164,7 @@ public sealed class VaultService : IVaultService
             {
                 // Malformed phrases and empty passwords return without counting as failed
                 // attempts; only a wrong credential at unwrap counts.
-                if (!MnemonicWords.TryParseMnemonic(password, out normalized, out var rejection))
+                if (!MnemonicWords.TryParseMnemonic(secret, out normalized, out var rejection))
                 {
                     return VaultUnlockResult.Fail("助记密码格式不正确。", rejection, RemainingAttempts(current), 0,
                         CreateLockedStatus(current, now), VaultFailureReason.Format);
@@ -172,7 +172,7 @@ public sealed class VaultService : IVaultService
             }
             else
             {
-                if (string.IsNullOrEmpty(password))
+                if (string.IsNullOrEmpty(secret))
                 {
                     return VaultUnlockResult.Fail("请输入主密码。", MnemonicError.None, RemainingAttempts(current), 0,
                         CreateLockedStatus(current, now), VaultFailureReason.Empty);
@@ -181,7 +181,7 @@ public sealed class VaultService : IVaultService
                 // Must match WrapDataKey's normalization. The mnemonic branch already holds
                 // TryParseMnemonic's normalized form, which NormalizePassword would return
                 // unchanged.
-                normalized = NormalizePassword(password, isMnemonic: false);
+                normalized = NormalizePassword(secret, isMnemonic: false);
             }
 
             var envelope = mode == VaultUnlockMode.Mnemonic ? current.MnemonicEnvelope : current.PasswordEnvelope;
@@ -241,10 +241,10 @@ public sealed class VaultService : IVaultService
                 input.Note, input.OwnerSecret);
 
             // 同一 PDF 再次保存时覆盖原记录（保留原始 Id），避免重复堆积同一文件的记录。
-            var existing = entries.FindIndex(entry =>
+            var existing = entries.FindIndex(stored =>
                 !string.IsNullOrEmpty(input.FilePath)
-                && string.Equals(entry.FilePath, input.FilePath, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(entry.FileName, input.FileName, StringComparison.OrdinalIgnoreCase));
+                && string.Equals(stored.FilePath, input.FilePath, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(stored.FileName, input.FileName, StringComparison.OrdinalIgnoreCase));
             // A match needs a non-empty path plus the same path and name, ignoring case. The
             // replacement keeps the old Id but takes the new CreatedAt, so it moves to the top of
             // search results.
@@ -400,13 +400,13 @@ public sealed class VaultService : IVaultService
         }
     }
 
-    private SecretEnvelope WrapDataKey(string password, byte[] key, bool isMnemonic)
+    private SecretEnvelope WrapDataKey(string secret, byte[] key, bool isMnemonic)
     {
         // Each wrap gets a fresh salt, and the iteration count is stored with it so envelopes made
         // under an older default still derive.
         var salt = crypto.NewSaltBase64();
         var iterations = crypto.DefaultIterations;
-        var master = crypto.DeriveKey(NormalizePassword(password, isMnemonic), salt, iterations);
+        var master = crypto.DeriveKey(NormalizePassword(secret, isMnemonic), salt, iterations);
         try
         {
             return new SecretEnvelope(salt, iterations, crypto.Encrypt(master, key));
