@@ -118,7 +118,7 @@ public sealed class FeedbackClient : IFeedbackClient
         }
         catch (JsonException)
         {
-            // 不是合法 JSON，按普通文本处理。
+            // 不是合法 JSON，不拿原文当提示。
         }
 
         return null;

@@ -5,7 +5,7 @@ namespace App.Updates;
 
 /// <summary>
 /// 日志接口的 NLog 实现。
-/// 每条消息在写入前整体经 <see cref="SensitiveDataRedactor"/> 脱敏，
+/// 每条消息（连同异常文本）在写入前经 <see cref="SensitiveDataRedactor"/> 脱敏，
 /// 和诊断包看到的是同一种脱敏后的内容。
 /// </summary>
 public sealed class DiagnosticLogger : A.ILogger
@@ -38,9 +38,9 @@ public sealed class DiagnosticLogger : A.ILogger
     }
 
     /// <summary>
-    /// 把调用方消息与异常拼成一条，整体脱敏后才交给 NLog。
+    /// 把调用方消息与异常各自脱敏后拼成一条，再交给 NLog。
     /// 调用方语义照旧：消息描述做了什么，异常保留堆栈而不丢弃。
-    /// 脱敏放在拼接之后，是为了顺带覆盖异常文本里的文件路径
+    /// 异常文本也脱敏，是为了顺带覆盖其中的文件路径
     /// （异常消息常带上传源/产出目标的完整路径）。
     /// </summary>
     private static string Compose(string message, Exception? exception = null)

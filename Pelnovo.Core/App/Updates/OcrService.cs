@@ -284,9 +284,9 @@ public sealed class OcrService : IEngineStatus, IDisposable
         }
         else if (!string.IsNullOrWhiteSpace(result.StrRes))
         {
-            // There are no boxes here, so lines are stacked 20 units apart from (8, 8) and 600
-            // wide, which keeps the text searchable but not aligned with the image. For example,
-            // row 2 spans top 48 to bottom 68.
+            // There are no boxes here, so lines are stacked 20 units apart from (8, 8) to a right
+            // edge at 600, which keeps the text searchable but not aligned with the image. For
+            // example, row index 2 spans top 48 to bottom 68.
             var rows = result.StrRes.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             const double rowHeight = 20d;
             for (int i = 0; i < rows.Length; i++)

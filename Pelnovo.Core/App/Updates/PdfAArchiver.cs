@@ -47,7 +47,6 @@ internal static class PdfAArchiver
         // The output directory is created only after both paths have been validated.
         PdfFileHelper.EnsureDirectory(outputPath);
 
-        IReadOnlyList<ArchiveCheck> checks;
         string xmp;
         // Modify mode is required because the active content, metadata and XMP are edited in place
         // before saving.
@@ -81,13 +80,11 @@ internal static class PdfAArchiver
         PdfProducerNormalizer.Normalize(outputPath);
         RestoreXmpPackage(outputPath, xmp);
 
-        checks = InspectResult(outputPath, conformance);
-
         return new ArchiveReport
         {
             Conformance = conformance,
             OutputPath = outputPath,
-            Checks = checks
+            Checks = InspectResult(outputPath, conformance)
         };
     }
 

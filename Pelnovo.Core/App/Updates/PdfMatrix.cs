@@ -34,18 +34,18 @@ internal static class PdfMatrix
     /// Maps a point into the frame of a page rotated by the given degrees; the default case also
     /// flips y for an unrotated page, so (10,20) on a height-100 page gives (10,80).
     /// </summary>
-    public static (double w, double h) RotatePoint(double x, double y, double width, double height, int rotation)
+    public static (double x, double y) RotatePoint(double x, double y, double width, double height, int rotation)
     {
         switch (NormalizeRotation(rotation))
         {
             case 90:
-                return (w: y, h: x);
+                return (y, x);
             case 180:
-                return (w: width - x, h: y);
+                return (width - x, y);
             case 270:
-                return (w: height - y, h: width - x);
+                return (height - y, width - x);
             default:
-                return (w: x, h: height - y);
+                return (x, height - y);
         }
     }
 

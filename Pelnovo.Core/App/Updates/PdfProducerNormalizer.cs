@@ -20,19 +20,19 @@ internal static class PdfProducerNormalizer
 
         // A file with no /Producer string literal is left unchanged; only the first occurrence is
         // rewritten.
-        int keyStart = IndexOfKey(bytes);
-        if (keyStart < 0) return;
+        int valueStart = IndexOfProducerValue(bytes);
+        if (valueStart < 0) return;
 
-        int close = FindClosingParen(bytes, keyStart);
+        int close = FindClosingParen(bytes, valueStart);
         if (close < 0) return;
 
-        int length = close - keyStart;
+        int length = close - valueStart;
         if (length <= 0) return;
 
         var sb = new StringBuilder(length);
         // Each raw byte becomes one char, so the span is read as Latin-1 style text and its length
         // equals the byte count.
-        for (int i = 0; i < length; i++) sb.Append((char)bytes[keyStart + i]);
+        for (int i = 0; i < length; i++) sb.Append((char)bytes[valueStart + i]);
         string old = Unescape(sb.ToString());
         string cleaned = Clean(old);
 
@@ -46,7 +46,7 @@ internal static class PdfProducerNormalizer
         // Latin-1 writes each char back as the byte it was read from. PDFsharp escapes every
         // parenthesis and backslash it writes, so the escaped text stays within the span.
         var repBytes = Encoding.Latin1.GetBytes(replacement);
-        for (int i = 0; i < length; i++) bytes[keyStart + i] = repBytes[i];
+        for (int i = 0; i < length; i++) bytes[valueStart + i] = repBytes[i];
 
         File.WriteAllBytes(path, bytes);
     }
@@ -92,7 +92,7 @@ internal static class PdfProducerNormalizer
         return sb.ToString();
     }
 
-    private static int IndexOfKey(byte[] bytes)
+    private static int IndexOfProducerValue(byte[] bytes)
     {
         // The +1 keeps room for at least one byte after the key.
         for (int i = 0; i + "/Producer".Length + 1 <= bytes.Length; i++)

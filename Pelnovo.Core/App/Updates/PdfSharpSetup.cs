@@ -13,14 +13,14 @@ internal static class PdfSharpSetup
     /// <summary>
     /// Holds 1 once the provider has been registered.
     /// </summary>
-    private static int REGISTERED;
+    private static int _registered;
 
     private static readonly object FontLock = new();
 
     internal static void RegisterCodePages()
     {
         // Exchange makes registration happen once even with concurrent callers.
-        if (Interlocked.Exchange(ref REGISTERED, 1) == 1) return;
+        if (Interlocked.Exchange(ref _registered, 1) == 1) return;
 
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     }

@@ -287,7 +287,7 @@ internal static class PdfTextRedactor
 
         // The mark runs from where the keyword starts to near the right edge of the page,
         // rather than covering only the measured run.
-        const double MinWidth = 18;
+        const double RightMargin = 18;
 
         double startX, minY, endX, maxY;
         if (!run.PositionReliable || double.IsNaN(run.X) || double.IsNaN(run.Y) || double.IsInfinity(run.X) || double.IsInfinity(run.Y))
@@ -305,7 +305,7 @@ internal static class PdfTextRedactor
             double fontSize = run.FontSize > 0 ? run.FontSize : 12;
             startX = Math.Max(run.Glyphs.First(glyph => glyph.Removed).X, originX);
             // Keeps the width non-negative when the hit starts inside the right 18-point margin.
-            endX = Math.Max(originX + width - MinWidth, startX);
+            endX = Math.Max(originX + width - RightMargin, startX);
             minY = run.Y - fontSize * 0.3;
             maxY = run.Y + fontSize * 1.1;
         }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using A;
 
@@ -30,12 +29,10 @@ public static class UpdateInstaller
     /// <summary>执行完整升级流程。</summary>
     public static async Task<ApplyResult> RunUpdateAsync(ApplyOptions request, IProgress<ApplyProgress>? progress = null, CancellationToken cancellation = default)
     {
-        var log = new StringBuilder();
         void ReportProgress(string message, double value)
         {
             progress?.Report(new ApplyProgress(message, value));
             UpdateLogger.WriteLog(message);
-            log.AppendLine(message);
         }
 
         if (!File.Exists(request.PackagePath))
