@@ -31,7 +31,7 @@ public partial class App : System.Windows.Application
         // thread from here on reach the handler.
         GlobalExceptionHandler.RegisterDispatcherHandler();
 
-        // Resolving the logger here also creates the AppLogger singleton, so later resolves share
+        // Resolving the logger here also creates the DiagnosticLogger singleton, so later resolves share
         // this instance.
         var logger = Ioc.Default.GetRequiredService<ILogger>();
         logger.Info(

@@ -6,7 +6,7 @@ namespace Pelnovo.Common;
 /// <summary>
 /// Attached properties that bridge <see cref="PasswordBox.Password"/> (not a
 /// real DependencyProperty, so it cannot be bound) into a data-bindable
-/// attached property. The view sets <c>{helpers:PasswordBoxHelper.BoundPassword}</c>
+/// attached property. The view sets <c>common:PasswordBoxHelper.BoundPassword</c>
 /// on the PasswordBox to a two-way-bindable string property in the view model.
 /// </summary>
 public static class PasswordBoxHelper
@@ -24,8 +24,8 @@ public static class PasswordBoxHelper
                 OnBoundPasswordChanged));
 
     /// <summary>
-    /// Setting Attach to true subscribes to PasswordChanged; without it typing never reaches
-    /// BoundPassword.
+    /// Setting Attach to true subscribes to PasswordChanged; without it typing reaches
+    /// BoundPassword only once the view model has set it.
     /// </summary>
     public static readonly DependencyProperty AttachProperty =
         DependencyProperty.RegisterAttached(

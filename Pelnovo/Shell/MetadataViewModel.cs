@@ -30,7 +30,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
     }
 
     /// <summary>The open file's name, shown in the heading's sub-line.</summary>
-    public string SelectedFileName => HasFile ? Path.GetFileName(SelectedPath!) : Localization.Localize("Common.SelectedFile");
+    public string SelectedFileName => HasFile ? Path.GetFileName(SelectedPath) : Localization.Localize("Common.SelectedFile");
 
     /// <summary>True once <see cref="SelectedPath"/> is set.</summary>
     public bool HasFile => !string.IsNullOrWhiteSpace(SelectedPath);
@@ -90,7 +90,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
     private void Scan()
     {
         if (!HasFile) { _notifier.ShowWarning(Localization.Localize("Meta.NoFile"), null); return; }
-        var meta = ScanMetadata(SelectedPath!);
+        var meta = ScanMetadata(SelectedPath);
         // On an unreadable file the notification has already been shown by ScanMetadata, and the
         // existing rows and HasReport are left as they were.
         if (meta is null) return;
@@ -107,13 +107,13 @@ public sealed partial class MetadataViewModel : NavigableViewModel
         if (!HasFile) { _notifier.ShowWarning(Localization.Localize("Meta.NoFile"), null); return; }
         // The suggested name is the input's base name plus CleanSuffix, e.g. "report.pdf" becomes
         // "report_cleaned.pdf" in the save dialog.
-        var output = _dialogs.SavePdfFile(Localization.Localize("Meta.CleanAll"), Path.GetFileNameWithoutExtension(SelectedPath!) + CleanSuffix + ".pdf");
+        var output = _dialogs.SavePdfFile(Localization.Localize("Meta.CleanAll"), Path.GetFileNameWithoutExtension(SelectedPath) + CleanSuffix + ".pdf");
         if (string.IsNullOrWhiteSpace(output)) return;
 
         IsBusy = true;
         try
         {
-            var request = new MetadataCleanRequest { InputPath = SelectedPath!, OutputPath = output };
+            var request = new MetadataCleanRequest { InputPath = SelectedPath, OutputPath = output };
             var result = await _pdf.CleanMetadataAsync(request);
             if (!result.Success) { _notifier.ShowError(result.Message, Localization.Localize("Err.Title")); return; }
 
@@ -129,7 +129,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
             OnPropertyChanged(nameof(HasResidual));
 
             // The recent-files entry records the input path, not the cleaned output.
-            _recentFiles.Add(SelectedPath!, "Meta.Crumb");
+            _recentFiles.Add(SelectedPath, "Meta.Crumb");
             _notifier.ShowInfo(Localization.LocalizeFormat("Meta.Done", Path.GetFileName(output)), null);
         }
         finally { IsBusy = false; }
@@ -165,7 +165,7 @@ public sealed partial class MetadataViewModel : NavigableViewModel
 
         // The displayed value is the localized "none" text when Author is blank, while the tag
         // tests the raw Author so a blank value is never tagged for cleaning.
-        var author = string.IsNullOrWhiteSpace(meta.Author) ? none : meta.Author!;
+        var author = string.IsNullOrWhiteSpace(meta.Author) ? none : meta.Author;
         rows.Add(new MetadataReportRow
         {
             Title = Localization.Localize("Meta.Author"),

@@ -122,9 +122,9 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
 
         // Text output skips the PDF save dialog and never exports a text layer, whatever the
         // checkbox holds.
-        var textSidecar = OutputFormat == OcrOutputFormat.PlainText;
+        var isTextOutput = OutputFormat == OcrOutputFormat.PlainText;
         var defaultName = Path.GetFileNameWithoutExtension(InputPath) + "_ocr";
-        var outputPath = textSidecar
+        var outputPath = isTextOutput
             ? Dialogs.SaveTextFile(Localization.Localize("Ocr.Start"), defaultName)
             : Dialogs.SavePdfFile(Localization.Localize("Ocr.Start"), defaultName);
         // A cancelled save dialog ends the run before the busy state is set.
@@ -144,7 +144,7 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
                 OutputPath = outputPath,
                 Languages = Languages.Where(l => l.IsSelected).Select(l => l.Tag).ToList(),
                 Format = OutputFormat,
-                ExportTextLayer = !textSidecar && ExportTextLayer
+                ExportTextLayer = !isTextOutput && ExportTextLayer
             };
             var result = await Pdf.RunOcrAsync(request);
             if (!result.Success)
@@ -156,7 +156,7 @@ public sealed partial class OcrViewModel : FeatureLockViewModel
             // Prefers the path the OCR call reports and falls back to the path chosen in the
             // dialog when none is returned.
             OutputPath = result.OutputPaths.FirstOrDefault() ?? outputPath;
-            ResultText = textSidecar
+            ResultText = isTextOutput
                 ? Localization.LocalizeFormat("Ocr.DoneText", OutputPath)
                 : Localization.LocalizeFormat("Ocr.Done", Pdf.GetFileSize(OutputPath), OutputPath);
             HasResult = true;

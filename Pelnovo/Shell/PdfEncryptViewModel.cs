@@ -276,7 +276,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         bool toVault = RememberPassword && UnlockVaultWithPrompt();
         IsBusy = true;
 
-        // 进度文字要让人看出来在干什么（处理中显示明确状态）。
+        // 进度文字要让人看出来在干什么。
         int encryptedCount = 0, vaultMissed = 0;
         var failures = new List<string>();
         string? singleOutputName = null;
@@ -404,7 +404,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
     /// <summary>把这份加密后的 PDF 登记进密码保险箱。成功或失败都别打断主流程。</summary>
     private bool RecordInVault(string outputPath, int pageCount)
     {
-        VaultOperationResult entry = _vault.AddEntry(new VaultEntryInput
+        VaultOperationResult result = _vault.AddEntry(new VaultEntryInput
         {
             FileName = Path.GetFileName(outputPath),
             FilePath = outputPath,
@@ -417,10 +417,10 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
         RefreshVaultDisplay();
         // RefreshVaultDisplay runs before returning, so the entry count shown updates after every
         // attempt, successful or not.
-        return entry.Success;
+        return result.Success;
     }
 
-    /// <summary>要把口令写进保险箱之前才问：解锁住就不用再输。没解锁就打开保险箱面板；取消就这次不存、把加密先做了（可选）。</summary>
+    /// <summary>要把口令写进保险箱之前才问：解锁住就不用再输。没解锁就打开保险箱面板；取消就这次不存、把加密先做了。</summary>
     private bool UnlockVaultWithPrompt()
     {
         if (_vault.GetStatus().IsUnlocked)
@@ -428,7 +428,7 @@ public sealed partial class PdfEncryptViewModel : NavigableViewModel
             return true;
         }
 
-        // 面板没走成（取消 / 本机未配置，那框里自己会讲明白）就这次不存（可选）。
+        // 面板没走成（取消 / 本机未配置，那框里自己会讲明白）就这次不存。
         if (!_vaultSetup.ShowUnlockDialog())
         {
             RefreshVaultDisplay();

@@ -144,8 +144,8 @@ internal sealed class UpdateWindow : Window
         _detail.Text = "程序文件已保持更新前的状态，可以照常使用。";
         _close.Content = "启动现有版本";
         _close.Visibility = Visibility.Visible;
-        // Click already closes the window; this adds the launch attempt, which runs first because
-        // it was attached later.
+        // Click already closes the window; this adds the launch attempt, which runs after the close
+        // because handlers run in the order they were attached.
         _close.Click += OnLaunchClicked;
     }
 
